@@ -1,0 +1,109 @@
+using System;
+using Android.Content;
+using Android.Runtime;
+using Android.Util;
+using Melderio.Droid;
+using Xamarin.Facebook.Login.Widget;
+using Xamarin.Forms;
+using Xamarin.Forms.Platform.Android;
+
+using Android.Widget;
+using Melderio.Application;
+using Plugin.Settings;
+using Plugin.Connectivity;
+using Android.App;
+using Java.Interop;
+using Java.Lang;
+
+namespace Melderio.Droid
+{
+    /// <summary>
+    /// Passes Facebook SDK callbacks to optional delegates; an unset delegate ignores its event.
+    /// </summary>
+    public class FacebookCallback<TResult> : Java.Lang.Object, Xamarin.Facebook.IFacebookCallback
+    where TResult : Java.Lang.Object
+    {
+        public System.Action HandleCancel { get; set; }
+
+        public System.Action<Xamarin.Facebook.FacebookException> HandleError { get; set; }
+
+        public System.Action<TResult> HandleSuccess { get; set; }
+
+        public void OnCancel()
+        {
+            // Copying to a local means a delegate replaced on another thread cannot become null
+            // between the check and the call.
+            var c = HandleCancel;
+            c?.Invoke();
+        }
+
+        public void OnError(Xamarin.Facebook.FacebookException error)
+        {
+            var c = HandleError;
+            c?.Invoke(error);
+        }
+
+        public void OnSuccess(Java.Lang.Object result)
+        {
+            var c = HandleSuccess;
+            // The SDK result comes as a Java object; JavaCast makes a typed wrapper, and a result
+            // of another type throws.
+            c?.Invoke(result.JavaCast<TResult>());
+        }
+    }
+
+    public class FacebookLoginButtonRenderer : ViewRenderer<Xamarin.Forms.Button, LoginButton>
+    {
+        private static Activity _activity;
+
+        protected override LoginButton CreateNativeControl()
+        {
+            return new LoginButton(Context);
+        }
+
+        protected override void OnElementChanged(ElementChangedEventArgs<Xamarin.Forms.Button> e)
+        {
+            base.OnElementChanged(e);
+
+            if (e.NewElement == null)
+            {
+                return;
+            }
+
+            // Null when the view is hosted by some other activity type.
+            _activity = Context as MainActivity;
+
+            // A new login button is built on every element change; the CreateNativeControl result
+            // is not used here.
+            var buttonFb = new LoginButton(Context);
+            buttonFb.SetReadPermissions("email");
+            buttonFb.SetPadding(20, 40, 15, 40);
+
+            // Uses the installed Facebook app when it exists, otherwise a web dialog.
+            buttonFb.LoginBehavior = Xamarin.Facebook.Login.LoginBehavior.NativeWithFallback;
+
+            var loginCallback = new FacebookCallback<Xamarin.Facebook.Login.LoginResult>
+            {
+                HandleSuccess = shareResult =>
+                {
+                    // Only the access token string goes on to the shared code; nothing happens if
+                    // no handler is set.
+                    App.PostSuccessFacebookAction?.Invoke(shareResult.AccessToken.Token);
+                },
+                HandleCancel = () =>
+                {
+                    System.Console.WriteLine("HelloFacebook: Canceled");
+                },
+                HandleError = (Xamarin.Facebook.FacebookException shareError) =>
+                {
+                    System.Console.WriteLine("HelloFacebook: Error: {0}", shareError);
+                }
+            };
+
+            // The activity must forward OnActivityResult to this CallbackManager, or the callbacks
+            // never run.
+            buttonFb.RegisterCallback(MainActivity.CallbackManager, loginCallback);
+            SetNativeControl(buttonFb);
+        }
+    }
+}

@@ -1,0 +1,129 @@
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+using Xamarin.Forms;
+
+namespace Melderio
+{
+    /// <summary>
+    /// Searches the cloud for users and recipes. The constructor flags choose which kinds are
+    /// requested.
+    /// </summary>
+    public class SearchPage : ContentPage
+    {
+        readonly ActivityIndicator loadingIndicator = new ActivityIndicator { IsRunning = true, Color = Color.Gray };
+
+        StackLayout searchResultsLayout;
+        CancellationTokenSource cancelSearch;
+        bool users;
+        bool recipes;
+
+        public SearchPage(bool users = true, bool recipes = true)
+        {
+            this.users = users;
+            this.recipes = recipes;
+
+            Title = AppResources.SearchText;
+
+            var searchBar = new SearchBar {
+                PlaceholderColor = Color.Gray,
+                Placeholder = AppResources.SearchText,
+            };
+            searchBar.SearchButtonPressed += (sender, e) => {
+                doSearch(searchBar.Text);
+            };
+
+            searchBar.HeightRequest = 65;
+            searchBar.TextColor = Color.Black;
+            searchBar.BackgroundColor = Color.White;
+            //layout
+
+            searchResultsLayout = new StackLayout {
+                Padding = new Thickness(10, 10),
+                VerticalOptions = LayoutOptions.StartAndExpand,
+                Spacing = 10
+            };
+
+            var pageLayout = new StackLayout {
+                Margin = new Thickness(20),
+                VerticalOptions = LayoutOptions.Start,
+                Children =
+                {
+                    searchBar,
+                    new ScrollView {
+                        VerticalOptions = LayoutOptions.StartAndExpand,
+                        Content = searchResultsLayout,
+                    }
+                }
+            };
+
+            Content = pageLayout;
+        }
+
+        void doSearch(string search_str)
+        {
+            // Cancels the previous search token before a new search starts. Cancellation only
+            // stops a task that has not started yet; a search already running keeps adding its
+            // rows.
+            if (cancelSearch != null) {
+                Log.WriteLine("[search] Stopping");
+                cancelSearch.Token.ThrowIfCancellationRequested();
+                cancelSearch.Cancel();
+                cancelSearch = null;
+            }
+
+            cancelSearch = new CancellationTokenSource();
+
+            Device.BeginInvokeOnMainThread(() => {
+                // Old results are cleared even for a blank query, which simply empties the list.
+                searchResultsLayout.Children.Clear();
+            });
+
+            if (string.IsNullOrWhiteSpace(search_str))
+                return;
+
+            Task.Factory.StartNew(async () => {
+                try {
+                    Device.BeginInvokeOnMainThread(() => { searchResultsLayout.Children.Add(loadingIndicator); });
+                    var rets = await MelderioCloud.Search(Settings.UserID, search_str, users, recipes);
+                    var app = (App)Application.Current;
+
+                    foreach (var ret in rets) {
+                        if (ret.User != null && !string.IsNullOrWhiteSpace(ret.User.Name)) {
+                            var name = ret.User.Name;
+
+                            if (string.IsNullOrWhiteSpace(name))
+                                continue;
+
+                            // The signed-in user is left out of their own results.
+                            var test = ret.User.UID.Equals(app.User?.UID);
+                            if (test)
+                                continue;
+
+                            // Search results are fetched again as full user records before a row
+                            // is built.
+                            var user = await MelderioCloud.GetUser(ret.User.UID, true);
+
+                            Device.BeginInvokeOnMainThread(() => {
+                                searchResultsLayout.Children.Add(new UserRow(user));
+                            });
+                        }
+
+                        if (ret.Recipe != null && !string.IsNullOrWhiteSpace(ret.Recipe.Title)) {
+                            Device.BeginInvokeOnMainThread(() => {
+                                searchResultsLayout.Children.Add(new RecipeRow(ret.Recipe));
+                            });
+                        }
+                    }
+
+                    // On an exception this line is skipped, so the loading indicator stays until
+                    // the next search clears the list.
+                    Device.BeginInvokeOnMainThread(() => { searchResultsLayout.Children.Remove(loadingIndicator); });
+
+                } catch (Exception e) {
+                    Log.WriteLine($"Search Failed {e.Message}");
+                }
+            }, cancelSearch.Token);
+        }
+    }
+}
