@@ -6,6 +6,7 @@ using Plugin.BLE.Abstractions.EventArgs;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using Xamarin.Forms;
 
 namespace Melderio

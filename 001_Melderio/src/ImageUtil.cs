@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Threading.Tasks;
-using Android.Support.V4.Content;
 using FFImageLoading;
 using FFImageLoading.Forms;
 using FFImageLoading.Transformations;
@@ -23,7 +22,7 @@ namespace Melderio
 		/// Returns the path of a temporary JPEG copy of the photo, or null when the device lacks
 		/// support or the user cancels.
 		/// </summary>
-		public static async Task<string> TakeOrPick(string filename, bool take){
+		public static async Task<string> TakeOrPick(string filename, bool take = true){
 			await CrossMedia.Current.Initialize ();
 			MediaFile file = null;
 			if (take) {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using FFImageLoading.Forms;
-using Melderio.PCL;
 using Xamarin.Forms;
 
 namespace Melderio

@@ -86,7 +86,7 @@ namespace Melderio
 		// Query if the Lotus is connected
 		public async Task<bool> LotusPresent()
 		{
-			var response = await base.Invoke<JObject>("lotus_present", null);
+			var response = await base.Invoke<JObject>("lotus_present", (JObject)null);
 			if (response != null && response.Result != null)
 			{
 				// Throws if the result object lacks "present" rather than returning false.
@@ -107,7 +107,7 @@ namespace Melderio
 		// Get duty cycle manually
 		public async Task<int> LotusGetPWMDuty()
 		{
-			var response = await base.Invoke<JObject>("lotus_get_pwm", null);
+			var response = await base.Invoke<JObject>("lotus_get_pwm", (JObject)null);
 			if (response != null && response.Result != null)
 			{
 				return response.Result.GetValue("duty").Value<int>();
@@ -118,7 +118,7 @@ namespace Melderio
 
 		public async Task<int> GetWifiMode()
 		{
-			var response = await base.Invoke<JObject>("get_wifi_mode", null);
+			var response = await base.Invoke<JObject>("get_wifi_mode", (JObject)null);
 			if (response != null && response.Result != null)
 			{
 				return response.Result.GetValue("mode").Value<int>();
@@ -147,17 +147,17 @@ namespace Melderio
 
 		public async Task Start()
 		{
-			await base.Invoke<JObject>("start", null);
+			await base.Invoke<JObject>("start", (JObject)null);
 		}
 
 		public async Task Stop()
 		{
-			await base.Invoke<JObject>("stop", null);
+			await base.Invoke<JObject>("stop", (JObject)null);
 		}
 
 		public async Task<string> GetVersion()
 		{
-			var response = await base.Invoke<JObject>("version", null);
+			var response = await base.Invoke<JObject>("version", (JObject)null);
 			if (response != null && response.Result != null)
 			{
 				// ToString on the JToken gives its JSON text form.
@@ -201,7 +201,7 @@ namespace Melderio
 
 		public async Task<MelderioWifiNetwork[]> GetWifiSSIDs()
 		{
-			var response = await base.Invoke<MelderioWifiNetwork[]>("get_wifi_ssids", null);
+			var response = await base.Invoke<MelderioWifiNetwork[]>("get_wifi_ssids", (JObject)null);
 			if (response != null && response.Result != null)
 			{
 				return response.Result;

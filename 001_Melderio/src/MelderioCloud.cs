@@ -17,8 +17,8 @@ namespace Melderio
 	/// </summary>
 	public static class MelderioCloud
 	{
-		public const string CloudHost = "https://api.grillcloud.example";
-		public const string EndpointUri = CloudHost + "/v1.0/json-rpc";
+		public static string CloudHost = "https://api.grillcloud.example";
+		public static string EndpointUri => CloudHost + "/v1.0/json-rpc";
 
 		/// <summary>
 		/// Ping the API end point.
@@ -26,13 +26,13 @@ namespace Melderio
 		public async static Task<string> Ping()
 		{
 			var client = new JsonRpcWebClient(EndpointUri);
-			return (await client.Invoke<string>("ping", null)).Result;
+			return (await client.Invoke<string>("ping", (JObject)null)).Result;
 		}
 
 		public async static Task<MelderioUser> NewUser()
 		{
 			var client = new JsonRpcWebClient(EndpointUri);
-			return (await client.Invoke<MelderioUser>("newUser", null)).Result;
+			return (await client.Invoke<MelderioUser>("newUser", (JObject)null)).Result;
 		}
 
 		/// <summary>
@@ -764,7 +764,7 @@ namespace Melderio
 		public async static Task<Meat[]> GetMeats()
 		{
 			var client = new JsonRpcWebClient (EndpointUri);
-			var result = await client.Invoke<Meat[]> ("getMeats", null);
+			var result = await client.Invoke<Meat[]> ("getMeats", (JObject)null);
 			return result.Result;
 		}
 

@@ -51,11 +51,13 @@ namespace Melderio
 		}
 		public string FirmwareVersion { get; set; }
 
+		public static string HostingIP = "192.168.0.1";
+
 		public bool Hosting { 
 			get
 			{
 				// Only this exact address counts as hosting; any other or null IP gives false.
-				return IP != null && IP.Equals("192.168.0.1");
+				return IP != null && IP.Equals(HostingIP);
 			}
         }
 

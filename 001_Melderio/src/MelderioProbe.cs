@@ -1,7 +1,6 @@
 using System;
 using System.Threading.Tasks;
 using Melderio;
-using Melderio.Cloud;
 using Newtonsoft.Json;
 using SkiaSharp;
 using Xamarin.Forms;

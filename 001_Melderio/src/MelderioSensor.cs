@@ -3,7 +3,6 @@ using MathNet.Numerics;
 using System.Linq;
 using Newtonsoft.Json;
 using Xamarin.Forms;
-using Melderio.PCL;
 
 namespace Melderio
 {

@@ -1,4 +1,3 @@
-using Melderio.PCL;
 
 namespace Melderio
 {

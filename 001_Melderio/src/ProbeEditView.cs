@@ -1,10 +1,8 @@
 using System;
-using System.Diagnostics;
 using System.Threading.Tasks;
 using Acr.UserDialogs;
 using FFImageLoading.Forms;
 using Melderio;
-using Melderio.Cloud;
 using MonkeyCache.LiteDB;
 using SkiaSharp;
 using SkiaSharp.Views.Forms;

@@ -370,7 +370,7 @@ namespace Melderio
             // stacked inside the same scroll view as the details above it.
             foreach (var probe in session.Probes)
             {
-                var probeDetailView = new ProbeDetailView(scrolling: false, drawGrid: true, showUserSummary: false)
+                var probeDetailView = new ProbeDetailView(showSessionDetails: false, showMax: true, showEdit: false)
                 {
                     HorizontalOptions = LayoutOptions.FillAndExpand,
                     HeightRequest = 400,
@@ -481,7 +481,7 @@ namespace Melderio
             }
             else if (action.Equals(AppResources.Edit))
             {
-                await Navigation.PushAsync(new SessionEditPage(Session, showRecipeAndPublic: false));
+                await Navigation.PushAsync(new SessionEditPage(Session, finishedSession: false));
             }
             else if (action.Equals(AppResources.MakePublic) || action.Equals(AppResources.MakePrivate))
             {
@@ -551,11 +551,11 @@ namespace Melderio
                     {
                         // Each picture is saved under the session's next picture file name before
                         // upload.
-                        file = await ImageUtil.TakeOrPick(Session.NextPictureFilename(), fromCamera: true);
+                        file = await ImageUtil.TakeOrPick(Session.NextPictureFilename(), take: true);
                     }
                     else if (selection != null && selection.Equals(AppResources.SelectFromGallery))
                     {
-                        file = await ImageUtil.TakeOrPick(Session.NextPictureFilename(), fromCamera: false);
+                        file = await ImageUtil.TakeOrPick(Session.NextPictureFilename(), take: false);
                     }
 
                     if (file != null)

@@ -1,4 +1,3 @@
-using Android.Content;
 using FFImageLoading.Forms;
 using System;
 using System.IO;
@@ -235,7 +234,7 @@ namespace Melderio
                 }
             }
 
-            var publicToggle = new SettingSwitch(buildDivider: false) {
+            var publicToggle = new SettingSwitch(initial: false) {
                 Label = AppResources.Public,
                 Value = Session.Public
             };

@@ -188,7 +188,7 @@ namespace Melderio
                 favoriteButton.GestureRecognizers.Add(
                     new TapGestureRecognizer
                     {
-                        Command = new Command(async delegate { await HandleFavorite(); })
+                        Command = new Command(async delegate () { await HandleFavorite(); })
                     });
 
                 sessionActionLayout.Children.Add(favoriteButton);
@@ -196,20 +196,20 @@ namespace Melderio
                 favoriteLink.GestureRecognizers.Add(
                     new TapGestureRecognizer
                     {
-                        Command = new Command(async delegate { await app.Navigation.PushAsync(new LikesPage(Session)); })
+                        Command = new Command(async delegate () { await app.Navigation.PushAsync(new LikesPage(Session)); })
 
                     });
 
                 commentButton.GestureRecognizers.Add(
                     new TapGestureRecognizer
                     {
-                        Command = new Command(async delegate { await app.Navigation.PushAsync(new CommentPage<MelderioSession>(Session)); })
+                        Command = new Command(async delegate () { await app.Navigation.PushAsync(new CommentPage<MelderioSession>(Session)); })
                     });
 
                 commentLink.GestureRecognizers.Add(
                     new TapGestureRecognizer
                     {
-                        Command = new Command(async delegate { await app.Navigation.PushAsync(new CommentPage<MelderioSession>(Session)); })
+                        Command = new Command(async delegate () { await app.Navigation.PushAsync(new CommentPage<MelderioSession>(Session)); })
                     });
             }
 
@@ -217,7 +217,7 @@ namespace Melderio
 
             // FFImageLoading runs FinishCommand when the image load ends, whether it succeeds or
             // fails, which marks the card as loaded.
-            firstPicture.FinishCommand = new Command(delegate {pictureLoaded(); });
+            firstPicture.FinishCommand = new Command(delegate () {pictureLoaded(); });
         }
 
         private void pictureLoaded()

@@ -71,7 +71,7 @@ namespace Melderio
 			// for it to reappear after the network is sent. showPasswordEntry and a successful
 			// connection stop it. When it fires, handleTimeout acts only if searching or
 			// connecting is still set.
-			timer = new Timer( handleTimeout, TimeSpan.FromSeconds(40), autostart: false, repeat: false);
+			timer = new Timer( handleTimeout, TimeSpan.FromSeconds(40), isRecurring: false, start: false);
 			
 			
 			if( Device.RuntimePlatform .Equals( "Android"))
@@ -757,7 +757,7 @@ namespace Melderio
 							var connected = await app.Ble.Connect(dev);
 							// Both the connection and the association must succeed. Otherwise the
 							// device is dropped and the search starts again.
-							var associated = await melderioBleDev.AssociateDevice(dev, reconnect: true, disconnect: true);
+							var associated = await melderioBleDev.AssociateDevice(dev, getScanResults: true, getStatus: true);
 							if( !connected || !associated)
 							{
 								await app.Ble.Disconnect(dev);

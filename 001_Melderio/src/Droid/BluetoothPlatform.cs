@@ -7,6 +7,7 @@ using Xamarin.Forms;
 using Android.Content;
 using Android.Bluetooth;
 
+[assembly: Dependency(typeof(Melderio.Droid.BluetoothPlatform))]
 namespace Melderio.Droid
 {
     /// <summary>

@@ -8,7 +8,11 @@ using Melderio.Droid;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 using Xamarin.Forms.Platform.Android.AppCompat;
+using Color = Android.Graphics.Color;
+using View = Android.Views.View;
 
+[assembly: ExportRenderer(typeof(RecipesTabbedPage), typeof(ExtendedTabbedPageRenderer))]
+[assembly: ExportRenderer(typeof(FeedsTabbedPage), typeof(FeedsTabbedPageRenderer))]
 namespace Melderio.Droid
 {
 	/// <summary>

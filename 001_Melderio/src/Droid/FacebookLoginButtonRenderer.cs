@@ -8,13 +8,12 @@ using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 
 using Android.Widget;
-using Melderio.Application;
 using Plugin.Settings;
 using Plugin.Connectivity;
 using Android.App;
-using Java.Interop;
 using Java.Lang;
 
+[assembly: ExportRenderer(typeof(Melderio.FacebookLoginButton), typeof(FacebookLoginButtonRenderer))]
 namespace Melderio.Droid
 {
     /// <summary>

@@ -6,7 +6,6 @@ using Android.Util;
 using Android.Gms.Gcm;
 using Android.Gms.Iid;
 using Android.Media;
-using Melderio.Application;
 using Melderio.Droid;
 using Melderio;
 using Android.Support.V4.App;

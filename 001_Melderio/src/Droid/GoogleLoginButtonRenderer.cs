@@ -7,12 +7,12 @@ using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 
 using Android.Widget;
-using Melderio.Application;
 using Plugin.Settings;
 using Plugin.Connectivity;
 using Android.App;
 using Android.Gms.Common;
 
+[assembly: ExportRenderer(typeof(Melderio.GoogleLoginButton), typeof(GoogleLoginButtonRenderer))]
 namespace Melderio.Droid
 {
     /// <summary>

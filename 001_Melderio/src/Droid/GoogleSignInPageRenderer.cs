@@ -10,6 +10,7 @@ using Android.Gms.Common.Apis;
 using Android.OS;
 using Android.Runtime;
 
+[assembly: ExportRenderer(typeof(Melderio.GoogleSignInPage), typeof(Melderio.Droid.GoogleSignInPageRenderer))]
 namespace Melderio.Droid
 {
     /// <summary>

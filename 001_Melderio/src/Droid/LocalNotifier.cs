@@ -1,4 +1,5 @@
 using Android.App;
+[assembly: Xamarin.Forms.Dependency(typeof(Melderio.Droid.LocalNotifier))]
 namespace Melderio.Droid {
     using Android.Content;
     using Android.Graphics;

@@ -1,4 +1,5 @@
 using System;
+[assembly: Xamarin.Forms.Dependency(typeof(Melderio.Droid.Package))]
 namespace Melderio.Droid
 {
     public class Package : IPackage

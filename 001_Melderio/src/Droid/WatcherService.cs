@@ -7,8 +7,6 @@ namespace Melderio.Droid
     using Android.Content;
     using Android.Media;
     using Android.OS;
-    using Android.Util;
-    using Melderio.Application;
     using Xamarin.Forms;
 
     /// <summary>

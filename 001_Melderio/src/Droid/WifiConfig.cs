@@ -10,9 +10,9 @@ using System.Threading.Tasks;
 using Plugin.CurrentActivity;
 using Android.Widget;
 using System.Linq;
-using GarveLio.PortableUniversal.Model;
 using Plugin.Settings;
 
+[assembly: Xamarin.Forms.Dependency(typeof(Melderio.Droid.WifiConfig))]
 namespace Melderio.Droid {
 	/// <summary>
 	/// Listens for scan-result and Wi-Fi state broadcasts and binds the process to the device's

@@ -1,0 +1,9 @@
+using System.Threading.Tasks;
+
+namespace Melderio
+{
+    public interface IBluetoothPlatform
+    {
+        Task Enable();
+    }
+}

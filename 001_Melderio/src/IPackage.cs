@@ -1,0 +1,7 @@
+namespace Melderio
+{
+    public interface IPackage
+    {
+        string Version();
+    }
+}

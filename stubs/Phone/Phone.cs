@@ -1,0 +1,235 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using Acr.UserDialogs;
+using Plugin.Media;
+using Plugin.Share;
+using Xamarin.Forms;
+using Xamarin.Forms.Internals;
+
+namespace Melderio.Phone
+{
+	/// <summary>
+	/// The Android host's part (MainActivity, WatcherService, the renderers' dialogs): starts App on
+	/// its main thread and works it through typed commands.
+	/// </summary>
+	public class Phone : IDisposable
+	{
+		public readonly MainThread Main = new MainThread();
+		public App App;
+		public Screen Screen;
+
+		readonly Action<string> print;
+		readonly object printLock = new object();
+		readonly Queue<(string text, Action<string> answer)> questions = new Queue<(string, Action<string>)>();
+		volatile bool inCommand;
+		CancellationTokenSource watcher;
+
+		Phone(Action<string> print)
+		{
+			this.print = print;
+		}
+
+		public void Print(string text)
+		{
+			lock (printLock) {
+				print(text.TrimEnd('\n'));
+			}
+		}
+
+		/// <summary>
+		/// Starts the app as MainActivity.OnCreate does, with a notification's type and id (or none).
+		/// The cloud is MELDERIO_CLOUD; the app's data folder is MELDERIO_DATA.
+		/// </summary>
+		public static Phone Start(string type = null, string id = null, Action<string> print = null)
+		{
+			var phone = new Phone(print ?? Console.WriteLine);
+			phone.Main.Print = phone.Print;
+			Device.PlatformServices = phone.Main;
+			Device.Info = new PhoneInfo();
+			Device.SetIdiom(TargetIdiom.Phone);
+			DependencyService.Register<ISystemResourcesProvider, SystemResources>();
+			DependencyService.RegisterSingleton<IWifiConfig>(new WifiConfig());
+			DependencyService.RegisterSingleton<ILocalNotifier>(new LocalNotifier(phone));
+			DependencyService.RegisterSingleton<IPackage>(new Package());
+			DependencyService.RegisterSingleton<IBluetoothPlatform>(new BluetoothPlatform());
+			UserDialogs.Instance = new Dialogs(phone);
+			CrossMedia.Current = new Media(phone);
+			CrossShare.Current = new ShareSheet(phone);
+			MelderioCloud.CloudHost = Environment.GetEnvironmentVariable("MELDERIO_CLOUD") ?? MelderioCloud.CloudHost;
+			MelderioDevice.HostingIP = "127.0.0.2";
+
+			phone.Main.Invoke(() => {
+				Log.WriteLine(string.Format("OnCreate type {0} id {1}", type, id));
+				phone.App = new App(type, id);
+				Application.Current = phone.App;
+				phone.Screen = new Screen(phone.App);
+				phone.Main.AfterWork = phone.Screen.Sync;
+				MessagingCenter.Subscribe<App>(phone, App.START_MESSAGE, app => phone.StartWatcher());
+				MessagingCenter.Subscribe<App>(phone, App.STOP_MESSAGE, app => phone.StopWatcher());
+				MessagingCenter.Subscribe<Page, AlertArguments>(phone, "Xamarin.SendAlert", (page, a) =>
+					phone.Ask($"[alert] {a.Title}: {a.Message}  {Choices(a.Accept, a.Cancel)}",
+						line => a.SetResult(a.Accept != null && Choose(line, a.Accept, a.Cancel) == a.Accept)));
+				MessagingCenter.Subscribe<Page, ActionSheetArguments>(phone, "Xamarin.ShowActionSheet", (page, a) => {
+					var choices = a.Buttons.Append(a.Destruction).Append(a.Cancel).Where(c => c != null).ToArray();
+					phone.Ask($"[choose] {a.Title}  {Choices(choices)}", line => a.SetResult(Choose(line, choices)));
+				});
+				phone.App.SendStart();
+				phone.Screen.Sync();
+			});
+			phone.StartWatcher();
+			return phone;
+		}
+
+		/// <summary>WatcherService: while sessions are active, App.UpdateActiveSessions once a minute.</summary>
+		void StartWatcher()
+		{
+			if (watcher != null) {
+				return;
+			}
+			var cts = watcher = new CancellationTokenSource();
+			Task.Run(async () => {
+				while (!cts.IsCancellationRequested) {
+					await App.UpdateActiveSessions();
+					if (App.ActiveSessions.Count <= 0) {
+						Log.WriteLine("[WatcherService] No active sessions, stopping service");
+						StopWatcher();
+					}
+					await Task.Delay(60 * 1000);
+				}
+			});
+		}
+
+		void StopWatcher()
+		{
+			watcher?.Cancel();
+			watcher = null;
+		}
+
+		static string Choices(params string[] choices) => string.Join("  ", choices.Where(c => c != null).Select((c, i) => $"({i + 1}) {c}"));
+
+		/// <summary>The choice a line names, by number or text; null when it names none.</summary>
+		static string Choose(string line, params string[] choices)
+		{
+			choices = choices.Where(c => c != null).ToArray();
+			return int.TryParse(line, out int n) && n > 0 && n <= choices.Length ? choices[n - 1]
+				: choices.FirstOrDefault(c => string.Equals(c, line, StringComparison.OrdinalIgnoreCase));
+		}
+
+		/// <summary>A dialog: shown now (or with the next screen), answered by the next line typed.</summary>
+		public void Ask(string text, Action<string> answer)
+		{
+			lock (questions) {
+				questions.Enqueue((text, answer));
+			}
+			if (!inCommand) {
+				Print(text);
+			}
+		}
+
+		public Task<string> Ask(string text)
+		{
+			var answer = new TaskCompletionSource<string>();
+			Ask(text, line => answer.SetResult(line));
+			return answer.Task;
+		}
+
+		/// <summary>Runs one typed line (a command, or the answer to the dialog shown) and returns the screen after it.</summary>
+		public string Do(string line)
+		{
+			inCommand = true;
+			line = line.Trim();
+			(string text, Action<string> answer) question = default;
+			lock (questions) {
+				if (questions.Count > 0) {
+					question = questions.Dequeue();
+				}
+			}
+			string note = null;
+			if (question.answer != null) {
+				Main.Invoke(() => question.answer(line));
+			} else {
+				try {
+					note = Command(line);
+				} catch (Exception e) {
+					note = $"(failed: {e})";
+				}
+			}
+			Main.WaitIdle();
+			var screen = Main.Invoke(() => Screen.Print());
+			lock (questions) {
+				screen += string.Concat(questions.Select(q => q.text + "\n"));
+				inCommand = false;
+			}
+			screen = (note == null ? "" : note + "\n") + screen;
+			Print(screen);
+			return screen;
+		}
+
+		/// <summary>The screen as it is now, once the main thread is idle.</summary>
+		public string Show() => Do("wait 0");
+
+		string Command(string line)
+		{
+			var words = line.Split(' ', 2);
+			var rest = words.Length > 1 ? words[1].Trim() : "";
+			switch (words[0]) {
+				case "":
+					return null;
+				case "back":
+					return Main.Invoke(() => Screen.Back()) ? null : "(back on the first page: Android would close the app)";
+				case "wait":
+					Thread.Sleep(TimeSpan.FromSeconds(double.Parse(rest)));
+					return null;
+				case "sleep":
+					Main.Invoke(() => App.SendSleep());
+					return null;
+				case "resume":
+					Main.Invoke(() => App.SendResume());
+					return null;
+				case "tap":
+				case "pull":
+					return OnItem(rest, item => words[0] == "tap" ? Screen.Tap(item) : Screen.Pull(item));
+			}
+			string n = rest, value = "";
+			if (rest.StartsWith("\"") && rest.IndexOf('"', 1) > 0) {
+				n = rest.Substring(1, rest.IndexOf('"', 1) - 1);
+				value = rest.Substring(n.Length + 2).Trim();
+			} else if (rest.Contains(' ')) {
+				n = rest.Substring(0, rest.IndexOf(' '));
+				value = rest.Substring(n.Length + 1);
+			}
+			switch (words[0]) {
+				case "type":
+					return OnItem(n, item => Screen.Type(item, value));
+				case "set":
+					return OnItem(n, item => Screen.Set(item, value));
+				case "draw":
+					return OnItem(n, item => Screen.Draw(item, value));
+			}
+			return "(commands: tap N, type N TEXT, set N VALUE, back, wait SECONDS, pull N, draw N FILE, sleep, resume, quit)";
+		}
+
+		string OnItem(string n, Func<Screen.Item, string> action)
+		{
+			return Main.Invoke(() => {
+				var item = Screen.Find(n);
+				return item == null ? $"(no element \"{n}\" on the screen)" : action(item);
+			});
+		}
+
+		public void Dispose()
+		{
+			StopWatcher();
+			Main.Invoke(() => App.SendSleep());
+			MessagingCenter.Unsubscribe<App>(this, App.START_MESSAGE);
+			MessagingCenter.Unsubscribe<App>(this, App.STOP_MESSAGE);
+			MessagingCenter.Unsubscribe<Page, AlertArguments>(this, "Xamarin.SendAlert");
+			MessagingCenter.Unsubscribe<Page, ActionSheetArguments>(this, "Xamarin.ShowActionSheet");
+			Main.Stop();
+		}
+	}
+}

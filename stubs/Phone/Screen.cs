@@ -1,0 +1,358 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using FFImageLoading.Forms;
+using Refractored.XamForms.PullToRefresh;
+using SkiaSharp;
+using SkiaSharp.Views.Forms;
+using Xamarin.Forms;
+
+namespace Melderio.Phone
+{
+	/// <summary>
+	/// What a renderer would do with the app's pages, in text: keeps the shown pages appeared,
+	/// prints the page on top with its elements numbered, and works those elements.
+	/// All of it runs on the main thread.
+	/// </summary>
+	public class Screen
+	{
+		/// <summary>One numbered thing on the screen: a view, a list row, a toolbar item, a tab or the menu button.</summary>
+		public class Item
+		{
+			public string Text;
+			public object Target;
+			public ListView List;
+			public Cell Cell;
+			public int Row;
+		}
+
+		readonly Application app;
+		List<Page> appeared = new List<Page>();
+		public List<Item> Items = new List<Item>();
+
+		public Screen(Application app)
+		{
+			this.app = app;
+		}
+
+		/// <summary>The pages a phone shows now, outermost first (a flyout's menu page is attached too).</summary>
+		List<Page> Shown()
+		{
+			var pages = new List<Page>();
+			var page = app.MainPage?.Navigation.ModalStack.LastOrDefault() ?? app.MainPage;
+			while (page != null) {
+				pages.Add(page);
+				if (page is FlyoutPage flyout) {
+					pages.Add(flyout.Flyout);
+					page = flyout.Detail;
+				} else if (page is NavigationPage nav) {
+					page = nav.CurrentPage;
+				} else if (page is TabbedPage tabs) {
+					page = tabs.CurrentPage;
+				} else {
+					page = null;
+				}
+			}
+			return pages;
+		}
+
+		/// <summary>Pages leaving the screen disappear, pages coming on it appear and may show alerts.</summary>
+		public void Sync()
+		{
+			var shown = Shown();
+			foreach (var page in appeared.Except(shown).Reverse()) {
+				page.SendDisappearing();
+			}
+			foreach (var page in shown) {
+				page.IsPlatformEnabled = true;
+				if (!appeared.Contains(page)) {
+					page.SendAppearing();
+				}
+			}
+			appeared = shown;
+		}
+
+		public string Print()
+		{
+			var shown = Shown();
+			Items = new List<Item>();
+			var text = new StringBuilder();
+			var flyout = shown.OfType<FlyoutPage>().FirstOrDefault();
+			var visible = flyout != null && flyout.IsPresented
+				? shown.TakeWhile(p => p != flyout).Append(flyout).Append(flyout.Flyout).ToList()
+				: shown.Where(p => p != flyout?.Flyout).ToList();
+			text.AppendLine("== " + string.Join(" > ", visible.Where(p => !(p is NavigationPage)).Select(p => p.GetType().Name + (string.IsNullOrEmpty(p.Title) ? "" : $" \"{p.Title}\""))) + " ==");
+			var toolbar = new List<string>();
+			if (flyout != null && !flyout.IsPresented) {
+				toolbar.Add(Add("menu", flyout));
+			}
+			foreach (var item in visible.SelectMany(p => p.ToolbarItems)) {
+				toolbar.Add(Add(item.Text, item));
+			}
+			if (toolbar.Count > 0) {
+				text.AppendLine("toolbar: " + string.Join("  ", toolbar));
+			}
+			foreach (var tabs in visible.OfType<TabbedPage>()) {
+				text.AppendLine("tabs: " + string.Join("  ", tabs.Children.Select(p => Add(p.Title, p) + (p == tabs.CurrentPage ? "*" : ""))));
+			}
+			if (visible.Last() is ContentPage content) {
+				Walk(content.Content, text);
+			}
+			return text.ToString();
+		}
+
+		string Add(string name, object target)
+		{
+			Items.Add(new Item { Text = name, Target = target });
+			return $"[{Items.Count}] {name}";
+		}
+
+		void Line(StringBuilder text, string kind, string name, object target, string value = null)
+		{
+			Add(name, target);
+			text.AppendLine($"{Items.Count,3}. {kind}: {name}{value}");
+		}
+
+		void Walk(Element element, StringBuilder text)
+		{
+			if (element is VisualElement visual && !visual.IsVisible) {
+				return;
+			}
+			switch (element) {
+				case Label label when !string.IsNullOrEmpty(TextOf(label)):
+					Line(text, "label", TextOf(label), label);
+					break;
+				case Button button:
+					Line(text, "button", button.Text, button, button.IsEnabled ? null : " (disabled)");
+					break;
+				case SearchBar search:
+					Line(text, "search", search.Placeholder, search, $" = {search.Text}");
+					break;
+				case Entry entry:
+					Line(text, "entry", entry.Placeholder, entry, $" = {(entry.IsPassword && entry.Text != null ? new string('*', entry.Text.Length) : entry.Text)}");
+					break;
+				case Editor editor:
+					Line(text, "editor", editor.Placeholder, editor, $" = {editor.Text}");
+					break;
+				case Switch sw:
+					Line(text, "switch", sw.IsToggled ? "on" : "off", sw);
+					break;
+				case Slider slider:
+					Line(text, "slider", $"{slider.Value:0.##}", slider, $" ({slider.Minimum:0.##}..{slider.Maximum:0.##})");
+					break;
+				case Stepper stepper:
+					Line(text, "stepper", $"{stepper.Value:0.##}", stepper);
+					break;
+				case Picker picker:
+					Line(text, "picker", $"{picker.Title}", picker, $" = {picker.SelectedItem} ({string.Join(", ", picker.Items)})");
+					break;
+				case Image image:
+					Line(text, "image", SourceOf(image.Source), image);
+					break;
+				case CachedImage image:
+					Line(text, "image", SourceOf(image.Source), image);
+					break;
+				case SKCanvasView canvas:
+					Line(text, "canvas", canvas.GetType().Name, canvas);
+					break;
+				case ListView list:
+					var cells = ((ITemplatedItemsView<Cell>)list).TemplatedItems;
+					for (int i = 0; i < cells.Count; i++) {
+						var texts = new List<string>();
+						Texts(cells[i], texts);
+						Add(string.Join(" | ", texts), list);
+						Items.Last().List = list;
+						Items.Last().Cell = cells[i];
+						Items.Last().Row = i;
+						text.AppendLine($"{Items.Count,3}. row: {Items.Last().Text}");
+					}
+					return;
+			}
+			if (element != null) {
+				foreach (var child in ((IElementController)element).LogicalChildren) {
+					Walk(child, text);
+				}
+			}
+		}
+
+		static string TextOf(Label label) => label.FormattedText != null ? string.Concat(label.FormattedText.Spans.Select(s => s.Text)) : label.Text;
+
+		static string SourceOf(ImageSource source)
+		{
+			switch (source) {
+				case FileImageSource file: return file.File;
+				case UriImageSource uri: return uri.Uri?.ToString();
+				case null: return "(none)";
+				default: return source.GetType().Name;
+			}
+		}
+
+		/// <summary>The texts a cell shows.</summary>
+		static void Texts(Element element, List<string> texts)
+		{
+			if (element is VisualElement visual && !visual.IsVisible) {
+				return;
+			}
+			switch (element) {
+				case TextCell cell:
+					texts.Add(cell.Text);
+					texts.Add(cell.Detail);
+					break;
+				case Label label:
+					texts.Add(TextOf(label));
+					break;
+				case Button button:
+					texts.Add(button.Text);
+					break;
+				case InputView input:
+					texts.Add(input is Entry entry ? entry.Text ?? entry.Placeholder : input is Editor editor ? editor.Text ?? editor.Placeholder : null);
+					break;
+			}
+			if (element is ViewCell viewCell) {
+				Texts(viewCell.View, texts);
+			} else if (element != null) {
+				foreach (var child in ((IElementController)element).LogicalChildren) {
+					Texts(child, texts);
+				}
+			}
+			texts.RemoveAll(string.IsNullOrEmpty);
+		}
+
+		/// <summary>Element N of the last print: its number, else the first whose text is it, starts with it or holds it.</summary>
+		public Item Find(string n)
+		{
+			if (int.TryParse(n, out int number)) {
+				return number > 0 && number <= Items.Count ? Items[number - 1] : null;
+			}
+			return Items.FirstOrDefault(i => string.Equals(i.Text, n, StringComparison.OrdinalIgnoreCase))
+				?? Items.FirstOrDefault(i => i.Text != null && i.Text.StartsWith(n, StringComparison.OrdinalIgnoreCase))
+				?? Items.FirstOrDefault(i => i.Text != null && i.Text.IndexOf(n, StringComparison.OrdinalIgnoreCase) >= 0);
+		}
+
+		public string Tap(Item item)
+		{
+			switch (item.Target) {
+				case ToolbarItem tool:
+					((IMenuItemController)tool).Activate();
+					return null;
+				case FlyoutPage flyout:
+					flyout.IsPresented = true;
+					return null;
+				case Page tab:
+					((TabbedPage)tab.Parent).CurrentPage = tab;
+					return null;
+				case ListView list:
+					list.NotifyRowTapped(item.Row, item.Cell);
+					return null;
+				case Button button:
+					if (!button.IsEnabled) {
+						return "(the button is disabled)";
+					}
+					button.SendClicked();
+					return null;
+			}
+			for (var element = item.Target as Element; element != null; element = element.Parent) {
+				var tap = (element as View)?.GestureRecognizers.OfType<TapGestureRecognizer>().OrderBy(g => g.NumberOfTapsRequired).FirstOrDefault();
+				if (tap != null) {
+					tap.SendTapped((View)element);
+					return null;
+				}
+			}
+			return "(nothing there reacts to a tap)";
+		}
+
+		/// <summary>Types the text and presses the keyboard's action key.</summary>
+		public string Type(Item item, string value)
+		{
+			switch (item.Target) {
+				case SearchBar search:
+					search.Text = value;
+					search.OnSearchButtonPressed();
+					return null;
+				case Entry entry:
+					entry.Text = value;
+					entry.SendCompleted();
+					return null;
+				case Editor editor:
+					editor.Text = value;
+					editor.SendCompleted();
+					return null;
+			}
+			return "(that is not a text field)";
+		}
+
+		public string Set(Item item, string value)
+		{
+			switch (item.Target) {
+				case Switch sw:
+					sw.IsToggled = value == "on" || value == "true" || value == "1";
+					return null;
+				case Slider slider:
+					slider.Value = double.Parse(value);
+					return null;
+				case Stepper stepper:
+					stepper.Value = double.Parse(value);
+					return null;
+				case Picker picker:
+					picker.SelectedIndex = int.TryParse(value, out int index) ? index - 1 : picker.Items.IndexOf(value);
+					return null;
+			}
+			return "(that has no value to set)";
+		}
+
+		public string Pull(Item item)
+		{
+			for (var element = item.Target as Element; element != null; element = element.Parent) {
+				if (element is PullToRefreshLayout layout) {
+					layout.IsRefreshing = true;
+					layout.RefreshCommand?.Execute(null);
+					return null;
+				}
+				if (element is ListView list && list.IsPullToRefreshEnabled) {
+					list.BeginRefresh();
+					return null;
+				}
+			}
+			return "(nothing there can be pulled to refresh)";
+		}
+
+		/// <summary>Paints the canvas through its own paint code into a PNG, at the phone's scale.</summary>
+		public string Draw(Item item, string file)
+		{
+			if (!(item.Target is SKCanvasView canvas)) {
+				return "(that is not a canvas)";
+			}
+			var scale = Device.Info.ScalingFactor;
+			var info = new SKImageInfo((int)((canvas.WidthRequest > 0 ? canvas.WidthRequest : 360) * scale), (int)((canvas.HeightRequest > 0 ? canvas.HeightRequest : 200) * scale));
+			using (var surface = SKSurface.Create(info)) {
+				((ISKCanvasViewController)canvas).OnPaintSurface(new SKPaintSurfaceEventArgs(surface, info));
+				using (var image = surface.Snapshot())
+				using (var data = image.Encode(SKEncodedImageFormat.Png, 100))
+				using (var stream = File.Create(file)) {
+					data.SaveTo(stream);
+				}
+			}
+			return $"(drew {info.Width}x{info.Height} into {file})";
+		}
+
+		/// <summary>Android's back key: closes the menu, else the top modal or the page goes back; returns false when the app would close.</summary>
+		public bool Back()
+		{
+			var flyout = Shown().OfType<FlyoutPage>().FirstOrDefault();
+			if (flyout != null && flyout.IsPresented) {
+				flyout.IsPresented = false;
+				return true;
+			}
+			var modal = app.MainPage.Navigation.ModalStack.LastOrDefault();
+			if (modal != null) {
+				if (!modal.SendBackButtonPressed()) {
+					app.MainPage.Navigation.PopModalAsync();
+				}
+				return true;
+			}
+			return app.MainPage.SendBackButtonPressed();
+		}
+	}
+}
