@@ -1,5 +1,6 @@
-// Test helper: starts the cloud stand-in (stubs/Cloud) in-process on a free loopback port, points
-// MelderioCloud.CloudHost at it and gives the app a fresh data folder (MELDERIO_DATA). When no App
+// Test helper: starts the cloud stand-in (stubs/Cloud) and the sign-in stand-in (stubs/SignIn)
+// in-process on free loopback ports, points MelderioCloud.CloudHost, the Facebook Graph host and the
+// cloud's token check at them and gives the app a fresh data folder (MELDERIO_DATA). When no App
 // runs yet, Application.Current becomes a bare App whose Wi-Fi is not on a device network, which is
 // all JsonRpcWebClient asks of the app.
 using System;
@@ -16,16 +17,19 @@ namespace Melderio.Tests
     {
         public readonly global::Cloud.Server Server;
         public readonly string Url;
+        public readonly global::SignIn.Server SignIn;
+        public readonly string SignInUrl;
 
         public CloudFixture()
         {
             Environment.SetEnvironmentVariable("MELDERIO_DATA", Directory.CreateTempSubdirectory("melderio").FullName);
-            var free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            var port = ((IPEndPoint)free.LocalEndpoint).Port;
-            free.Stop();
+            var port = FreePort();
             Server = new global::Cloud.Server(port, null, new[] { "1.1", "1.1", "1.1" });
             Url = MelderioCloud.CloudHost = "http://127.0.0.1:" + port;
+            port = FreePort();
+            SignIn = new global::SignIn.Server(port);
+            SignInUrl = FacebookAuthenticationHelper.GraphHost = "http://127.0.0.1:" + port;
+            global::Cloud.Server.SignInEmail = global::Cloud.Server.SignInFrom(SignInUrl);
             if (!(Application.Current is App))
             {
                 var app = (App)RuntimeHelpers.GetUninitializedObject(typeof(App));
@@ -37,6 +41,16 @@ namespace Melderio.Tests
         public void Dispose()
         {
             Server.Stop();
+            SignIn.Stop();
+        }
+
+        static int FreePort()
+        {
+            var free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            var port = ((IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            return port;
         }
 
         /// <summary>

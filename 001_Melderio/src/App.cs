@@ -246,7 +246,7 @@ namespace Melderio
 		{
 			try
 			{
-				var sessions = await MelderioCloud.GetSessions (Settings.UserID, true, 0, 4);
+				var sessions = await MelderioCloud.GetSessions (Settings.UserID, true, 0, 4, cache: false);
 
 				foreach (MelderioSession session in sessions)
 				{
@@ -427,7 +427,7 @@ namespace Melderio
 
 					try
 					{
-						MelderioUser user = await MelderioCloud.GetUser(Settings.UserID);
+						MelderioUser user = await MelderioCloud.GetUser(Settings.UserID, false);
 
                         // If the server has no such user, a new one is created. Otherwise the
                         // stored auth token is carried over.

@@ -17,11 +17,12 @@ namespace Melderio
             var list = new ListView
             {
                 HasUnevenRows = true,
+                IsPullToRefreshEnabled = true,
                 ItemsSource = Log.DebugLog()
             };
 
             // Reassigning ItemsSource replaces the list with a new snapshot of the log.
-            list.Refreshing += (sender, e) => { list.ItemsSource = Log.DebugLog(); };
+            list.Refreshing += (sender, e) => { list.ItemsSource = Log.DebugLog(); list.EndRefresh(); };
 
             Content = list;
         }

@@ -303,7 +303,7 @@ namespace Melderio
                 Device.BeginInvokeOnMainThread(checkForBLE);
             });
 
-            MessagingCenter.Subscribe<App>(this, "BleDisconnected", (sender) =>
+            MessagingCenter.Subscribe<App, Plugin.BLE.Abstractions.Contracts.IDevice>(this, "BleDisconnected", (sender, dev) =>
             {
                 Device.BeginInvokeOnMainThread(checkForBLE);
             });

@@ -23,6 +23,8 @@ namespace Melderio
 
     public static class FacebookAuthenticationHelper
     {
+        public static string GraphHost = "https://graph.facebook.com";
+
         /// <summary>
         /// Reads name and email from the Graph API with the token, then signs up or logs in with
         /// them and a 300-pixel profile picture URL.
@@ -34,7 +36,7 @@ namespace Melderio
                 Log.WriteLine("access token received");
                 // The token is put into the query string as given, without escaping.
                 var request = (HttpWebRequest)WebRequest.Create(
-                    new Uri(string.Format("https://graph.facebook.com/v2.7/me?access_token={0}&fields=name,email", access_token)));
+                    new Uri(string.Format("{0}/v2.7/me?access_token={1}&fields=name,email", GraphHost, access_token)));
                 request.ContentType = "application/json";
                 request.Method = "GET";
 
@@ -47,7 +49,7 @@ namespace Melderio
                             JsonSerializer serializer = new JsonSerializer();
                             FacebookUser decodedUser = (FacebookUser)serializer.Deserialize<FacebookUser>(reader);
                             // Only the URL is built here; the picture itself is not downloaded.
-                            var imageUri = string.Format("https://graph.facebook.com/v2.7/me/picture?access_token={0}&type=normal&width=300", access_token);
+                            var imageUri = string.Format("{0}/v2.7/me/picture?access_token={1}&type=normal&width=300", GraphHost, access_token);
                             Log.WriteLine(String.Format("User: {0} {1}", decodedUser.Name, decodedUser.Email));
                             // When signup is true, only Signup runs; Login is skipped.
                             if (signup)

@@ -1087,6 +1087,7 @@ namespace Melderio
                 new JProperty("debugLog", debugLog),
                 new JProperty("wifiNetworks", ssids),
                 new JProperty("bleState", bleState),
+                new JProperty("bleDevices", bleDevices),
                 new JProperty("deviceInfo", deviceInfo),
                 new JProperty("appVersion", appVersion),
                 new JProperty("activeSession", activeSession),

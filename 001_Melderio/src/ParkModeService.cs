@@ -157,7 +157,7 @@ namespace Melderio
             });
 
             // Any Bluetooth state change restarts scanning while park mode is on.
-            MessagingCenter.Subscribe<App>(this, "BleStateChanged", (App obj) =>
+            MessagingCenter.Subscribe<App, Plugin.BLE.Abstractions.Contracts.BluetoothState>(this, "BleStateChanged", (App obj, Plugin.BLE.Abstractions.Contracts.BluetoothState state) =>
             {
                 Device.BeginInvokeOnMainThread(async () => {
                     if (Enabled)

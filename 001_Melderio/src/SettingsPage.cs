@@ -69,12 +69,12 @@ namespace Melderio
             };
 
             var unitsLabel = new Label();
-            var unitsText = AppResources.Imperial;
+            var unitsText = AppResources.Metric;
             // The initial label text comes from this check and is set on unitsLabel further down,
             // after the tap command is built.
             if (Settings.Units == Settings.UnitsValue.Imperial)
             {
-                unitsText = AppResources.Metric;
+                unitsText = AppResources.Imperial;
             }
 
             var unitsLayout = new StackLayout

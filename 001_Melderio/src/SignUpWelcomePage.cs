@@ -11,6 +11,7 @@ namespace Melderio
     {
         public SignUpWelcomePage()
         {
+            Signup = true;
             // googleLoginButton is the field inherited from GoogleSignInPage, and is assigned here
             // so the base page can use it.
             googleLoginButton = new GoogleLoginButton
@@ -78,8 +79,8 @@ namespace Melderio
             // the action set before it.
             App.PostSuccessFacebookAction = new Action<string>(async (token) =>
             {
-                // The false argument is passed to LoginOrSignup for this sign-up entry point.
-                await FacebookAuthenticationHelper.LoginOrSignup(token, false);
+                // True: this sign-up entry point signs up.
+                await FacebookAuthenticationHelper.LoginOrSignup(token, true);
             });
 
             // Set as soon as the page is built, so the first-run state counts as done even if no

@@ -676,7 +676,7 @@ namespace Melderio
 			
 			MessagingCenter.Unsubscribe<App, IDevice>(this, "BleDisconnected");
 
-			MessagingCenter.Unsubscribe<App>(this, "BleStateChanged");
+			MessagingCenter.Unsubscribe<App, Plugin.BLE.Abstractions.Contracts.BluetoothState>(this, "BleStateChanged");
 			
 
 			// While connecting, any discovered device means the device rejoined the home network,
@@ -788,7 +788,7 @@ namespace Melderio
 			});
 			
 			// A scan is restarted after a Bluetooth state change, but only while still searching.
-			MessagingCenter.Subscribe<App>(this, "BleStateChanged", obj =>
+			MessagingCenter.Subscribe<App, Plugin.BLE.Abstractions.Contracts.BluetoothState>(this, "BleStateChanged", (obj, state) =>
 			{
 				Device.BeginInvokeOnMainThread(async () => {
 					if (searching)
@@ -811,7 +811,7 @@ namespace Melderio
 			MessagingCenter.Unsubscribe<App>(this, "UnpairedDevicesChanged");
 			MessagingCenter.Unsubscribe<App>(this, "BleDevicesChanged");
 			MessagingCenter.Unsubscribe<App, IDevice>(this, "BleDisconnected");
-			MessagingCenter.Unsubscribe<App>(this, "BleStateChanged");
+			MessagingCenter.Unsubscribe<App, Plugin.BLE.Abstractions.Contracts.BluetoothState>(this, "BleStateChanged");
 			melderioBleDev.RemoveEventListeners ();
 			// The device is read before ClearDevice because the disconnect runs later on the main
 			// thread.

@@ -3,14 +3,16 @@
 // notifications, search, firmware versions, meats, diagnostic reports), the firmware images at
 // GET /fw/<part>_<version>.fw and picture uploads. Written from what the client expects
 // (MelderioCloud.cs and its models). All state is kept in memory for the life of the process.
-// Usage: dotnet run --project stubs/Cloud -- <port> [--meats PATH] [--fw BOOT;MAIN;WIFI]
+// Usage: dotnet run --project stubs/Cloud -- <port> [--meats PATH] [--fw BOOT;MAIN;WIFI] [--signin URL]
 // Listens on http://127.0.0.1:<port>/ only. --meats defaults to 001_Melderio/src/meats.json found
-// above the working or program folder; --fw defaults to 1.1;1.1;1.1.
+// above the working or program folder; --fw defaults to 1.1;1.1;1.1. --signin is the address of the
+// sign-in stand-in (stubs/SignIn) that vouches for loginUser / signupUser tokens; without it none is.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
@@ -28,6 +30,15 @@ namespace Cloud
 		/// </summary>
 		public static Func<string, string> SignInEmail = token => null;
 
+		/// <summary>
+		/// A SignInEmail that asks the sign-in service at url whose token it is (its Graph "me").
+		/// </summary>
+		public static Func<string, string> SignInFrom(string url)
+		{
+			var http = new HttpClient();
+			return token => (string)JObject.Parse(http.GetAsync($"{url}/v2.7/me?access_token={Uri.EscapeDataString(token)}&fields=email").Result.Content.ReadAsStringAsync().Result)["email"];
+		}
+
 		static readonly string[] Parts = { "bootloader", "main", "wifi" };
 
 		readonly HttpListener listener = new HttpListener();
@@ -43,7 +54,9 @@ namespace Cloud
 
 		public static void Main(string[] args)
 		{
-			int i = Array.IndexOf(args, "--meats"), j = Array.IndexOf(args, "--fw");
+			int i = Array.IndexOf(args, "--meats"), j = Array.IndexOf(args, "--fw"), k = Array.IndexOf(args, "--signin");
+			if (k > 0)
+				SignInEmail = SignInFrom(args[k + 1]);
 			new Server(int.Parse(args[0]), i > 0 ? args[i + 1] : null, (j > 0 ? args[j + 1] : "1.1;1.1;1.1").Split(';'));
 			Console.WriteLine($"cloud stand-in on http://127.0.0.1:{args[0]}");
 			Thread.Sleep(Timeout.Infinite);
@@ -257,6 +270,9 @@ namespace Cloud
 				{
 					var d = Device((string)p["sn"]);
 					d["lastContact"] = Now;
+					// The device itself reports its battery and fan accessory (period > 0) with its readings.
+					foreach (var k in new[] { "battery", "period" })
+						if (p[k] != null) d[k] = p[k];
 					if (d["_sid"] != null && sessions.TryGetValue((string)d["_sid"], out var s))
 					{
 						foreach (var sensor in ((JObject)p["sensors"]).Properties())

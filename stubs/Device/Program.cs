@@ -356,7 +356,8 @@ namespace Melderio.Device
 					["jsonrpc"] = "2.0",
 					["id"] = Guid.NewGuid().ToString(),
 					["method"] = "addValues",
-					["params"] = new JsonObject { ["sn"] = serial, ["sensors"] = sensors }
+					// The fan accessory is always attached: period > 0 tells the cloud so.
+					["params"] = new JsonObject { ["sn"] = serial, ["sensors"] = sensors, ["battery"] = 100, ["period"] = 10 }
 				};
 				try
 				{

@@ -82,8 +82,6 @@ namespace Melderio.Phone
 			}
 		}
 
-		public void Stop() => queue.CompleteAdding();
-
 		public bool IsInvokeRequired => Thread.CurrentThread != thread;
 
 		public string RuntimePlatform => Device.Android;

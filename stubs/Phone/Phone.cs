@@ -229,7 +229,6 @@ namespace Melderio.Phone
 			MessagingCenter.Unsubscribe<App>(this, App.STOP_MESSAGE);
 			MessagingCenter.Unsubscribe<Page, AlertArguments>(this, "Xamarin.SendAlert");
 			MessagingCenter.Unsubscribe<Page, ActionSheetArguments>(this, "Xamarin.ShowActionSheet");
-			Main.Stop();
 		}
 	}
 }

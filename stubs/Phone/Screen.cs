@@ -83,9 +83,9 @@ namespace Melderio.Phone
 			var visible = flyout != null && flyout.IsPresented
 				? shown.TakeWhile(p => p != flyout).Append(flyout).Append(flyout.Flyout).ToList()
 				: shown.Where(p => p != flyout?.Flyout).ToList();
-			text.AppendLine("== " + string.Join(" > ", visible.Where(p => !(p is NavigationPage)).Select(p => p.GetType().Name + (string.IsNullOrEmpty(p.Title) ? "" : $" \"{p.Title}\""))) + " ==");
+			text.AppendLine("== " + string.Join(" > ", visible.Where(p => !(p is NavigationPage)).Select(p => p.GetType().Name.Split('`')[0] + (string.IsNullOrEmpty(p.Title) ? "" : $" \"{p.Title}\""))) + " ==");
 			var toolbar = new List<string>();
-			if (flyout != null && !flyout.IsPresented) {
+			if (flyout != null && !flyout.IsPresented && !(flyout.Detail is NavigationPage detail && detail.Navigation.NavigationStack.Count > 1)) {
 				toolbar.Add(Add("menu", flyout));
 			}
 			foreach (var item in visible.SelectMany(p => p.ToolbarItems)) {
@@ -125,7 +125,7 @@ namespace Melderio.Phone
 					Line(text, "label", TextOf(label), label);
 					break;
 				case Button button:
-					Line(text, "button", button.Text, button, button.IsEnabled ? null : " (disabled)");
+					Line(text, "button", string.IsNullOrEmpty(button.Text) ? button.GetType().Name : button.Text, button, button.IsEnabled ? null : " (disabled)");
 					break;
 				case SearchBar search:
 					Line(text, "search", search.Placeholder, search, $" = {search.Text}");

@@ -1,0 +1,31 @@
+// Test helper: each test gets a fresh app data folder (MELDERIO_DATA) and starts the phone stand-in
+// (stubs/Phone) against the cloud stand-in of CloudFixture, printing to nowhere.
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using Xunit;
+using PhoneHost = Melderio.Phone.Phone;
+
+namespace Melderio.Tests
+{
+    public class PhoneFixture : IClassFixture<CloudFixture>
+    {
+        public PhoneFixture()
+        {
+            Environment.SetEnvironmentVariable("MELDERIO_DATA", Directory.CreateTempSubdirectory("melderio").FullName);
+        }
+
+        protected static PhoneHost Start(string type = null, string id = null) => PhoneHost.Start(type, id, line => { });
+
+        /// <summary>The screen once it shows the text (or as it is after ten seconds).</summary>
+        protected static string WaitFor(PhoneHost phone, string text)
+        {
+            var screen = phone.Show();
+            for (var waited = Stopwatch.StartNew(); !screen.Contains(text) && waited.Elapsed.TotalSeconds < 10; screen = phone.Show()) {
+                Thread.Sleep(200);
+            }
+            return screen;
+        }
+    }
+}
