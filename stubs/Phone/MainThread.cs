@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net.Http;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
@@ -125,13 +124,8 @@ namespace Melderio.Phone
 
 		public Color GetNamedColor(string name) => Color.Default;
 
-		public async Task<Stream> GetStreamAsync(Uri uri, CancellationToken cancellationToken)
-		{
-			using (var client = new HttpClient()) {
-				var response = await client.GetAsync(uri, cancellationToken);
-				return await response.Content.ReadAsStreamAsync();
-			}
-		}
+		/// <summary>Nothing loads images here.</summary>
+		public Task<Stream> GetStreamAsync(Uri uri, CancellationToken cancellationToken) => throw new NotSupportedException();
 
 		public IIsolatedStorageFile GetUserStoreForApplication() => throw new NotSupportedException();
 

@@ -61,6 +61,11 @@ namespace Melderio.Phone
 			CrossShare.Current = new ShareSheet(phone);
 			MelderioCloud.CloudHost = Environment.GetEnvironmentVariable("MELDERIO_CLOUD") ?? MelderioCloud.CloudHost;
 			MelderioDevice.HostingIP = "127.0.0.2";
+			// Android gives the app its own files folder (SpecialFolder.Personal, where the firmware is
+			// kept): here it is the data folder.
+			var data = Environment.GetEnvironmentVariable("MELDERIO_DATA") ?? System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Melderio");
+			System.IO.Directory.CreateDirectory(data);
+			Environment.SetEnvironmentVariable("HOME", data);
 
 			phone.Main.Invoke(() => {
 				Log.WriteLine(string.Format("OnCreate type {0} id {1}", type, id));
@@ -74,7 +79,7 @@ namespace Melderio.Phone
 					phone.Ask($"[alert] {a.Title}: {a.Message}  {Choices(a.Accept, a.Cancel)}",
 						line => a.SetResult(a.Accept != null && Choose(line, a.Accept, a.Cancel) == a.Accept)));
 				MessagingCenter.Subscribe<Page, ActionSheetArguments>(phone, "Xamarin.ShowActionSheet", (page, a) => {
-					var choices = a.Buttons.Append(a.Destruction).Append(a.Cancel).Where(c => c != null).ToArray();
+					var choices = a.Buttons.Append(a.Destruction).Append(a.Cancel).ToArray();
 					phone.Ask($"[choose] {a.Title}  {Choices(choices)}", line => a.SetResult(Choose(line, choices)));
 				});
 				phone.App.SendStart();

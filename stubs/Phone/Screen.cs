@@ -23,7 +23,6 @@ namespace Melderio.Phone
 		{
 			public string Text;
 			public object Target;
-			public ListView List;
 			public Cell Cell;
 			public int Row;
 		}
@@ -89,7 +88,7 @@ namespace Melderio.Phone
 				toolbar.Add(Add("menu", flyout));
 			}
 			foreach (var item in visible.SelectMany(p => p.ToolbarItems)) {
-				toolbar.Add(Add(item.Text, item));
+				toolbar.Add(Add(string.IsNullOrEmpty(item.Text) ? SourceOf(item.IconImageSource) : item.Text, item));
 			}
 			if (toolbar.Count > 0) {
 				text.AppendLine("toolbar: " + string.Join("  ", toolbar));
@@ -162,11 +161,9 @@ namespace Melderio.Phone
 					for (int i = 0; i < cells.Count; i++) {
 						var texts = new List<string>();
 						Texts(cells[i], texts);
-						Add(string.Join(" | ", texts), list);
-						Items.Last().List = list;
+						Line(text, "row", string.Join(" | ", texts), list);
 						Items.Last().Cell = cells[i];
 						Items.Last().Row = i;
-						text.AppendLine($"{Items.Count,3}. row: {Items.Last().Text}");
 					}
 					return;
 			}
@@ -205,9 +202,6 @@ namespace Melderio.Phone
 					break;
 				case Button button:
 					texts.Add(button.Text);
-					break;
-				case InputView input:
-					texts.Add(input is Entry entry ? entry.Text ?? entry.Placeholder : input is Editor editor ? editor.Text ?? editor.Placeholder : null);
 					break;
 			}
 			if (element is ViewCell viewCell) {
@@ -318,14 +312,14 @@ namespace Melderio.Phone
 			return "(nothing there can be pulled to refresh)";
 		}
 
-		/// <summary>Paints the canvas through its own paint code into a PNG, at the phone's scale.</summary>
+		/// <summary>Paints the canvas through its own paint code into a PNG, at the phone's scale (360 dp wide and square unless it asks for a size).</summary>
 		public string Draw(Item item, string file)
 		{
 			if (!(item.Target is SKCanvasView canvas)) {
 				return "(that is not a canvas)";
 			}
-			var scale = Device.Info.ScalingFactor;
-			var info = new SKImageInfo((int)((canvas.WidthRequest > 0 ? canvas.WidthRequest : 360) * scale), (int)((canvas.HeightRequest > 0 ? canvas.HeightRequest : 200) * scale));
+			var width = (canvas.WidthRequest > 0 ? canvas.WidthRequest : 360) * Device.Info.ScalingFactor;
+			var info = new SKImageInfo((int)width, (int)(canvas.HeightRequest > 0 ? canvas.HeightRequest * Device.Info.ScalingFactor : width));
 			using (var surface = SKSurface.Create(info)) {
 				((ISKCanvasViewController)canvas).OnPaintSurface(new SKPaintSurfaceEventArgs(surface, info));
 				using (var image = surface.Snapshot())

@@ -214,7 +214,7 @@ namespace Melderio.Phone
 		public async Task<PromptResult> PromptAsync(string message, string title = null, string okText = null, string cancelText = null, string placeholder = "", InputType inputType = InputType.Default)
 		{
 			cancelText = cancelText ?? "Cancel";
-			var line = await phone.Ask($"[prompt] {title}: {message} ({placeholder})  type the answer, or {cancelText}");
+			var line = await phone.Ask($"[prompt] {(title == null ? "" : title + ": ")}{message} ({placeholder})  type the answer, or {cancelText}");
 			return new PromptResult(!string.Equals(line, cancelText, StringComparison.OrdinalIgnoreCase), line);
 		}
 	}
