@@ -10,14 +10,21 @@ namespace Melderio
     /// </summary>
     public class UserFollowingPage : ContentPage
     {
-        public UserFollowingPage(MelderioUser user)
+        public UserFollowingPage(MelderioUser user) : this(AppResources.Following, user.Following)
         {
-            Title = AppResources.Following;
+        }
+
+        /// <summary>
+        /// Looks up each of the given users, then shows a row for each.
+        /// </summary>
+        protected UserFollowingPage(string title, string[] uids)
+        {
+            Title = title;
             Content = new ActivityIndicator { IsRunning = true, Color = Color.Gray, Margin = new Thickness(20) };
             Task.Factory.StartNew(async () => {
                 var users = new List<MelderioUser>();
                 try {
-                    foreach (var uid in user.Following ?? new string[0]) {
+                    foreach (var uid in uids ?? new string[0]) {
                         users.Add(await MelderioCloud.GetUser(uid, true));
                     }
                 } catch (Exception) {
