@@ -44,7 +44,7 @@ namespace Melderio.Tests
             SignIn.Stop();
         }
 
-        static int FreePort()
+        internal static int FreePort()
         {
             var free = new TcpListener(IPAddress.Loopback, 0);
             free.Start();

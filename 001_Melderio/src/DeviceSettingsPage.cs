@@ -550,7 +550,7 @@ namespace Melderio
                 Device.BeginInvokeOnMainThread(() =>
                 {
                     // The first status comes from the time since the last contact. Later updates
-                    // come from the ConnectionOK poll.
+                    // come from the poll.
                     updateSphereStatus(!Melderio.LastContactTooLong);
 
                     nameLabel.Text = Melderio.Name;
@@ -584,7 +584,8 @@ namespace Melderio
 
         async Task updateStatus()
         {
-            bool statusOk = await MelderioDevice.ConnectionOK();
+            await Melderio.UpdateDeviceInfo();
+            bool statusOk = Melderio.LastContactOk;
             Device.BeginInvokeOnMainThread(() =>
             {
                 updateSphereStatus(statusOk);

@@ -36,7 +36,7 @@ namespace Melderio
 			// May arrive off the UI thread, so every view change is marshalled to the main thread,
 			// where the user is checked again as it can change before that runs.
 			MessagingCenter.Subscribe<App> (this, "UserChanged", (obj) => {
-				if(app.User != null && app.User.Picture != null)
+				if(app.User != null)
 				{
 					Device.BeginInvokeOnMainThread (() => {
 						if (app.User != null) {
@@ -58,8 +58,7 @@ namespace Melderio
 				} else 
 				{
 					Device.BeginInvokeOnMainThread (() => {
-						// A signed-out user, or one with no picture, resets the header to the
-						// placeholder and blank text.
+						// A signed-out user resets the header to the placeholder and blank text.
 						menuPage.Profile.Source = "icon_person_large.png";
 						menuPage.User.Text = "";
 						menuPage.Location.Text = "";
@@ -107,6 +106,7 @@ namespace Melderio
 					MelderioSession session = null;
 					try {
 						session = await MelderioCloud.GetSession (id);
+						await session.GetValues (true);
 					} catch (Exception ex) {
 						Log.WriteLine (String.Format ("failed to get session {0}", ex.Message));
 						return;
@@ -150,6 +150,7 @@ namespace Melderio
 					MelderioSession session = null;
 					try {
 						session = await MelderioCloud.GetSession (id);
+						await session.GetValues (true);
 					} catch (Exception ex) {
 						Log.WriteLine (String.Format ("failed to get session {0}", ex.Message));
 						return;

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
 using FFImageLoading;
 using FFImageLoading.Forms;
@@ -62,12 +63,12 @@ namespace Melderio
 		}
 
 		/// <summary>
-		/// Removes images whose file or URL is not in pictures. Every child must be a CachedImage
-		/// or the cast throws; images with other source types are kept.
+		/// Removes images whose file or URL is not in pictures. Children that are not CachedImage,
+		/// such as the upload spinner, and images with other source types are kept.
 		/// </summary>
 		public static void RemoveMissing(StackLayout layout, string[] pictures){
 			var deleteImages = new System.Collections.Generic.List<CachedImage> ();
-			foreach(var m in layout.Children){
+			foreach(var m in layout.Children.OfType<CachedImage>()){
 				string url=null;
 				var image = (CachedImage)m;
 				if(image.Source is FileImageSource){
@@ -98,7 +99,7 @@ namespace Melderio
 		}
 
 		/// <summary>
-		/// Unlike RemoveMissing, this skips children that are not exactly CachedImage.
+		/// Skips children that are not exactly CachedImage.
 		/// </summary>
 		public static bool ContainsImage(StackLayout layout, string url){
 			foreach(var m in layout.Children){

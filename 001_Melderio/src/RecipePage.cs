@@ -93,6 +93,8 @@ namespace Melderio
                             // The edit page sits one level deeper than this page. Raising the pop
                             // count lets it unwind past both pages when it finishes.
                             PReq.NumberToPop++;
+                            PReq.Meat = meat;
+                            PReq.Cut = cut;
                             await Navigation.PushAsync(new EditRecipePage(PReq));
                         }
                         else if (action.Equals(AppResources.Delete))

@@ -100,8 +100,8 @@ namespace Melderio
                 Device.BeginInvokeOnMainThread(()=>{
                     Log.WriteLine("removing recipe " + recipe.ID);
                     var c = recipes.Find((RecipeListElement obj)=>{return obj.Recipe.ID.Equals(recipe.ID);});
-                    recipes.Remove(c);
-                    recipeList.Children.Remove(c);
+                    if (recipes.Remove(c))
+                        recipeList.Children.Remove(c);
                     // The cache is cleared so the deleted recipe does not come back on the next
                     // load.
                     clearCache();

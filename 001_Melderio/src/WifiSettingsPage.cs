@@ -389,6 +389,7 @@ namespace Melderio
 			if (string.IsNullOrWhiteSpace(ssid))
 			{
 				await DisplayAlert(AppResources.Error, AppResources.MissingNetworkName, AppResources.OK );
+				saveButton.IsEnabled = true;
 				return;
 			}
 

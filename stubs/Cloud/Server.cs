@@ -77,6 +77,22 @@ namespace Cloud
 			listener.Close();
 		}
 
+		/// <summary>
+		/// The diagnostic reports received, oldest first (tests look at them).
+		/// </summary>
+		public JObject[] Reports
+		{
+			get { lock (this) return reports.ToArray(); }
+		}
+
+		/// <summary>
+		/// The push tokens subscribed for a user (tests look at them).
+		/// </summary>
+		public string[] PushTokens(string uid)
+		{
+			lock (this) return User(uid)["_tokens"].Select(t => (string)t).ToArray();
+		}
+
 		async Task Loop()
 		{
 			while (true)

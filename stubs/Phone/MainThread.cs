@@ -23,6 +23,7 @@ namespace Melderio.Phone
 		readonly Thread thread;
 		readonly Stopwatch sinceWork = Stopwatch.StartNew();
 		volatile bool running;
+		bool tick;
 
 		/// <summary>Runs after each piece of work, on this thread (the screen keeps its pages in step).</summary>
 		public Action AfterWork;
@@ -41,7 +42,10 @@ namespace Melderio.Phone
 						Print?.Invoke($"[unhandled exception on the main thread] {e}");
 					}
 					running = false;
-					sinceWork.Restart();
+					if (!tick) {
+						sinceWork.Restart();
+					}
+					tick = false;
 				}
 			}) { IsBackground = true, Name = "main" };
 			thread.Start();
@@ -71,7 +75,8 @@ namespace Melderio.Phone
 		public void Invoke(Action a) => Invoke(() => { a(); return 0; });
 
 		/// <summary>
-		/// Waits until nothing has run here for a short while (at most for the given time).
+		/// Waits until nothing has run here for a short while (at most for the given time). Timer
+		/// ticks do not count: a page's quick timer (an animation) would never let it be idle.
 		/// </summary>
 		public void WaitIdle(int maxMs = 5000)
 		{
@@ -94,6 +99,7 @@ namespace Melderio.Phone
 			Post(async _ => {
 				do {
 					await Task.Delay(interval);
+					tick = true;
 				} while (callback());
 			}, null);
 		}
@@ -127,7 +133,7 @@ namespace Melderio.Phone
 		/// <summary>Nothing loads images here.</summary>
 		public Task<Stream> GetStreamAsync(Uri uri, CancellationToken cancellationToken) => throw new NotSupportedException();
 
-		public IIsolatedStorageFile GetUserStoreForApplication() => throw new NotSupportedException();
+		public IIsolatedStorageFile GetUserStoreForApplication() => new IsolatedStorage();
 
 		public void OpenUriAction(Uri uri) => Print?.Invoke($"[browser] {uri}");
 
@@ -142,6 +148,20 @@ namespace Melderio.Phone
 			protected override void EnableTimer() { }
 			protected override void DisableTimer() { }
 		}
+	}
+
+	/// <summary>The app's isolated storage (Forms keeps its image cache there): a folder in its files folder.</summary>
+	class IsolatedStorage : IIsolatedStorageFile
+	{
+		readonly string root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), ".isolated");
+
+		string Full(string path) => Path.Combine(root, path);
+		public Task CreateDirectoryAsync(string path) => Task.FromResult(Directory.CreateDirectory(Full(path)));
+		public Task<bool> GetDirectoryExistsAsync(string path) => Task.FromResult(Directory.Exists(Full(path)));
+		public Task<bool> GetFileExistsAsync(string path) => Task.FromResult(File.Exists(Full(path)));
+		public Task<DateTimeOffset> GetLastWriteTimeAsync(string path) => Task.FromResult(new DateTimeOffset(File.GetLastWriteTimeUtc(Full(path))));
+		public Task<Stream> OpenFileAsync(string path, FileMode mode, FileAccess access) => Task.FromResult<Stream>(File.Open(Full(path), mode, access));
+		public Task<Stream> OpenFileAsync(string path, FileMode mode, FileAccess access, FileShare share) => Task.FromResult<Stream>(File.Open(Full(path), mode, access, share));
 	}
 
 	/// <summary>A phone screen's size (a common 360 x 640 dp, 3x).</summary>

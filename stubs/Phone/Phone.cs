@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net.Http;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -60,11 +61,12 @@ namespace Melderio.Phone
 			CrossMedia.Current = new Media(phone);
 			CrossShare.Current = new ShareSheet(phone);
 			MelderioCloud.CloudHost = Environment.GetEnvironmentVariable("MELDERIO_CLOUD") ?? MelderioCloud.CloudHost;
+			FacebookAuthenticationHelper.GraphHost = Environment.GetEnvironmentVariable("MELDERIO_SIGNIN") ?? FacebookAuthenticationHelper.GraphHost;
 			MelderioDevice.HostingIP = "127.0.0.2";
 			// Android gives the app its own files folder (SpecialFolder.Personal, where the firmware is
-			// kept): here it is the data folder.
+			// kept): here it is the data folder's Documents, which .NET names Personal under HOME.
 			var data = Environment.GetEnvironmentVariable("MELDERIO_DATA") ?? System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Melderio");
-			System.IO.Directory.CreateDirectory(data);
+			System.IO.Directory.CreateDirectory(System.IO.Path.Combine(data, "Documents"));
 			Environment.SetEnvironmentVariable("HOME", data);
 
 			phone.Main.Invoke(() => {
@@ -146,17 +148,17 @@ namespace Melderio.Phone
 		public string Do(string line)
 		{
 			inCommand = true;
-			line = line.Trim();
+			line = line?.Trim();
 			(string text, Action<string> answer) question = default;
 			lock (questions) {
-				if (questions.Count > 0) {
+				if (questions.Count > 0 && line != null) {
 					question = questions.Dequeue();
 				}
 			}
 			string note = null;
 			if (question.answer != null) {
 				Main.Invoke(() => question.answer(line));
-			} else {
+			} else if (line != null) {
 				try {
 					note = Command(line);
 				} catch (Exception e) {
@@ -174,8 +176,8 @@ namespace Melderio.Phone
 			return screen;
 		}
 
-		/// <summary>The screen as it is now, once the main thread is idle.</summary>
-		public string Show() => Do("wait 0");
+		/// <summary>The screen as it is now, once the main thread is idle; a dialog shown stays unanswered.</summary>
+		public string Show() => Do(null);
 
 		string Command(string line)
 		{
@@ -197,7 +199,7 @@ namespace Melderio.Phone
 					return null;
 				case "tap":
 				case "pull":
-					return OnItem(rest, item => words[0] == "tap" ? Screen.Tap(item) : Screen.Pull(item));
+					return OnItem(rest, item => words[0] == "pull" ? Screen.Pull(item) : item.Target is FacebookLoginButton || item.Target is GoogleLoginButton ? SignIn((Button)item.Target) : Screen.Tap(item));
 			}
 			string n = rest, value = "";
 			if (rest.StartsWith("\"") && rest.IndexOf('"', 1) > 0) {
@@ -216,6 +218,45 @@ namespace Melderio.Phone
 					return OnItem(n, item => Screen.Draw(item, value));
 			}
 			return "(commands: tap N, type N TEXT, set N VALUE, back, wait SECONDS, pull N, draw N FILE, sleep, resume, quit)";
+		}
+
+		/// <summary>
+		/// The sign-in renderers' part (FacebookLoginButtonRenderer, GoogleSignInPageRenderer): the
+		/// account chooser asks for the account, the sign-in stand-in (FacebookAuthenticationHelper.GraphHost)
+		/// gives its token, and the token goes to the shared code as the renderer hands it on.
+		/// </summary>
+		string SignIn(Button button)
+		{
+			var google = button is GoogleLoginButton;
+			Ask($"[{(google ? "google" : "facebook")}] the account's email and name, e.g. ann@example.org Ann Lee (empty: cancel)", line => {
+				var account = line.Split(' ', 2);
+				var (email, name) = (account[0], account.ElementAtOrDefault(1));
+				Element page = button;
+				while (!(page is Page)) {
+					page = page.Parent;
+				}
+				if (line == "") {
+					if (google) {
+						((Page)page).DisplayAlert(AppResources.Error, AppResources.CouldNotLogin, AppResources.Cancel);
+					}
+					return;
+				}
+				Task.Run(async () => {
+					var form = new FormUrlEncodedContent(new Dictionary<string, string> { ["email"] = email, ["name"] = name });
+					var token = await (await new HttpClient().PostAsync(FacebookAuthenticationHelper.GraphHost + "/token", form)).Content.ReadAsStringAsync();
+					var photo = $"{FacebookAuthenticationHelper.GraphHost}/v2.7/me/picture?access_token={token}";
+					Device.BeginInvokeOnMainThread(() => {
+						if (!google) {
+							App.PostSuccessFacebookAction?.Invoke(token);
+						} else if (((GoogleSignInPage)page).Signup) {
+							AuthenticationHelper.Signup(email, name, photo, token);
+						} else {
+							AuthenticationHelper.Login(email, name, photo, token);
+						}
+					});
+				});
+			});
+			return null;
 		}
 
 		string OnItem(string n, Func<Screen.Item, string> action)

@@ -4,11 +4,13 @@
 // its elements numbered, and dialogs, notifications and the share sheet as text.
 //
 // Usage: Phone [type id]   (type and id as a notification's intent extras give them)
-// Environment: MELDERIO_CLOUD (the cloud, e.g. http://127.0.0.1:5080), MELDERIO_RADIO (the
-// thermometer stand-ins' radio endpoints), MELDERIO_DATA (the app's data folder).
+// Environment: MELDERIO_CLOUD (the cloud, e.g. http://127.0.0.1:5080), MELDERIO_SIGNIN (the
+// Facebook and Google sign-in stand-in, stubs/SignIn), MELDERIO_RADIO (the thermometer stand-ins'
+// radio endpoints), MELDERIO_DATA (the app's data folder).
 // Commands, one a line (N is an element's number or its text; quote a text with spaces when a
 // value follows): tap N, type N TEXT, set N VALUE, back, wait SECONDS, pull N, draw N FILE,
-// sleep, resume, quit. While a dialog is shown, the next line is its answer. End of input = quit.
+// sleep, resume, quit. While a dialog is shown, the next line is its answer (tapping Facebook or
+// Google asks for the account's email and name). End of input = quit.
 using System;
 
 namespace Melderio.Phone

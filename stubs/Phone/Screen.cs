@@ -30,6 +30,7 @@ namespace Melderio.Phone
 		readonly Application app;
 		List<Page> appeared = new List<Page>();
 		public List<Item> Items = new List<Item>();
+		VisualElement focused;
 
 		public Screen(Application app)
 		{
@@ -124,7 +125,8 @@ namespace Melderio.Phone
 					Line(text, "label", TextOf(label), label);
 					break;
 				case Button button:
-					Line(text, "button", string.IsNullOrEmpty(button.Text) ? button.GetType().Name : button.Text, button, button.IsEnabled ? null : " (disabled)");
+					// The sign-in buttons' renderers draw their own: FacebookLoginButton shows as Facebook, GoogleLoginButton as Google.
+					Line(text, "button", string.IsNullOrEmpty(button.Text) ? button.GetType().Name.Replace("LoginButton", "") : button.Text, button, button.IsEnabled ? null : " (disabled)");
 					break;
 				case SearchBar search:
 					Line(text, "search", search.Placeholder, search, $" = {search.Text}");
@@ -157,6 +159,9 @@ namespace Melderio.Phone
 					Line(text, "canvas", canvas.GetType().Name, canvas);
 					break;
 				case ListView list:
+					if (list.IsRefreshing) {
+						text.AppendLine("     (refreshing)");
+					}
 					var cells = ((ITemplatedItemsView<Cell>)list).TemplatedItems;
 					for (int i = 0; i < cells.Count; i++) {
 						var texts = new List<string>();
@@ -257,9 +262,14 @@ namespace Melderio.Phone
 			return "(nothing there reacts to a tap)";
 		}
 
-		/// <summary>Types the text and presses the keyboard's action key.</summary>
+		/// <summary>Taps into the field (it takes the focus), types the text and presses the keyboard's action key.</summary>
 		public string Type(Item item, string value)
 		{
+			if (item.Target is InputView input && input != focused) {
+				((IVisualElementController)focused)?.SetValueFromRenderer(VisualElement.IsFocusedPropertyKey, false);
+				((IVisualElementController)input).SetValueFromRenderer(VisualElement.IsFocusedPropertyKey, true);
+				focused = input;
+			}
 			switch (item.Target) {
 				case SearchBar search:
 					search.Text = value;

@@ -1,0 +1,284 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Xamarin.Forms;
+using Xunit;
+using PhoneHost = Melderio.Phone.Phone;
+
+namespace Melderio.Tests
+{
+    /// <summary>
+    /// A phone with a registered user past the first run, against the cloud stand-in; what the
+    /// phone prints besides its screens (notifications, uncaught exceptions) is kept in Printed.
+    /// </summary>
+    public abstract class SignedInFixture : PhoneFixture
+    {
+        protected readonly CloudFixture Cloud;
+        protected readonly List<string> Printed = new List<string>();
+        protected MelderioUser Me;
+
+        protected SignedInFixture(CloudFixture cloud)
+        {
+            Cloud = cloud;
+            Me = User("Ann Cook");
+            Settings.UserID = Me.UID;
+            Settings.AuthToken = Me.AuthToken;
+            Settings.FirstRunDone = true;
+        }
+
+        protected static MelderioUser User(string name) => MelderioCloud.SignupUser(name, Guid.NewGuid() + "@example.org", "secret").Result;
+
+        protected PhoneHost StartPrinting(string type = null, string id = null) => PhoneHost.Start(type, id, line => { lock (Printed) Printed.Add(line); });
+
+        protected bool Crashed() { lock (Printed) return Printed.Any(l => l.Contains("[unhandled exception")); }
+
+        /// <summary>A finished or running session without a thermometer, with two readings per sensor (food 60 then 65 °C, air 110 °C).</summary>
+        protected static MelderioSession Cook(MelderioUser user, string title, bool stop = true)
+        {
+            var now = DateUtil.ToJsTime(DateTime.UtcNow);
+            var sensors = new[] { (0, 60.0, 65.0), (1, 110.0, 110.0) }.Select(s => new MelderioSensor {
+                ID = (byte)s.Item1, GoalC = s.Item1 == 0 ? 90 : 0,
+                Data = new[] { new MelderioValue { Timestamp = now - 600000, ValueC = s.Item2 }, new MelderioValue { Timestamp = now, ValueC = s.Item3 } },
+            }).ToArray();
+            foreach (var sensor in sensors) {
+                sensor.Last = sensor.Data.Last();
+            }
+            var session = MelderioCloud.DraftSession(user.UID, sensors).Result;
+            (session.Title, session.Meat, session.Cut, session.Public) = (title, "beef", "Brisket", true);
+            MelderioCloud.EditSession(session).Wait();
+            if (stop) {
+                MelderioCloud.StopDraftSession(user.UID).Wait();
+            }
+            return session;
+        }
+
+        protected static MelderioSession CloudSession(string sid) => MelderioCloud.GetSession(sid).Result;
+
+        /// <summary>The number of the first element whose line holds the text.</summary>
+        protected static string Number(string screen, string text) => screen.Split('\n').First(l => l.Contains(text)).Trim().Split('.')[0];
+
+        protected static string TapOn(PhoneHost phone, string text) => phone.Do("tap " + Number(WaitFor(phone, text), text));
+
+        protected static bool Until(Func<bool> condition, int seconds = 10) => SpinWait.SpinUntil(() => { Thread.Sleep(100); return condition(); }, seconds * 1000);
+
+        protected static string Photo()
+        {
+            var path = Path.GetTempFileName();
+            File.WriteAllBytes(path, new byte[] { 0xFF, 0xD8, 0xFF, 0xD9 });
+            return path;
+        }
+    }
+
+    /// <summary>
+    /// The Feed and the sessions in it: tabs, cards, session detail, likes, comments, editing,
+    /// photos, manual sessions; and a session opened from a notification.
+    /// </summary>
+    public class FeedTests : SignedInFixture
+    {
+        public FeedTests(CloudFixture cloud) : base(cloud)
+        {
+        }
+
+        static string OpenFeed(PhoneHost phone, string tab)
+        {
+            WaitFor(phone, "MeatPickerPage");
+            phone.Do("tap menu");
+            phone.Do("tap The feed");
+            phone.Do("tap " + tab);
+            return WaitFor(phone, "Likes");
+        }
+
+        /// <summary>Opens the user's own finished session from the You tab of the feed.</summary>
+        static string OpenMine(PhoneHost phone, string title)
+        {
+            OpenFeed(phone, "You");
+            TapOn(phone, title);
+            return WaitFor(phone, "SessionDetailPage");
+        }
+
+        static void Gesture(PhoneHost phone, string text, Action<Element> action) => phone.Main.Invoke(() => action((Element)phone.Screen.Find(text).Target));
+
+        [Fact]
+        public void FeedShowsCardsByTabLoadsMoreOnScrollRefreshesOnPullAndLikesOnDoubleTap()
+        {
+            var bob = User("Bob Grill");
+            MelderioCloud.FollowUser(Me, bob).Wait();
+            for (int i = 1; i <= 6; i++) {
+                Cook(bob, "Bob cook " + i);
+            }
+            Cook(Me, "Ann brisket");
+            using (var phone = Start()) {
+                var screen = OpenFeed(phone, "Following");
+                Assert.Contains("label: Ann brisket", screen);
+                Assert.DoesNotContain("label: Bob cook 1", screen);
+                Assert.Contains("label: 00:05", screen);
+                Gesture(phone, "Bob cook 2", e => {
+                    while (!(e is ScrollView)) {
+                        e = e.Parent;
+                    }
+                    ((IScrollViewController)e).SetScrolledPosition(0, 5000);
+                });
+                Assert.Contains("label: Bob cook 1", WaitFor(phone, "Bob cook 1"));
+
+                var newest = Cook(bob, "Bob cook 7");
+                phone.Do("pull Ann brisket");
+                Assert.Contains("label: Bob cook 7", WaitFor(phone, "Bob cook 7"));
+                Gesture(phone, "Bob cook 7", e => {
+                    while (!(e is SessionListElement)) {
+                        e = e.Parent;
+                    }
+                    ((View)e).GestureRecognizers.OfType<TapGestureRecognizer>().Single(g => g.NumberOfTapsRequired == 2).SendTapped((View)e);
+                });
+                Assert.True(Until(() => CloudSession(newest.SessionID).Likes.Contains(Me.UID)));
+
+                phone.Do("tap You");
+                screen = WaitFor(phone, "Ann brisket");
+                Assert.DoesNotContain("Bob cook", screen);
+            }
+        }
+        [Fact]
+        public void SessionDetailShowsTheCookLikesAndOwnersActions()
+        {
+            var session = Cook(Me, "Ann brisket");
+            using (var phone = StartPrinting()) {
+                var screen = OpenMine(phone, "Ann brisket");
+                Assert.Contains("label: 149°", screen);
+                Assert.Contains("label: MAX", screen);
+                TapOn(phone, "icon_favorite.png");
+                Assert.Equal(new[] { Me.UID }, CloudSession(session.SessionID).Likes);
+                phone.Do("tap 1 Like");
+                Assert.Contains("LikesPage", WaitFor(phone, "Ann Cook"));
+                phone.Do("back");
+
+                phone.Do("tap More");
+                phone.Do("Make private");
+                Assert.True(Until(() => !CloudSession(session.SessionID).Public));
+                phone.Do("tap More");
+                phone.Do("Share");
+                Assert.Contains(Printed, l => l.StartsWith("[share] Ann brisket:") && l.EndsWith(session.SessionID));
+                Console.WriteLine(string.Join("\n", Printed.Where(l => l.Contains("[share"))));
+                phone.Do("tap More");
+                phone.Do("Delete");
+                screen = phone.Do("Delete");
+                Assert.Contains("FeedPage \"You\"", screen);
+                Assert.DoesNotContain("Ann brisket", screen);
+                Assert.Null(CloudSession(session.SessionID));
+            }
+        }
+        [Fact]
+        public void CommentsAreAddedAndDeletedButAnEmptyOneIsNotSent()
+        {
+            var bob = User("Bob Grill");
+            var session = Cook(bob, "Bob brisket");
+            MelderioCloud.FollowUser(Me, bob).Wait();
+            using (var phone = Start()) {
+                OpenFeed(phone, "Following");
+                TapOn(phone, "Add comment");
+                File.WriteAllText("/tmp/dbg1.txt", phone.Do("type \"Add a comment...\" ") + string.Join("\n", CloudSession(session.SessionID).Comments.Select(c => c.Comment)));
+                Assert.Empty(CloudSession(session.SessionID).Comments);
+                phone.Do("type \"Add a comment...\" Nice bark");
+                Assert.Contains("label: Nice bark", WaitFor(phone, "Nice bark"));
+                Assert.Equal("Nice bark", CloudSession(session.SessionID).Comments.Single().Comment);
+                phone.Do("tap Nice bark");
+                phone.Do("tap icon_delete.png");
+                Assert.DoesNotContain("Nice bark", phone.Do("Delete"));
+                Assert.Empty(CloudSession(session.SessionID).Comments);
+                phone.Do("back");
+                Assert.Contains("label: Add comment", WaitFor(phone, "FeedPage"));
+            }
+        }
+
+        [Fact]
+        public void EditingASessionSavesTitleNotesAndPublic()
+        {
+            var session = Cook(Me, "Ann brisket");
+            using (var phone = Start()) {
+                OpenMine(phone, "Ann brisket");
+                phone.Do("tap More");
+                var screen = phone.Do("Edit");
+                phone.Do("type " + Number(screen, "entry:") + " Sunday brisket");
+                phone.Do("type " + Number(screen, "editor:") + " Low and slow");
+                phone.Do("set " + Number(screen, "switch:") + " off");
+                Assert.Contains("label: Low and slow", phone.Do("tap Save"));
+                session = CloudSession(session.SessionID);
+                Assert.Equal(("Sunday brisket", "Low and slow", false), (session.Title, session.Notes, session.Public));
+            }
+        }
+
+        [Fact]
+        public void PhotosAreTakenOrPickedUploadedViewedAndDeleted()
+        {
+            var session = Cook(Me, "Ann brisket");
+            using (var phone = Start()) {
+                OpenMine(phone, "Ann brisket");
+                foreach (var source in new[] { "Take picture", "Select from gallery" }) {
+                    phone.Do("tap More");
+                    phone.Do("Add picture");
+                    phone.Do(source);
+                    phone.Do(Photo());
+                }
+                var pictures = CloudSession(session.SessionID).Pictures;
+                Assert.Equal(2, pictures.Length);
+                Assert.Contains("image: " + pictures[1], WaitFor(phone, pictures[1]));
+                phone.Do("tap " + pictures[0]);
+                phone.Do("tap icon_delete_white.png");
+                var screen = phone.Do("Delete");
+                Assert.Contains("SessionDetailPage", screen);
+                Assert.DoesNotContain(pictures[0], screen);
+                Assert.Equal(new[] { pictures[1] }, CloudSession(session.SessionID).Pictures);
+            }
+        }
+
+        [Fact]
+        public void ManualSessionIsSavedOnTheUsersThermometer()
+        {
+            MelderioCloud.LinkDevice("00000000B021", Me.UID).Wait();
+            using (var phone = Start()) {
+                phone.App.PageAppearing += (o, p) => Log.WriteLine("appearing " + p.GetType().Name + " " + Environment.StackTrace);
+                phone.App.PageDisappearing += (o, p) => Log.WriteLine("disappearing " + p.GetType().Name + " " + Environment.StackTrace);
+                OpenFeed(phone, "You");
+                phone.Do("tap More");
+                var dbg = phone.Do("Add manual session");
+                dbg += phone.Do("type " + Number(dbg, "entry:") + " Weekend ribs");
+                dbg += phone.Do("tap Save");
+                File.WriteAllText("/tmp/dbg2.txt", dbg + string.Join("\n", Log.DebugLog()));
+                var session = MelderioCloud.GetSessions(Me.UID, cache: false).Result.Single();
+                Assert.Equal(("Weekend ribs", "00000000B021"), (session.Title, session.MelderioSerialNumber));
+                Assert.Empty(MelderioCloud.GetSessions(Me.UID, true, cache: false).Result);
+            }
+        }
+
+        [Fact]
+        public void CommentNotificationOpensTheSessionWithItsReadings()
+        {
+            var session = Cook(Me, "Ann brisket");
+            using (var phone = Start("comment", session.SessionID)) {
+                WaitFor(phone, "CommentPage");
+                var screen = phone.Do("back");
+                Assert.Contains("SessionDetailPage", screen);
+                Assert.Contains("label: 149°", screen);
+            }
+        }
+
+        [Fact]
+        public void PictureRowKeepsTheUploadSpinnerWhenTheUploadFails()
+        {
+            var session = Cook(Me, "Ann brisket");
+            var url = MelderioCloud.AddPicture(session, Photo()).Result;
+            using (var phone = StartPrinting()) {
+                OpenMine(phone, "Ann brisket");
+                MelderioCloud.DeleteSession(session.SessionID).Wait();
+                phone.Do("tap More");
+                phone.Do("Add picture");
+                phone.Do("Select from gallery");
+                phone.Do(Photo());
+                phone.Do("tap " + url);
+                Assert.Contains("SessionDetailPage", phone.Do("back"));
+                Assert.False(Crashed());
+            }
+        }
+    }
+}
