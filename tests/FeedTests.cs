@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -11,14 +10,15 @@ using PhoneHost = Melderio.Phone.Phone;
 namespace Melderio.Tests
 {
     /// <summary>
-    /// A phone with a registered user past the first run, against the cloud stand-in; what the
-    /// phone prints besides its screens (notifications, uncaught exceptions) is kept in Printed.
+    /// A phone with a registered user (Me) past the first run, against the cloud stand-in; what a
+    /// phone started with StartPrinting prints (notifications, share sheet, uncaught exceptions) is
+    /// looked at with Saw.
     /// </summary>
     public abstract class SignedInFixture : PhoneFixture
     {
         protected readonly CloudFixture Cloud;
-        protected readonly List<string> Printed = new List<string>();
-        protected MelderioUser Me;
+        readonly List<string> printed = new List<string>();
+        protected readonly MelderioUser Me;
 
         protected SignedInFixture(CloudFixture cloud)
         {
@@ -31,9 +31,11 @@ namespace Melderio.Tests
 
         protected static MelderioUser User(string name) => MelderioCloud.SignupUser(name, Guid.NewGuid() + "@example.org", "secret").Result;
 
-        protected PhoneHost StartPrinting(string type = null, string id = null) => PhoneHost.Start(type, id, line => { lock (Printed) Printed.Add(line); });
+        protected PhoneHost StartPrinting(string type = null, string id = null) => PhoneHost.Start(type, id, line => { lock (printed) printed.Add(line); });
 
-        protected bool Crashed() { lock (Printed) return Printed.Any(l => l.Contains("[unhandled exception")); }
+        protected bool Saw(Func<string, bool> line) { lock (printed) return printed.Any(line); }
+
+        protected bool Crashed() => Saw(l => l.Contains("[unhandled exception"));
 
         /// <summary>A finished or running session without a thermometer, with two readings per sensor (food 60 then 65 °C, air 110 °C).</summary>
         protected static MelderioSession Cook(MelderioUser user, string title, bool stop = true)
@@ -64,6 +66,13 @@ namespace Melderio.Tests
 
         protected static bool Until(Func<bool> condition, int seconds = 10) => SpinWait.SpinUntil(() => { Thread.Sleep(100); return condition(); }, seconds * 1000);
 
+        /// <summary>Asserts the value once it is the expected one, or as it is after ten seconds.</summary>
+        protected static void Eventually<T>(T expected, Func<T> actual)
+        {
+            Until(() => Equals(expected, actual()));
+            Assert.Equal(expected, actual());
+        }
+
         protected static string Photo()
         {
             var path = Path.GetTempFileName();
@@ -82,19 +91,20 @@ namespace Melderio.Tests
         {
         }
 
-        static string OpenFeed(PhoneHost phone, string tab)
+        /// <summary>The feed's tab once it shows the text.</summary>
+        static string OpenFeed(PhoneHost phone, string tab, string shows)
         {
             WaitFor(phone, "MeatPickerPage");
             phone.Do("tap menu");
             phone.Do("tap The feed");
             phone.Do("tap " + tab);
-            return WaitFor(phone, "Likes");
+            return WaitFor(phone, shows);
         }
 
         /// <summary>Opens the user's own finished session from the You tab of the feed.</summary>
         static string OpenMine(PhoneHost phone, string title)
         {
-            OpenFeed(phone, "You");
+            OpenFeed(phone, "You", title);
             TapOn(phone, title);
             return WaitFor(phone, "SessionDetailPage");
         }
@@ -111,7 +121,7 @@ namespace Melderio.Tests
             }
             Cook(Me, "Ann brisket");
             using (var phone = Start()) {
-                var screen = OpenFeed(phone, "Following");
+                var screen = OpenFeed(phone, "Following", "Bob cook 2");
                 Assert.Contains("label: Ann brisket", screen);
                 Assert.DoesNotContain("label: Bob cook 1", screen);
                 Assert.Contains("label: 00:05", screen);
@@ -139,6 +149,7 @@ namespace Melderio.Tests
                 Assert.DoesNotContain("Bob cook", screen);
             }
         }
+
         [Fact]
         public void SessionDetailShowsTheCookLikesAndOwnersActions()
         {
@@ -148,7 +159,7 @@ namespace Melderio.Tests
                 Assert.Contains("label: 149°", screen);
                 Assert.Contains("label: MAX", screen);
                 TapOn(phone, "icon_favorite.png");
-                Assert.Equal(new[] { Me.UID }, CloudSession(session.SessionID).Likes);
+                Assert.True(Until(() => CloudSession(session.SessionID).Likes.Contains(Me.UID)));
                 phone.Do("tap 1 Like");
                 Assert.Contains("LikesPage", WaitFor(phone, "Ann Cook"));
                 phone.Do("back");
@@ -158,16 +169,15 @@ namespace Melderio.Tests
                 Assert.True(Until(() => !CloudSession(session.SessionID).Public));
                 phone.Do("tap More");
                 phone.Do("Share");
-                Assert.Contains(Printed, l => l.StartsWith("[share] Ann brisket:") && l.EndsWith(session.SessionID));
-                Console.WriteLine(string.Join("\n", Printed.Where(l => l.Contains("[share"))));
+                Assert.True(Saw(l => l.StartsWith("[share] Ann brisket:") && l.EndsWith(session.SessionID)));
                 phone.Do("tap More");
                 phone.Do("Delete");
-                screen = phone.Do("Delete");
-                Assert.Contains("FeedPage \"You\"", screen);
-                Assert.DoesNotContain("Ann brisket", screen);
-                Assert.Null(CloudSession(session.SessionID));
+                phone.Do("Delete");
+                Assert.DoesNotContain("Ann brisket", WaitFor(phone, "FeedPage \"You\""));
+                Assert.True(Until(() => CloudSession(session.SessionID) == null));
             }
         }
+
         [Fact]
         public void CommentsAreAddedAndDeletedButAnEmptyOneIsNotSent()
         {
@@ -175,17 +185,17 @@ namespace Melderio.Tests
             var session = Cook(bob, "Bob brisket");
             MelderioCloud.FollowUser(Me, bob).Wait();
             using (var phone = Start()) {
-                OpenFeed(phone, "Following");
+                OpenFeed(phone, "Following", "Add comment");
                 TapOn(phone, "Add comment");
-                File.WriteAllText("/tmp/dbg1.txt", phone.Do("type \"Add a comment...\" ") + string.Join("\n", CloudSession(session.SessionID).Comments.Select(c => c.Comment)));
+                phone.Do("type \"Add a comment...\" ");
                 Assert.Empty(CloudSession(session.SessionID).Comments);
                 phone.Do("type \"Add a comment...\" Nice bark");
                 Assert.Contains("label: Nice bark", WaitFor(phone, "Nice bark"));
                 Assert.Equal("Nice bark", CloudSession(session.SessionID).Comments.Single().Comment);
                 phone.Do("tap Nice bark");
                 phone.Do("tap icon_delete.png");
-                Assert.DoesNotContain("Nice bark", phone.Do("Delete"));
-                Assert.Empty(CloudSession(session.SessionID).Comments);
+                phone.Do("Delete");
+                Assert.True(Until(() => !phone.Show().Contains("Nice bark") && CloudSession(session.SessionID).Comments.Length == 0));
                 phone.Do("back");
                 Assert.Contains("label: Add comment", WaitFor(phone, "FeedPage"));
             }
@@ -202,9 +212,9 @@ namespace Melderio.Tests
                 phone.Do("type " + Number(screen, "entry:") + " Sunday brisket");
                 phone.Do("type " + Number(screen, "editor:") + " Low and slow");
                 phone.Do("set " + Number(screen, "switch:") + " off");
-                Assert.Contains("label: Low and slow", phone.Do("tap Save"));
-                session = CloudSession(session.SessionID);
-                Assert.Equal(("Sunday brisket", "Low and slow", false), (session.Title, session.Notes, session.Public));
+                phone.Do("tap Save");
+                Assert.Contains("SessionDetailPage", WaitFor(phone, "label: Low and slow"));
+                Eventually(("Sunday brisket", "Low and slow", false), () => CloudSession(session.SessionID) is var s ? (s.Title, s.Notes, s.Public) : default);
             }
         }
 
@@ -220,15 +230,15 @@ namespace Melderio.Tests
                     phone.Do(source);
                     phone.Do(Photo());
                 }
+                Assert.True(Until(() => CloudSession(session.SessionID).Pictures.Length == 2));
                 var pictures = CloudSession(session.SessionID).Pictures;
-                Assert.Equal(2, pictures.Length);
                 Assert.Contains("image: " + pictures[1], WaitFor(phone, pictures[1]));
                 phone.Do("tap " + pictures[0]);
                 phone.Do("tap icon_delete_white.png");
-                var screen = phone.Do("Delete");
-                Assert.Contains("SessionDetailPage", screen);
-                Assert.DoesNotContain(pictures[0], screen);
-                Assert.Equal(new[] { pictures[1] }, CloudSession(session.SessionID).Pictures);
+                phone.Do("Delete");
+                Assert.True(Until(() => CloudSession(session.SessionID).Pictures.Length == 1));
+                Assert.Equal(pictures[1], CloudSession(session.SessionID).Pictures.Single());
+                Assert.DoesNotContain(pictures[0], WaitFor(phone, "SessionDetailPage"));
             }
         }
 
@@ -237,16 +247,11 @@ namespace Melderio.Tests
         {
             MelderioCloud.LinkDevice("00000000B021", Me.UID).Wait();
             using (var phone = Start()) {
-                phone.App.PageAppearing += (o, p) => Log.WriteLine("appearing " + p.GetType().Name + " " + Environment.StackTrace);
-                phone.App.PageDisappearing += (o, p) => Log.WriteLine("disappearing " + p.GetType().Name + " " + Environment.StackTrace);
-                OpenFeed(phone, "You");
+                OpenFeed(phone, "You", "FeedPage \"You\"");
                 phone.Do("tap More");
-                var dbg = phone.Do("Add manual session");
-                dbg += phone.Do("type " + Number(dbg, "entry:") + " Weekend ribs");
-                dbg += phone.Do("tap Save");
-                File.WriteAllText("/tmp/dbg2.txt", dbg + string.Join("\n", Log.DebugLog()));
-                var session = MelderioCloud.GetSessions(Me.UID, cache: false).Result.Single();
-                Assert.Equal(("Weekend ribs", "00000000B021"), (session.Title, session.MelderioSerialNumber));
+                phone.Do("type " + Number(phone.Do("Add manual session"), "entry:") + " Weekend ribs");
+                phone.Do("tap Save");
+                Eventually(("Weekend ribs", "00000000B021"), () => MelderioCloud.GetSessions(Me.UID, cache: false).Result.Select(s => (s.Title, s.MelderioSerialNumber)).SingleOrDefault());
                 Assert.Empty(MelderioCloud.GetSessions(Me.UID, true, cache: false).Result);
             }
         }

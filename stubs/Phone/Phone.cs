@@ -21,6 +21,7 @@ namespace Melderio.Phone
 	{
 		public readonly MainThread Main = new MainThread();
 		public App App;
+		readonly WifiConfig wifi = new WifiConfig();
 		public Screen Screen;
 
 		readonly Action<string> print;
@@ -53,7 +54,7 @@ namespace Melderio.Phone
 			Device.Info = new PhoneInfo();
 			Device.SetIdiom(TargetIdiom.Phone);
 			DependencyService.Register<ISystemResourcesProvider, SystemResources>();
-			DependencyService.RegisterSingleton<IWifiConfig>(new WifiConfig());
+			DependencyService.RegisterSingleton<IWifiConfig>(phone.wifi);
 			DependencyService.RegisterSingleton<ILocalNotifier>(new LocalNotifier(phone));
 			DependencyService.RegisterSingleton<IPackage>(new Package());
 			DependencyService.RegisterSingleton<IBluetoothPlatform>(new BluetoothPlatform());
@@ -269,6 +270,9 @@ namespace Melderio.Phone
 
 		public void Dispose()
 		{
+			// The app's start looks its user up in the background and starts the Wi-Fi after it: let
+			// it get that far, so its user does not land in the app started next in this process.
+			wifi.Started.Wait(10000);
 			StopWatcher();
 			Main.Invoke(() => App.SendSleep());
 			MessagingCenter.Unsubscribe<App>(this, App.START_MESSAGE);

@@ -56,8 +56,11 @@ namespace Melderio.Phone
 			});
 		}
 
+		public readonly System.Threading.ManualResetEventSlim Started = new System.Threading.ManualResetEventSlim();
+
 		public void Start()
 		{
+			Started.Set();
 			receiving = true;
 		}
 

@@ -1,0 +1,165 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Xunit;
+using PhoneHost = Melderio.Phone.Phone;
+
+namespace Melderio.Tests
+{
+    /// <summary>
+    /// Cooking on the phone: Now Cooking, a new cook from meat and cut, quickstart, a cook from a
+    /// recipe, probe detail and alarms, stopping a cook; on a thermometer stand-in or without one.
+    /// </summary>
+    public class CookTests : SignedInFixture
+    {
+        public CookTests(CloudFixture cloud) : base(cloud)
+        {
+        }
+
+        /// <summary>A thermometer linked to the user, once the phone has found it.</summary>
+        Thermometer Found(PhoneHost phone, string serial)
+        {
+            var device = new Thermometer(Cloud.Url, serial);
+            Assert.True(Until(() => phone.App.Discover.Devices.Any(d => d.SerialNumber == serial)));
+            return device;
+        }
+
+        static MelderioSession Active(MelderioUser user) => MelderioCloud.GetSessions(user.UID, true, cache: false).Result.SingleOrDefault();
+
+        static MelderioSensor Sensor(MelderioSession session, byte id) => MelderioCloud.GetValues(session.SessionID, false).Result.Single(s => s.ID == id);
+
+        [Fact]
+        public void NowCookingShowsTheActiveSessionsProbesAndTheNotifications()
+        {
+            MelderioCloud.FollowUser(User("Bob Grill"), Me).Wait();
+            Cook(Me, "Ann brisket", stop: false);
+            using (var phone = Start()) {
+                var screen = WaitFor(phone, "RED PROBE");
+                Assert.Contains("== HomePage > NowCookingPage", screen);
+                Assert.Contains("label: ANN BRISKET", screen);
+                Assert.Contains("label: 149°F", screen);
+                Assert.Contains("label: 230°F", screen);
+                phone.Do("tap icon_notifications");
+                Assert.Contains("label: Bob Grill is following you", WaitFor(phone, "following you"));
+            }
+        }
+
+        [Fact]
+        public void NewCookFromMeatAndCutRunsOnTheThermometerThenStopsAndIsSaved()
+        {
+            MelderioCloud.LinkDevice("00000000C013", Me.UID).Wait();
+            using (var phone = Start())
+            using (var device = Found(phone, "00000000C013")) {
+                WaitFor(phone, "beef_menu.png");
+                phone.Do("tap beef_menu.png");
+                phone.Do("tap Brisket");
+                phone.Do("tap START SESSION");
+                Assert.True(Until(() => phone.Show().Contains("RED PROBE"), 20));
+                var session = Active(Me);
+                Assert.Equal(("beef", "Brisket", "00000000C013"), (session.Meat, session.Cut, session.MelderioSerialNumber));
+                Assert.Equal(95, Sensor(session, 0).GoalC);
+
+                phone.Do("tap icon_stop.png");
+                phone.Do("type " + Number(WaitFor(phone, "Session finished"), "entry:") + " Sunday brisket");
+                phone.Do("tap Save");
+                Assert.Contains("FeedsTabbedPage", WaitFor(phone, "FeedsTabbedPage"));
+                Eventually("Sunday brisket", () => CloudSession(session.SessionID).Title);
+                Assert.Null(Active(Me));
+                lock (device.Output) {
+                    Assert.Contains("rpc stop ", device.Output);
+                }
+            }
+        }
+
+        [Fact]
+        public void StoppedCookIsDiscarded()
+        {
+            var session = Cook(Me, "Ann brisket", stop: false);
+            using (var phone = Start()) {
+                WaitFor(phone, "RED PROBE");
+                phone.Do("tap icon_stop.png");
+                phone.Do("tap Discard");
+                phone.Do("Delete");
+                Assert.Contains("MeatPickerPage", WaitFor(phone, "MeatPickerPage"));
+                Assert.Null(CloudSession(session.SessionID));
+            }
+        }
+
+        [Fact]
+        public void QuickstartAlertsWithoutAThermometerAndStartsOnOne()
+        {
+            MelderioCloud.LinkDevice("00000000C014", Me.UID).Wait();
+            using (var phone = Start()) {
+                WaitFor(phone, "quickstart_menu.png");
+                phone.Do("tap quickstart_menu.png");
+                Assert.Contains("[alert] Alert: No Melderio found", WaitFor(phone, "[alert]"));
+                phone.Do("OK");
+                using (Found(phone, "00000000C014")) {
+                    phone.Do("tap quickstart_menu.png");
+                    Assert.Contains("label: QUICKSTART", WaitFor(phone, "NowCookingPage"));
+                    var session = Active(Me);
+                    Assert.Equal((true, "00000000C014"), (session.Quickstart, session.MelderioSerialNumber));
+                }
+            }
+        }
+
+        [Fact]
+        public void CookFromARecipeTakesItsTitleAndTemperatures()
+        {
+            MelderioCloud.NewRecipe(new MelderioRecipe { Title = "Bob's brisket", Meat = "beef", Cut = "Brisket", MinCookingTemp = 107, MaxCookingTemp = 121, FinalTemp = 93, Public = true }, User("Bob Grill")).Wait();
+            using (var phone = Start()) {
+                WaitFor(phone, "beef_menu.png");
+                phone.Do("tap beef_menu.png");
+                phone.Do("tap Brisket");
+                phone.Do("tap RECIPES");
+                TapOn(phone, "Bob's brisket");
+                phone.Do("tap START SESSION");
+                Assert.Contains("label: BOB'S BRISKET", WaitFor(phone, "NowCookingPage"));
+                var session = Active(Me);
+                Assert.Equal("Bob's brisket", session.Recipe.Title);
+                Assert.Equal((93, 100), (Sensor(session, 0).GoalC, Math.Round(Sensor(session, 1).UnderAlertC)));
+            }
+        }
+
+        [Fact]
+        public void ProbeDetailSetsAlarmsNameAndARecipe()
+        {
+            var session = Cook(Me, "Ann brisket", stop: false);
+            using (var phone = Start()) {
+                TapOn(phone, "RED PROBE");
+                var screen = WaitFor(phone, "Alarms");
+                var sliders = screen.Split('\n').Where(l => l.Contains("slider:")).Select(l => l.Trim().Split('.')[0]).ToArray();
+                phone.Do($"set {sliders[0]} 80");
+                phone.Do($"set {sliders[1]} 100");
+                phone.Do("set " + Number(screen, "switch:") + " off");
+                phone.Do("tap " + Number(screen, "label: Red Probe"));
+                phone.Do("Flat");
+                Eventually((80.0, "Flat", false, 100.0), () => (Sensor(session, 0).GoalC, Sensor(session, 0).Name, Sensor(session, 0).StallAlert, Sensor(session, 1).UnderAlertC));
+
+                phone.Do("tap Set up from recipe");
+                phone.Do("tap beef_menu.png");
+                phone.Do("tap Ribeye Steak");
+                phone.Do("tap SAVE");
+                Assert.Contains("NowCookingProbeDetailPage \"Grilled Ribeye\"", WaitFor(phone, "Grilled Ribeye"));
+                Eventually("Grilled Ribeye", () => Sensor(session, 0).Name);
+            }
+        }
+
+        [Fact]
+        public void WatcherRefreshShowsTheNewReadingsOfActiveSessions()
+        {
+            MelderioCloud.LinkDevice("00000000C033", Me.UID).Wait();
+            var session = MelderioCloud.NewSession("00000000C033").Result;
+            session.Title = "Ann brisket";
+            MelderioCloud.EditSession(session).Wait();
+            Action<double> reading = c => MelderioCloud.AddValues("00000000C033", new Dictionary<int, MelderioValue[]> { [0] = new[] { new MelderioValue { Timestamp = DateUtil.ToJsTime(DateTime.UtcNow), ValueC = c } } }).Wait();
+            reading(50);
+            using (var phone = StartPrinting()) {
+                Assert.True(Until(() => Saw(l => l == "[notification] Ann brisket: Red Probe: 122.0°")));
+                reading(60);
+                phone.App.UpdateActiveSessions().Wait();
+                Assert.True(Until(() => Saw(l => l == "[notification] Ann brisket: Red Probe: 140.0°")));
+            }
+        }
+    }
+}
