@@ -21,6 +21,6 @@ namespace Melderio
         [JsonProperty(PropertyName = "ts", Required = Required.Default)]
         public long Timestamp { get; set; }
 
-        public DateTime Date => new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddMilliseconds(Timestamp).ToLocalTime();
+        public DateTime Date => DateUtil.FromJsTime(Timestamp).ToLocalTime();
     }
 }
