@@ -233,6 +233,23 @@ namespace Melderio.Tests
         }
 
         [Fact]
+        public void DiagnosticReportIsSentDuringACookWithAnEmptyProbeSlot()
+        {
+            var user = SignedIn();
+            var session = Cooking(user, "Ann brisket").Result;
+            MelderioCloud.EditSensor(session.SessionID, new MelderioSensor { ID = 2 }).Wait();
+            using (var phone = Started()) {
+                Assert.True(SpinWait.SpinUntil(() => phone.App.ActiveSessions.Values.Any(s => s.Sensors.Any(x => x.ID == 2)), 10000));
+                Open(phone, new DiagnosticPage("4711"));
+                phone.Do($"type {After(phone.Show(), "Description", "editor")} No readings");
+                phone.Do("tap Submit diagnostic");
+            }
+            var report = cloud.Server.Reports.LastOrDefault(r => (string)r["uid"] == user.UID);
+            Assert.Equal("4711", (string)report?["ticket"]);
+            Assert.Equal(2, report["activeProbes"].Count());
+        }
+
+        [Fact]
         public void HelpRefusesATicketNumberTooShort()
         {
             SignedIn();

@@ -48,20 +48,22 @@ namespace Melderio.Tests
                 OpenBrisketRecipes(phone);
                 var screen = phone.Do("tap Refresh");
                 phone.Do("type " + Number(screen, "entry: Recipe title") + " Ann's brisket");
+                phone.Do("type " + Number(screen, "entry: Source") + " Grandma's notebook");
                 phone.Do("tap icon_add_picture.png");
                 phone.Do("Select from gallery");
                 phone.Do(Photo());
                 phone.Do("tap Save");
                 Assert.Contains("== HomePage > RecipePage", WaitFor(phone, "label: Ann's brisket"));
                 var recipe = MelderioCloud.GetRecipes(Me.UID, "beef", "Brisket", cache: false).Result.Single();
-                Assert.Equal(("Ann's brisket", 1), (recipe.Title, recipe.Pictures.Length));
+                Assert.Equal(("Ann's brisket", "Grandma's notebook", 1), (recipe.Title, recipe.Source, recipe.Pictures.Length));
 
                 phone.Do("tap More");
                 screen = phone.Do("Edit");
                 phone.Do("type " + Number(screen, "entry: Recipe title") + " Ann's best brisket");
+                phone.Do("type " + Number(screen, "entry: Source") + " Grandpa's notebook");
                 phone.Do("tap Save");
                 Assert.Contains("== HomePage > RecipePage", WaitFor(phone, "label: Ann's best brisket"));
-                Eventually("Ann's best brisket", () => CloudRecipe(recipe.ID).Title);
+                Eventually(("Ann's best brisket", "Grandpa's notebook"), () => (CloudRecipe(recipe.ID).Title, CloudRecipe(recipe.ID).Source));
 
                 phone.Do("tap More");
                 phone.Do("Delete");

@@ -137,9 +137,14 @@ namespace Melderio
                                     {
                                         airString = probe.Air.Last.ToString();
                                     }
-                                    // Probe.Main.Last is read with no null check, so a probe
-                                    // without a main reading throws and goes to the catch below.
-                                    sessionProbeString[i] = $"{probe.Title} Main {probe.LastValue} Air {airString} Last Time Updated {DateUtil.FromJsTime(probe.Main.Last.Timestamp)}";
+                                    string mainString = null;
+                                    string timeString = null;
+                                    if (probe.Main.Last != null)
+                                    {
+                                        mainString = probe.LastValue.ToString();
+                                        timeString = DateUtil.FromJsTime(probe.Main.Last.Timestamp).ToString();
+                                    }
+                                    sessionProbeString[i] = $"{probe.Title} Main {mainString} Air {airString} Last Time Updated {timeString}";
                                 }
                             }
                             // Anything thrown while gathering data or sending is only logged.

@@ -593,7 +593,7 @@ namespace Cloud
 		{
 			if (p["title"]?.Type != JTokenType.String || p["meat"]?.Type != JTokenType.String || p["cut"]?.Type != JTokenType.String)
 				throw new Fail("title, meat and cut needed");
-			Copy(p, r, "meat", "cut", "title", "ingredients", "instructions", "estimated_time", "min_cooking_temp", "max_cooking_temp", "final_temp", "public");
+			Copy(p, r, "meat", "cut", "title", "ingredients", "instructions", "source", "estimated_time", "min_cooking_temp", "max_cooking_temp", "final_temp", "public");
 			return r;
 		}
 

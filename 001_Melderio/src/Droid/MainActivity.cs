@@ -82,7 +82,7 @@ namespace Melderio.Droid
             Log.WriteLine(string.Format("OnCreate type {0} id {1}", type, id));
 
             // Flags must be set before Forms.Init to take effect.
-            Forms.SetFlags("FastRenderers_Experimental");
+            Forms.SetFlags("FastRenderers_Experimental", "Shapes_Experimental", "Brush_Experimental");
 
             Forms.Init(this, bundle);
             CrossCurrentActivity.Current.Init(this, bundle);
