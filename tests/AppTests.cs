@@ -331,12 +331,15 @@ namespace Melderio.Tests
         }
 
         [Fact]
-        public void DeviceTokenIsSubscribedForTheUser()
+        public void PushTokenOfThisInstallIsSubscribedForTheUserAndKept()
         {
             var user = SignedIn();
             using (var phone = Started()) {
-                phone.App.DeviceToken = "gcm-" + user.UID;
-                Assert.True(SpinWait.SpinUntil(() => cloud.Server.PushTokens(user.UID).Contains("gcm-" + user.UID), 10000));
+                Assert.True(SpinWait.SpinUntil(() => cloud.Server.PushTokens(user.UID).Length == 1, 10000));
+            }
+            using (var phone = Started()) {
+                Assert.True(SpinWait.SpinUntil(() => phone.App.DeviceToken != null, 10000));
+                Assert.Equal(cloud.Server.PushTokens(user.UID), new[] { phone.App.DeviceToken });
             }
         }
 
@@ -345,7 +348,6 @@ namespace Melderio.Tests
         {
             using (var phone = Started()) {
                 var anonymous = phone.App.User.UID;
-                phone.App.DeviceToken = "gcm-" + anonymous;
                 Assert.True(SpinWait.SpinUntil(() => cloud.Server.PushTokens(anonymous).Length == 1, 10000));
                 var user = MelderioCloud.SignupUser("Ann Lee", NewEmail(), "secret").Result;
                 phone.Main.Invoke(() => MelderioUser.SetAppUser(user));

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using Xamarin.Forms;
 using Xunit;
 using PhoneHost = Melderio.Phone.Phone;
 
@@ -109,8 +108,6 @@ namespace Melderio.Tests
             return WaitFor(phone, "SessionDetailPage");
         }
 
-        static void Gesture(PhoneHost phone, string text, Action<Element> action) => phone.Main.Invoke(() => action((Element)phone.Screen.Find(text).Target));
-
         [Fact]
         public void FeedShowsCardsByTabLoadsMoreOnScrollRefreshesOnPullAndLikesOnDoubleTap()
         {
@@ -125,23 +122,13 @@ namespace Melderio.Tests
                 Assert.Contains("label: Ann brisket", screen);
                 Assert.DoesNotContain("label: Bob cook 1", screen);
                 Assert.Contains("label: 00:05", screen);
-                Gesture(phone, "Bob cook 2", e => {
-                    while (!(e is ScrollView)) {
-                        e = e.Parent;
-                    }
-                    ((IScrollViewController)e).SetScrolledPosition(0, 5000);
-                });
+                phone.Do("scroll Bob cook 2");
                 Assert.Contains("label: Bob cook 1", WaitFor(phone, "Bob cook 1"));
 
                 var newest = Cook(bob, "Bob cook 7");
                 phone.Do("pull Ann brisket");
                 Assert.Contains("label: Bob cook 7", WaitFor(phone, "Bob cook 7"));
-                Gesture(phone, "Bob cook 7", e => {
-                    while (!(e is SessionListElement)) {
-                        e = e.Parent;
-                    }
-                    ((View)e).GestureRecognizers.OfType<TapGestureRecognizer>().Single(g => g.NumberOfTapsRequired == 2).SendTapped((View)e);
-                });
+                phone.Do("doubletap Bob cook 7");
                 Assert.True(Until(() => CloudSession(newest.SessionID).Likes.Contains(Me.UID)));
 
                 phone.Do("tap You");

@@ -89,6 +89,14 @@ namespace Melderio.Phone
 				phone.Screen.Sync();
 			});
 			phone.StartWatcher();
+			// RegistrationIntentService: this install's push token, made once and kept in the data
+			// folder, goes to App.DeviceToken, which subscribes the user to it.
+			var tokenFile = System.IO.Path.Combine(data, "push-token");
+			if (!System.IO.File.Exists(tokenFile)) {
+				System.IO.File.WriteAllText(tokenFile, Guid.NewGuid().ToString("N"));
+			}
+			var token = System.IO.File.ReadAllText(tokenFile);
+			phone.Main.BeginInvokeOnMainThread(() => phone.App.DeviceToken = token);
 			return phone;
 		}
 
@@ -201,6 +209,10 @@ namespace Melderio.Phone
 				case "tap":
 				case "pull":
 					return OnItem(rest, item => words[0] == "pull" ? Screen.Pull(item) : item.Target is FacebookLoginButton || item.Target is GoogleLoginButton ? SignIn((Button)item.Target) : Screen.Tap(item));
+				case "doubletap":
+					return OnItem(rest, Screen.DoubleTap);
+				case "scroll":
+					return rest == "" ? Main.Invoke(() => Screen.Scroll(null)) : OnItem(rest, Screen.Scroll);
 			}
 			string n = rest, value = "";
 			if (rest.StartsWith("\"") && rest.IndexOf('"', 1) > 0) {
@@ -218,7 +230,7 @@ namespace Melderio.Phone
 				case "draw":
 					return OnItem(n, item => Screen.Draw(item, value));
 			}
-			return "(commands: tap N, type N TEXT, set N VALUE, back, wait SECONDS, pull N, draw N FILE, sleep, resume, quit)";
+			return "(commands: tap N, type N TEXT, set N VALUE, back, wait SECONDS, pull N, doubletap N, scroll [N], draw N FILE, sleep, resume, quit)";
 		}
 
 		/// <summary>

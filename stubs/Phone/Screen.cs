@@ -262,6 +262,37 @@ namespace Melderio.Phone
 			return "(nothing there reacts to a tap)";
 		}
 
+		/// <summary>Two quick taps: Android's gesture handler raises the recognizer that asks for two.</summary>
+		public string DoubleTap(Item item)
+		{
+			for (var element = item.Target as Element; element != null; element = element.Parent) {
+				var tap = (element as View)?.GestureRecognizers.OfType<TapGestureRecognizer>().FirstOrDefault(g => g.NumberOfTapsRequired == 2);
+				if (tap != null) {
+					tap.SendTapped((View)element);
+					return null;
+				}
+			}
+			return "(nothing there reacts to a double tap)";
+		}
+
+		/// <summary>A fling to the end of the scroll view around the item (or the page's first): its renderer reports the position.</summary>
+		public string Scroll(Item item)
+		{
+			var element = item?.Target as Element;
+			while (element != null && !(element is ScrollView)) {
+				element = element.Parent;
+			}
+			var scroll = (ScrollView)element ?? FirstScrollView(Shown().Last());
+			if (scroll == null) {
+				return "(nothing there scrolls)";
+			}
+			((IScrollViewController)scroll).SetScrolledPosition(scroll.ScrollX, Math.Max(0, scroll.ContentSize.Height - scroll.Height));
+			return null;
+		}
+
+		static ScrollView FirstScrollView(Element element) => element as ScrollView
+			?? ((IElementController)element).LogicalChildren.Select(FirstScrollView).FirstOrDefault(s => s != null);
+
 		/// <summary>Taps into the field (it takes the focus), types the text and presses the keyboard's action key.</summary>
 		public string Type(Item item, string value)
 		{
