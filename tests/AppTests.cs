@@ -339,7 +339,7 @@ namespace Melderio.Tests
             }
             using (var phone = Started()) {
                 Assert.True(SpinWait.SpinUntil(() => phone.App.DeviceToken != null, 10000));
-                Assert.Equal(cloud.Server.PushTokens(user.UID), new[] { phone.App.DeviceToken });
+                Assert.Equal(new[] { phone.App.DeviceToken }, cloud.Server.PushTokens(user.UID));
             }
         }
 

@@ -9,8 +9,9 @@
 // radio endpoints), MELDERIO_DATA (the app's data folder).
 // Commands, one a line (N is an element's number or its text; quote a text with spaces when a
 // value follows): tap N, type N TEXT, set N VALUE, back, wait SECONDS, pull N, doubletap N,
-// scroll [N] (the scroll view around N, or the page's, to its end), draw N FILE, sleep, resume, quit. While a dialog is shown, the next line is its answer (tapping Facebook or
-// Google asks for the account's email and name). End of input = quit.
+// scroll [N] (the scroll view around N, or the page's, to its end), draw N FILE, sleep, resume,
+// quit. While a dialog is shown, the next line is its answer (tapping Facebook or Google asks for
+// the account's email and name). End of input = quit.
 using System;
 
 namespace Melderio.Phone

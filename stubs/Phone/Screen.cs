@@ -252,37 +252,40 @@ namespace Melderio.Phone
 					button.SendClicked();
 					return null;
 			}
-			for (var element = item.Target as Element; element != null; element = element.Parent) {
-				var tap = (element as View)?.GestureRecognizers.OfType<TapGestureRecognizer>().OrderBy(g => g.NumberOfTapsRequired).FirstOrDefault();
+			return SendTapped(item, taps => taps.OrderBy(g => g.NumberOfTapsRequired).FirstOrDefault()) ? null : "(nothing there reacts to a tap)";
+		}
+
+		/// <summary>The item's element and the elements around it, innermost first.</summary>
+		static IEnumerable<Element> Around(Item item)
+		{
+			for (var element = item?.Target as Element; element != null; element = element.Parent) {
+				yield return element;
+			}
+		}
+
+		/// <summary>Raises the recognizer that pick chooses on the innermost view around the item that has one.</summary>
+		static bool SendTapped(Item item, Func<IEnumerable<TapGestureRecognizer>, TapGestureRecognizer> pick)
+		{
+			foreach (var view in Around(item).OfType<View>()) {
+				var tap = pick(view.GestureRecognizers.OfType<TapGestureRecognizer>());
 				if (tap != null) {
-					tap.SendTapped((View)element);
-					return null;
+					tap.SendTapped(view);
+					return true;
 				}
 			}
-			return "(nothing there reacts to a tap)";
+			return false;
 		}
 
 		/// <summary>Two quick taps: Android's gesture handler raises the recognizer that asks for two.</summary>
 		public string DoubleTap(Item item)
 		{
-			for (var element = item.Target as Element; element != null; element = element.Parent) {
-				var tap = (element as View)?.GestureRecognizers.OfType<TapGestureRecognizer>().FirstOrDefault(g => g.NumberOfTapsRequired == 2);
-				if (tap != null) {
-					tap.SendTapped((View)element);
-					return null;
-				}
-			}
-			return "(nothing there reacts to a double tap)";
+			return SendTapped(item, taps => taps.FirstOrDefault(g => g.NumberOfTapsRequired == 2)) ? null : "(nothing there reacts to a double tap)";
 		}
 
 		/// <summary>A fling to the end of the scroll view around the item (or the page's first): its renderer reports the position.</summary>
 		public string Scroll(Item item)
 		{
-			var element = item?.Target as Element;
-			while (element != null && !(element is ScrollView)) {
-				element = element.Parent;
-			}
-			var scroll = (ScrollView)element ?? FirstScrollView(Shown().Last());
+			var scroll = Around(item).OfType<ScrollView>().FirstOrDefault() ?? FirstScrollView(Shown().Last());
 			if (scroll == null) {
 				return "(nothing there scrolls)";
 			}
@@ -339,7 +342,7 @@ namespace Melderio.Phone
 
 		public string Pull(Item item)
 		{
-			for (var element = item.Target as Element; element != null; element = element.Parent) {
+			foreach (var element in Around(item)) {
 				if (element is PullToRefreshLayout layout) {
 					layout.IsRefreshing = true;
 					layout.RefreshCommand?.Execute(null);
