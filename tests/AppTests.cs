@@ -212,6 +212,22 @@ namespace Melderio.Tests
             Assert.Equal(("metric", true, 300000L, 600000L), (saved.Units, saved.PublicByDefault, saved.NotifyInterval, saved.NotifyPadding));
         }
 
+        [Fact]
+        public void UnitsArePickedWhileNoUserIsLoaded()
+        {
+            var host = MelderioCloud.CloudHost;
+            MelderioCloud.CloudHost = "http://127.0.0.1:" + CloudFixture.FreePort();
+            try {
+                using (var phone = Start()) {
+                    Open(phone, new SettingsPage());
+                    phone.Do("tap Imperial");
+                    Assert.Contains("label: Metric", phone.Do("Metric"));
+                }
+            } finally {
+                MelderioCloud.CloudHost = host;
+            }
+        }
+
         // Help and diagnostics
 
         [Fact]

@@ -51,6 +51,21 @@ namespace Melderio.Tests
         }
 
         [Fact]
+        public void ClearingFeedsFromTheStartClearsTheirLaterPages()
+        {
+            Environment.SetEnvironmentVariable("MELDERIO_DATA", Path.Combine(Path.GetTempPath(), "melderio-tests-" + Guid.NewGuid()));
+            Barrel.ApplicationId = "melderio";
+            MelderioCache.SaveSessions(new[] { new MelderioSession { SessionID = "s1" } }, "u1", skip: 12);
+            MelderioCache.SaveRecipes(new[] { MelderioRecipe.QuickstartRecipe() }, "u1", "Beef", "Brisket", 12, 4, false, false);
+
+            MelderioCache.ClearSessions("u1", false, 0, 4, false, false);
+            MelderioCache.ClearRecipes("u1", "Beef", "Brisket", 0, 4, false, false);
+
+            Assert.Null(MelderioCache.GetSessions("u1", false, 12, 4, false, false));
+            Assert.Null(MelderioCache.GetRecipes("u1", "Beef", "Brisket", 12, 4, false, false));
+        }
+
+        [Fact]
         public void UpdateSensorsMergesById()
         {
             var known = Sensor(0);

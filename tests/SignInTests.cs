@@ -29,10 +29,10 @@ namespace Melderio.Tests
         }
 
         /// <summary>Taps SIGN IN on the start page, then signs in with Google as GoogleSignInPageRenderer.HandleSignIn does.</summary>
-        Task Google(PhoneHost phone, string email, string name)
+        Task Google(PhoneHost phone, string email, string name, bool withPhoto = true)
         {
             var token = Token(email, name);
-            var photo = cloud.SignInUrl + "/v2.7/me/picture?access_token=" + token;
+            var photo = withPhoto ? cloud.SignInUrl + "/v2.7/me/picture?access_token=" + token : null;
             phone.Show();
             Assert.Contains("== SignInWelcomePage", phone.Do("tap Sign in"));
             return phone.Main.Invoke(() => {
@@ -60,6 +60,17 @@ namespace Melderio.Tests
             Environment.SetEnvironmentVariable("MELDERIO_DATA", Directory.CreateTempSubdirectory("melderio").FullName);
             using (var phone = Start()) {
                 await Google(phone, email, "Ann Lee");
+                Assert.Equal(user.UID, MelderioUser.GetAppUser().UID);
+            }
+        }
+
+        [Fact]
+        public async Task GoogleSignInOfAnAccountWithoutAPhotoLogsTheUserIn()
+        {
+            var email = Guid.NewGuid().ToString("N") + "@example.org";
+            var user = await MelderioCloud.SignupUser("Ann Lee", email, "secret");
+            using (var phone = Start()) {
+                await Google(phone, email, "Ann Lee", false);
                 Assert.Equal(user.UID, MelderioUser.GetAppUser().UID);
             }
         }

@@ -31,11 +31,11 @@ namespace Melderio
 			var tcs = new TaskCompletionSource<bool> ();
 			using (cancellationToken.Register (s => ((TaskCompletionSource<bool>)s).TrySetResult (true), tcs)) {
 				var t = await Task.WhenAny (task, tcs.Task);
-				// Unlike the generic version, a faulted or cancelled task completes this method
-				// normally because it is never awaited.
 				if (t != task)
 					throw new OperationCanceledException (cancellationToken);
 			}
+			// The task has completed here; awaiting it rethrows its fault or cancellation.
+			await task;
 		}
 	}
 }

@@ -9,10 +9,11 @@ namespace Melderio
     {
         /// <summary>
         /// Downloads the picture at url, following redirects, and hands the raw bytes to the user.
-        /// Any network failure propagates to the caller.
+        /// Any network failure propagates to the caller. A null url (no picture) saves nothing.
         /// </summary>
         static async Task SaveProfileImage(string url, MelderioUser user)
         {
+            if (url == null) return;
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
             request.AllowAutoRedirect = true;
             using (WebResponse response = await request.GetResponseAsync())
@@ -23,9 +24,7 @@ namespace Melderio
 
                     stream.CopyTo(ms);
 
-                    // GetBuffer returns the whole internal array, which can be longer than the
-                    // bytes copied; the picture is passed without trimming to ms.Length.
-                    await user.SetPicture(ms.GetBuffer());
+                    await user.SetPicture(ms.ToArray());
                 }
             }
         }

@@ -87,13 +87,16 @@ namespace Melderio
                 emailEntry.Text = "";
                 return;
             }
-            // A failed request is only logged, and the confirmation is shown either way.
+            // A request that cannot be sent shows an error and keeps the form; otherwise the
+            // confirmation is shown.
             try {
                 await MelderioCloud.ForgotPassword(emailEntry.Text);
             }
             catch(Exception)
             {
                 Log.WriteLine("failed to request forgotten password reset");
+                await DisplayAlert(AppResources.Error, AppResources.NetworkError, AppResources.OK);
+                return;
             }
             emailEntry.IsVisible = false;
             resetPasswordButton.IsVisible = false;

@@ -39,9 +39,9 @@ namespace Melderio
 		/// Flags are checked in a fixed order: activeOnly wins over popular, which wins over
 		/// includeFollowing. Popular keys omit uid, so that feed is shared between users. For
 		/// example, uid "u1", skip 4, limit 4 with includeFollowing gives
-		/// "sessions_following_u1_4_4".
+		/// "sessions_following_u1_4_4". Public-only pages get "_public" added.
 		/// </summary>
-		static string sessionsCacheKey(string uid, bool activeOnly, int skip, int limit, bool includeFollowing, bool popular)
+		static string sessionsCacheKey(string uid, bool activeOnly, int skip, int limit, bool includeFollowing, bool popular, bool publicOnly = false)
 		{
 			string CacheKey = null;
 
@@ -61,14 +61,14 @@ namespace Melderio
 			{
 				CacheKey = string.Format("sessions_{0}_{1}_{2}", uid, skip, limit);
 			}
-			return CacheKey;
+			return publicOnly ? CacheKey + "_public" : CacheKey;
 		}
 
-		public static MelderioSession[] GetSessions(string uid, bool activeOnly, int skip, int limit, bool includeFollowing, bool popular)
+		public static MelderioSession[] GetSessions(string uid, bool activeOnly, int skip, int limit, bool includeFollowing, bool popular, bool publicOnly = false)
 		{
 			try
 			{
-				string CacheKey = sessionsCacheKey(uid, activeOnly, skip, limit, includeFollowing, popular);
+				string CacheKey = sessionsCacheKey(uid, activeOnly, skip, limit, includeFollowing, popular, publicOnly);
 
 				return Barrel.Current.Get<MelderioSession[]>(CacheKey);
 			}
@@ -82,11 +82,11 @@ namespace Melderio
 		/// The defaults must match the arguments ClearFeed passes, or a cleared feed leaves stale
 		/// pages behind.
 		/// </summary>
-		public static void SaveSessions(MelderioSession[] sessions, string uid, bool activeOnly = false, int skip = 0, int limit = 4, bool includeFollowing = false, bool popular = false)
+		public static void SaveSessions(MelderioSession[] sessions, string uid, bool activeOnly = false, int skip = 0, int limit = 4, bool includeFollowing = false, bool popular = false, bool publicOnly = false)
 		{
 			try
 			{
-				string CacheKey = sessionsCacheKey(uid, activeOnly, skip, limit, includeFollowing, popular);
+				string CacheKey = sessionsCacheKey(uid, activeOnly, skip, limit, includeFollowing, popular, publicOnly);
 				Barrel.Current.Add(CacheKey, sessions, CACHE_EXPIRE);
 			}
 			catch (Exception)
@@ -158,8 +158,8 @@ namespace Melderio
 		}
 
 		/// <summary>
-		/// Clearing from skip 0 also clears skip 1 to 10 one at a time, not in steps of limit. With
-		/// limit 4, pages saved at skip 4 and 8 are cleared, but 12 and beyond are left.
+		/// Clearing from skip 0 also clears the next 10 pages, in steps of limit, and the
+		/// public-only copy of each page.
 		/// </summary>
 		public static void ClearSessions(string uid, bool activeOnly, int skip, int limit, bool includeFollowing, bool popular)
 		{
@@ -167,15 +167,15 @@ namespace Melderio
 			{
 				string CacheKey = sessionsCacheKey(uid, activeOnly, skip, limit, includeFollowing, popular);
 
-				Barrel.Current.Empty(CacheKey);
+				Barrel.Current.Empty(CacheKey, sessionsCacheKey(uid, activeOnly, skip, limit, includeFollowing, popular, true));
 
 				if (skip == 0)
 				{
 					for (int i = 0; i < 10; i++)
 					{
-						skip++;
+						skip += limit;
 						CacheKey = sessionsCacheKey(uid, activeOnly, skip, limit, includeFollowing, popular);
-						Barrel.Current.Empty(CacheKey);
+						Barrel.Current.Empty(CacheKey, sessionsCacheKey(uid, activeOnly, skip, limit, includeFollowing, popular, true));
 					}
 				}
 			}
@@ -329,7 +329,7 @@ namespace Melderio
 				{
 					for (int i = 0; i < 10; i++)
 					{
-						skip++;
+						skip += limit;
 						CacheKey = recipesCacheKey(uid, meat, cut, skip, limit, includeFollowing, popular);
 						Barrel.Current.Empty(CacheKey);
 					}

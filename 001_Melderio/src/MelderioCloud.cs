@@ -216,9 +216,8 @@ namespace Melderio
 		}
 
 		/// <summary>
-		/// The cache is keyed on uid, activeOnly, skip, limit, includeFollowing and popular, but
-		/// not publicOnly. A public-only fetch and an unrestricted fetch with the same other
-		/// arguments therefore share a cache entry.
+		/// The cache is keyed on every argument but cache, so a public-only fetch and an
+		/// unrestricted fetch with the same other arguments each have their own cache entry.
 		/// </summary>
 		public async static Task<MelderioSession[]> GetSessions(string uid, bool activeOnly = false, int skip = 0, int limit = 4,
 													 		bool includeFollowing = false, bool popular = false, bool publicOnly = false, bool cache = true)
@@ -229,13 +228,13 @@ namespace Melderio
 
 			// If we don't have a connection, just get what's cached. 
 			if (!CrossConnectivity.Current.IsConnected)
-				return MelderioCache.GetSessions (uid, activeOnly, skip, limit, includeFollowing, popular);
+				return MelderioCache.GetSessions (uid, activeOnly, skip, limit, includeFollowing, popular, publicOnly);
 
 			// If we can load from cache, do that.
 			if (cache) {
 				// Any non-null cached array is returned, including an empty one. Only a missing
 				// entry falls through to the network.
-				var sessionCache = MelderioCache.GetSessions (uid, activeOnly, skip, limit, includeFollowing, popular);
+				var sessionCache = MelderioCache.GetSessions (uid, activeOnly, skip, limit, includeFollowing, popular, publicOnly);
 				if (sessionCache != null)
 					return sessionCache;
 			}
@@ -259,7 +258,7 @@ namespace Melderio
 
 			// Save to cache.
 			if (result.Result != null)
-				MelderioCache.SaveSessions (result.Result, uid, activeOnly, skip, limit, includeFollowing, popular);
+				MelderioCache.SaveSessions (result.Result, uid, activeOnly, skip, limit, includeFollowing, popular, publicOnly);
 			return result.Result;
 		}
 

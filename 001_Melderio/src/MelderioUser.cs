@@ -21,11 +21,10 @@ namespace Melderio
         public string UID { get; set; }
 
         /// <summary>
-        /// Lokis is not initialized here, so HasMelderio, AddMelderio and RemoveMelderio throw if the payload
-        /// carried no "lokis".
+        /// Starts empty, so a payload with no "lokis" gives a user with no devices.
         /// </summary>
         [JsonProperty(PropertyName = "lokis", Required = Required.Default, NullValueHandling = NullValueHandling.Ignore, DefaultValueHandling = DefaultValueHandling.Ignore)]
-        public List<string> Lokis { get; set; }
+        public List<string> Lokis { get; set; } = new List<string>();
 
         [JsonProperty(PropertyName = "name", Required = Required.Default, NullValueHandling = NullValueHandling.Ignore, DefaultValueHandling = DefaultValueHandling.Ignore)]
         public string Name { get; set; }

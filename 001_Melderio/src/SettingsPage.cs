@@ -126,13 +126,13 @@ namespace Melderio
                             if (selection.Equals(AppResources.Imperial))
                             {
                                 Settings.Units = Settings.UnitsValue.Imperial;
-                                app.User.Units = "imperial";
+                                if (app.User != null) app.User.Units = "imperial";
                                 unitsLabel.Text = selection;
                             }
                             else if (selection.Equals(AppResources.Metric))
                             {
                                 Settings.Units = Settings.UnitsValue.Metric;
-                                app.User.Units = "metric";
+                                if (app.User != null) app.User.Units = "metric";
                                 unitsLabel.Text = selection;
                             }
 

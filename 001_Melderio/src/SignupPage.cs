@@ -42,8 +42,8 @@ namespace Melderio
                 // Only the password is checked here; name and email are sent as typed, even if
                 // empty.
                 var loginInfo = await MelderioCloud.SignupUser(nameEntry.Text, emailEntry.Text, passwordEntry.Text, oldUid, null);
-                // A null result is thrown so it ends in the same catch as a network or server
-                // failure.
+                // A null result, the server refusing the sign-up, is thrown so it ends in the
+                // email-in-use catch; a network failure shows an error instead.
                 if (loginInfo == null)
                 {
                     throw new InvalidOperationException();
@@ -55,12 +55,16 @@ namespace Melderio
                     currentApp.NextPage();
                 }
             }
-            catch (Exception)
+            catch (InvalidOperationException)
             {
                 emailEntry.Text = "";
                 emailEntry.Placeholder = AppResources.EmailAlreadyInUse;
                 emailEntry.PlaceholderColor = Color.Red;
                 return;
+            }
+            catch (Exception)
+            {
+                await DisplayAlert(AppResources.Error, AppResources.NetworkError, AppResources.OK);
             }
         }
 

@@ -56,8 +56,8 @@ namespace Melderio.Droid
             {
                 GoogleSignInAccount acct = result.SignInAccount;
                 if (((GoogleSignInPage)Element).Signup)
-                AuthenticationHelper.Signup(acct.Email, acct.DisplayName, acct.PhotoUrl.ToString(), acct.IdToken);
-                else AuthenticationHelper.Login(acct.Email, acct.DisplayName, acct.PhotoUrl.ToString(), acct.IdToken);
+                AuthenticationHelper.Signup(acct.Email, acct.DisplayName, acct.PhotoUrl?.ToString(), acct.IdToken);
+                else AuthenticationHelper.Login(acct.Email, acct.DisplayName, acct.PhotoUrl?.ToString(), acct.IdToken);
             }
             else
             {

@@ -45,11 +45,11 @@ namespace Melderio.JsonRpc
         }
 
         /// <summary>
-        /// The object is wrapped as a JObject, so its fields become named params.
+        /// The object is converted to a JObject, so its fields become named params.
         /// </summary>
         public async Task<JsonRpcResponse<T>> Invoke<T>(string method, object args)
         {
-            return await Invoke<T>(method, new JObject(args));
+            return await Invoke<T>(method, JObject.FromObject(args));
         }
 
         /// <summary>
@@ -87,7 +87,7 @@ namespace Melderio.JsonRpc
 
         public void Notify(string method, object args)
         {
-            Notify(method, new JObject(args));
+            Notify(method, JObject.FromObject(args));
         }
 
         public void Notify(string method, object[] args)

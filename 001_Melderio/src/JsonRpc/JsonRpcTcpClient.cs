@@ -170,6 +170,7 @@ namespace Melderio.JsonRpc
                             JsonRpcResponse<object> resp = await Deserialize<object>(resp_json);
 
                             JsonRpcRequestWaiter reqWaiter = null;
+                            lock (requests)
                             foreach (JsonRpcRequestWaiter w in requests)
                             {
                                 if (w.Request.Id.Value.Equals(resp.Id))
@@ -186,7 +187,7 @@ namespace Melderio.JsonRpc
                             }
 
                             reqWaiter.ResponseJson = resp_json;
-                            requests.Remove(reqWaiter);
+                            lock (requests) requests.Remove(reqWaiter);
                             reqWaiter.WaitHandle.Set();
                             break;
                         }
@@ -227,7 +228,7 @@ namespace Melderio.JsonRpc
                     WaitHandle = new ManualResetEvent(false)
                 };
 
-                requests.Add(reqWaiter);
+                lock (requests) requests.Add(reqWaiter);
 
                 await client.WriteStream.WriteAsync(json, 0, json.Length);
                 await client.WriteStream.FlushAsync();
@@ -260,8 +261,8 @@ namespace Melderio.JsonRpc
         /// <summary>
         /// Returns one complete top-level JSON value or null. Only the outer bracket type is
         /// counted. For example, in {"a":[1]} the [ ] do not change the depth, and the } inside
-        /// "x}" is ignored while in quotes. Bytes are cast straight to char, so multi-byte UTF-8 is
-        /// not decoded here.
+        /// "x}" is ignored while in quotes. Bytes are cast straight to char while counting, and the
+        /// complete value is then decoded as UTF-8.
         /// </summary>
         private String parseResponse(byte[] buf, int num)
         {
@@ -300,8 +301,8 @@ namespace Melderio.JsonRpc
                     {
                         String buf_str = json_buf.ToString();
                         int len = buf_str.Length;
-                        // A quote ends the string unless the character before it is a backslash.
-                        if (len > 1 && buf[i] == '\"' && buf_str.Substring(len - 2, 1) != "\\")
+                        // A quote ends the string unless an odd number of backslashes comes before it.
+                        if (len > 1 && buf[i] == '\"' && (len - 1 - buf_str.Substring(0, len - 1).TrimEnd('\\').Length) % 2 == 0)
                         {
                             in_quotes = false;
                         }
@@ -321,7 +322,7 @@ namespace Melderio.JsonRpc
                             json_depth--;
                             if (json_depth == 0)
                             {
-                                return json_buf.ToString();
+                                return Encoding.UTF8.GetString(Encoding.GetEncoding("ISO-8859-1").GetBytes(json_buf.ToString()));
                             }
                         }
                     }

@@ -56,7 +56,7 @@ namespace System.Collections.ObjectModel
                 // An empty input raises no events.
                 if (coll.Count == 0)
                     return;
-                target = coll;
+                target = new List<T>(coll);
             }
             else
             {
@@ -70,7 +70,7 @@ namespace System.Collections.ObjectModel
             CheckReentrancy();
             // The first new item's index, reported as the event's starting index.
             var startIndex = Count;
-            foreach (var item in collection)
+            foreach (var item in target)
                 Items.Add(item);
             
             NotifyProperties(true);
@@ -134,7 +134,7 @@ namespace System.Collections.ObjectModel
                 Items.RemoveAt(index);
 
                 List<T> cluster;
-                if (!clusters.TryGetValue(index - 1, out cluster) && !clusters.TryGetValue(index, out cluster))
+                if (!clusters.TryGetValue(index, out cluster))
                     clusters[index] = new List<T> { item };
                 else
                     cluster.Add(item);
