@@ -152,13 +152,54 @@ namespace Melderio.Tests
             var session = MelderioCloud.NewSession("00000000C033").Result;
             session.Title = "Ann brisket";
             MelderioCloud.EditSession(session).Wait();
-            Action<double> reading = c => MelderioCloud.AddValues("00000000C033", new Dictionary<int, MelderioValue[]> { [0] = new[] { new MelderioValue { Timestamp = DateUtil.ToJsTime(DateTime.UtcNow), ValueC = c } } }).Wait();
-            reading(50);
+            Action<int, double> reading = (id, c) => MelderioCloud.AddValues("00000000C033", new Dictionary<int, MelderioValue[]> { [id] = new[] { new MelderioValue { Timestamp = DateUtil.ToJsTime(DateTime.UtcNow), ValueC = c } } }).Wait();
+            reading(0, 50);
             using (var phone = StartPrinting()) {
                 Assert.True(Until(() => Saw(l => l == "[notification] Ann brisket: Red Probe: 122.0°")));
-                reading(60);
+                reading(0, 60);
                 phone.App.UpdateActiveSessions().Wait();
                 Assert.True(Until(() => Saw(l => l == "[notification] Ann brisket: Red Probe: 140.0°")));
+                // An air alarm set before the red air sensor reports, and the green probe's air sensor reporting alone.
+                MelderioCloud.EditSensor(session.SessionID, new MelderioSensor { ID = 1, OverAlertC = 150 }).Wait();
+                reading(3, 120);
+                reading(0, 70);
+                phone.App.UpdateActiveSessions().Wait();
+                Assert.True(Until(() => Saw(l => l == "[notification] Ann brisket: Red Probe: 158.0°")));
+            }
+        }
+
+        [Fact]
+        public void WatcherRefreshDropsEverySessionThatEnded()
+        {
+            foreach (var sn in new[] { "00000000C034", "00000000C035" }) {
+                MelderioCloud.LinkDevice(sn, Me.UID).Wait();
+                MelderioCloud.NewSession(sn).Wait();
+            }
+            using (var phone = StartPrinting()) {
+                Assert.True(Until(() => phone.App.ActiveSessions.Count == 2));
+                MelderioCloud.StopSession("00000000C034").Wait();
+                MelderioCloud.StopSession("00000000C035").Wait();
+                phone.App.UpdateActiveSessions().Wait();
+                Assert.Empty(phone.App.ActiveSessions);
+            }
+        }
+
+        [Fact]
+        public void StallAlertAfterAGapInTheReadingsStillShowsTheNewReading()
+        {
+            MelderioCloud.LinkDevice("00000000C036", Me.UID).Wait();
+            var session = MelderioCloud.NewSession("00000000C036").Result;
+            (session.Title, session.Quickstart) = ("Ann ribs", true);
+            MelderioCloud.EditSession(session).Wait();
+            MelderioCloud.EditSensor(session.SessionID, new MelderioSensor { ID = 0, StallAlert = true }).Wait();
+            Action<long, double> reading = (ts, c) => MelderioCloud.AddValues("00000000C036", new Dictionary<int, MelderioValue[]> { [0] = new[] { new MelderioValue { Timestamp = ts, ValueC = c } } }).Wait();
+            reading(DateUtil.ToJsTime(DateTime.UtcNow.AddMinutes(-40)), 70);
+            using (var phone = StartPrinting()) {
+                Assert.True(Until(() => Saw(l => l == "[notification] Ann ribs: Red Probe: 158.0°")));
+                reading(DateUtil.ToJsTime(DateTime.UtcNow), 80);
+                Assert.True(Until(() => Saw(l => l == "[notification] Ann ribs: Red Probe: 176.0°")));
+                // Its detail page, without an air reading.
+                Assert.Contains("label: --°", TapOn(phone, "RED PROBE"));
             }
         }
     }

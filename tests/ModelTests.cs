@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using Newtonsoft.Json;
+using SkiaSharp;
 using Xunit;
 
 namespace Melderio.Tests
@@ -32,6 +33,16 @@ namespace Melderio.Tests
             var comment = JsonConvert.DeserializeObject<MelderioComment>("{\"cid\":\"c1\",\"comment\":\"hi\",\"uid\":\"u1\",\"ts\":1500000000123}");
 
             Assert.Equal(DateTimeOffset.FromUnixTimeMilliseconds(1500000000123).LocalDateTime, comment.Date);
+        }
+
+        [Fact]
+        public void ProbeGraphOfOneReadingWithoutAnAirSensorIsScaledAndLookedUp()
+        {
+            var main = new MelderioSensor { ID = 0, Data = new[] { new MelderioValue { Timestamp = 1500000000000, ValueC = 50 } } };
+            var graph = new ProbeGraph(main, null, new SKRect(0, 0, 100, 100));
+
+            Assert.Equal(0, graph.MainPoints[0, 0]);
+            Assert.Equal((0.0, 0.0), (graph.LookupAirTemp(50), graph.LookupYAir(50)));
         }
     }
 }

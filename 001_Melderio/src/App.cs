@@ -140,9 +140,10 @@ namespace Melderio
 		}
 
 		/// <summary>
-		/// Even sensor IDs are probes and ID+1 is that probe's air sensor. A probe without an air
-		/// sensor gets its own line. Otherwise its text is held until the air sensor comes next in
-		/// the array. Example: sensors 0 and 1 give one line "title: 160.0° air-label: 225.0°".
+		/// Even sensor IDs are probes and ID+1 is that probe's air sensor. A probe whose air sensor
+		/// has no reading gets its own line. Otherwise its text is held until the air sensor comes
+		/// next in the array; an air reading whose probe has none is left out. Example: sensors 0
+		/// and 1 give one line "title: 160.0° air-label: 225.0°".
 		/// </summary>
 		private void SendNotification (MelderioSession session)
 		{
@@ -162,10 +163,10 @@ namespace Melderio
 					if ((sensor.ID % 2) == 0) {
 						txt = $"{sensor.Title}: {sensor.Last.Value:F1}°";
 						MelderioSensor ps = sensors.FirstOrDefault (arg => arg.ID == sensor.ID + 1);
-						if (ps == null) {
+						if (ps == null || ps.Last == null) {
 							labels.Add (txt);
 						}
-					} else {
+					} else if (sensors.Any (arg => arg != null && arg.ID == sensor.ID - 1 && arg.Last != null)) {
 						txt = txt + $" {AppResources.ProbeAirTempLabelText}: {sensor.Last.Value:F1}°";
 						labels.Add (txt);
 					}
@@ -296,7 +297,6 @@ namespace Melderio
 					if (found == null)
 					{
 						RemoveActiveSession (session.SessionID);
-						break;
 					}
 					else
 					{

@@ -448,6 +448,8 @@ namespace Melderio
 			double[] sy = dataSplit.Select(arg => (double)arg.ValueC).ToArray();
 
 			// Item2 of Fit.Line is the slope. It needs at least two points in the window.
+			if (sx.Length < 2)
+				return;
 			double m = Fit.Line(sx, sy).Item2;
 
 			if (m < 0.000001 && m > -0.000001 && Last.ValueC > 37.0)

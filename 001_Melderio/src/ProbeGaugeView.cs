@@ -120,8 +120,8 @@ namespace Melderio
 
                     }
 
-                    // Reads the latest air sample; Probe.Air.Last must be non-null here.
-                    airTempLabel.Text = MelderioValue.Formatted(Probe.Air.Last.Value);
+                    // Reads the latest air sample, or "--°" while the probe has no air reading.
+                    airTempLabel.Text = Probe.Air?.Last != null ? MelderioValue.Formatted(Probe.Air.Last.Value) : "--°";
                 }
                 // The fade-out is awaited before hiding, so the circle disappears smoothly rather
                 // than vanishing at once.
@@ -170,13 +170,13 @@ namespace Melderio
             };
 
             // A full coloured ring is drawn when the reading is at or above the goal, or while the
-            // goal itself is shown.
+            // goal itself is shown. While Touching, the arc follows the caller's MainTemp.
             var sweepAngle = 360;
-            var test = ShowMax ? Probe.MaxValue : Probe.LastValue;
+            var test = Touching ? MainTemp : ShowMax ? Probe.MaxValue : Probe.LastValue;
 
             // Example: reading 45, goal 60 gives (45/60)*360 = 270 degrees. A goal of 0 or less
             // never enters this branch, so no division by zero happens.
-            if (Probe.Goal > test && !showGoalTemp)
+            if (Probe.Goal > test && (Touching || !showGoalTemp))
             {
                 //scaling the circle slice to current temp
                 sweepAngle = (int)(((float)(test / Probe.Goal)) * 360);

@@ -101,7 +101,8 @@ namespace Melderio
 
         /// <summary>
         /// Scales the points in place. For example, with minX=0, maxX=10 and a rect from 0 to 100
-        /// wide, x=5 becomes 50. y is flipped so that higher values are drawn higher on screen.
+        /// wide, x=5 becomes 50; points that all share one x sit at the left edge. y is flipped so
+        /// that higher values are drawn higher on screen.
         /// </summary>
         private double[,] ScalePoints(double[,] Points, SKRect rect)
         {
@@ -110,7 +111,7 @@ namespace Melderio
                 var valueX = Points[i, 0];
                 var valueY = Points[i, 1];
 
-                valueX = (((valueX - minX) / (maxX - minX)) * (rect.Right - rect.Left)) + rect.Left;
+                valueX = (((valueX - minX) / Math.Max(maxX - minX, 1)) * (rect.Right - rect.Left)) + rect.Left;
                 valueY = (((valueY - minY) / (maxY - minY)) * (rect.Bottom - rect.Top)) + rect.Top;
                 valueY = rect.Bottom - valueY + rect.Top;
 
@@ -139,10 +140,10 @@ namespace Melderio
         /// </summary>
         public SKPath BuildPath(SKRect rect, double[,] pts)
         {
-            var curve = new SKPath();
-
             if (pts.GetLength(0) == 0 || pts.GetLength(1) != 2)
                 return null;
+
+            var curve = new SKPath();
 
             SKPoint point = new SKPoint((float)pts[0, 0], (float)pts[0, 1]), controlPoint = point;
 
@@ -208,7 +209,7 @@ namespace Melderio
         /// </summary>
         private double LookupTemp(double[,] Points, MelderioSensor sensor, double scaledX)
         {
-            if (sensor.Data == null || Points == null)
+            if (sensor?.Data == null || Points == null)
             {
                 return 0;
             }
@@ -311,7 +312,7 @@ namespace Melderio
         }
 
         public double LookupYAir(double scaledX) {
-            return LookupY(Air.Data, AirPoints, scaledX);
+            return LookupY(Air?.Data, AirPoints, scaledX);
         }
     }
 }

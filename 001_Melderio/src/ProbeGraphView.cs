@@ -63,9 +63,9 @@ namespace Melderio
         private void drawGraph(SKCanvas canvas, SKRect rect, ProbeGraph graphable, double[,] pts, Color color)
         {
             if (pts == null) return;
-            var path = graphable.BuildPath(rect, pts);
+            using var path = graphable.BuildPath(rect, pts);
             if (path == null) return;
-            var paint = new SKPaint()
+            using var paint = new SKPaint()
             {
                 Color = color.ToSKColor(),
                 Style = SKPaintStyle.Fill,
@@ -80,7 +80,7 @@ namespace Melderio
         /// </summary>
         private void Graphs_PaintSurface(object sender, SKPaintSurfaceEventArgs e)
         {
-            var paint = new SKPaint()
+            using var paint = new SKPaint()
             {
                 Style = SKPaintStyle.Stroke,
                 Color = Color.FromHex("#d1d1d1").ToSKColor()

@@ -92,12 +92,12 @@ namespace Melderio
 
 			canvas.Clear();
 
-			var bgPaint = new SKPaint
+			using var bgPaint = new SKPaint
 			{
 				Style = SKPaintStyle.Fill,
 				Color = BackgroundColor.ToSKColor()
 			};
-			var progressPaint = new SKPaint
+			using var progressPaint = new SKPaint
 			{
 				Style = SKPaintStyle.Fill,
 				Color = ProgressColor.ToSKColor()
@@ -110,7 +110,7 @@ namespace Melderio
 			// high uses radius 10.
 			var halfHeight = height / 2;
 
-			var path = new SKPath();
+			using var path = new SKPath();
 
 			path.AddRoundedRect(bounds, halfHeight, halfHeight);
 

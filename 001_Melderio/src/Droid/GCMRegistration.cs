@@ -127,9 +127,9 @@ namespace Melderio.Droid
             intent.PutExtra("type", type);
             intent.PutExtra("id", id);
 
-            // Request code 0 with CancelCurrent means every notification shares one PendingIntent
-            // slot, and only the newest one keeps valid extras.
-            var pendingIntent = PendingIntent.GetActivity(this, 0, intent, PendingIntentFlags.CancelCurrent);
+            // The notification id is the request code, so each notification keeps its own
+            // PendingIntent and extras; CancelCurrent only replaces that of a repeated id.
+            var pendingIntent = PendingIntent.GetActivity(this, notification_id, intent, PendingIntentFlags.CancelCurrent);
 
             // A message without both title and body is dropped without notice.
             if (title != null && message != null)

@@ -58,9 +58,9 @@ namespace Melderio.Droid {
         {
             var intent = new Intent(AndroidApplication.Context, typeof(MainActivity));
             intent.AddFlags(ActivityFlags.ClearTop);
-            // OneShot with request code 0 shares one PendingIntent among all local notifications;
-            // once one is tapped, the others sharing it may no longer open the app.
-            var pendingIntent = PendingIntent.GetActivity(AndroidApplication.Context, 0, intent, PendingIntentFlags.OneShot);
+            // Request code 0 shares one PendingIntent among all local notifications; it is not
+            // one-shot, so every one of them still opens the app after another was tapped.
+            var pendingIntent = PendingIntent.GetActivity(AndroidApplication.Context, 0, intent, PendingIntentFlags.UpdateCurrent);
 
             // Nothing is shown if title or message is null.
             if (title != null && message != null)
@@ -111,7 +111,7 @@ namespace Melderio.Droid {
 
             var intent = new Intent(AndroidApplication.Context, typeof(MainActivity));
             intent.AddFlags(ActivityFlags.ClearTop);
-            var pendingIntent = PendingIntent.GetActivity(AndroidApplication.Context, 0, intent, PendingIntentFlags.OneShot);
+            var pendingIntent = PendingIntent.GetActivity(AndroidApplication.Context, 0, intent, PendingIntentFlags.UpdateCurrent);
 
             if (title != null)
             {

@@ -56,6 +56,10 @@ namespace Melderio.Droid
                     {
                         break;
                     }
+                    catch (Exception e)
+                    {
+                        Log.WriteLine($"[WatcherService] Failed to check sessions: {e.Message}");
+                    }
                     // The delay is given no token, so cancelling does not shorten the current
                     // wait.
                     await System.Threading.Tasks.Task.Delay(60 * 1000);
