@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Threading;
 using Plugin.BLE;
@@ -120,12 +121,19 @@ namespace Melderio.Tests
         public void DiscoveryLinksTheFirstDeviceAndShowsItsUpdate()
         {
             Settings.FirstRunDone = true;
-            using (var device = Thermometer("00000000A006", "home:secret"))
-            using (var phone = Start()) {
-                Assert.True(Until(() => Settings.UserID != null && Lokis().Contains(device.Serial)));
-                phone.Show();
-                phone.Do("tap menu");
-                Assert.Contains("image: icon_update.png", phone.Do("tap Settings"));
+            // On a Turkish phone, whose lower case of "I" is a dotless "ı".
+            var culture = CultureInfo.DefaultThreadCurrentCulture;
+            CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("tr-TR");
+            try {
+                using (var device = Thermometer("00000000A006", "home:secret"))
+                using (var phone = Start()) {
+                    Assert.True(Until(() => Settings.UserID != null && Lokis().Contains(device.Serial)));
+                    phone.Show();
+                    phone.Do("tap menu");
+                    Assert.Contains("image: icon_update.png", phone.Do("tap Settings"));
+                }
+            } finally {
+                CultureInfo.DefaultThreadCurrentCulture = culture;
             }
         }
 
@@ -159,6 +167,15 @@ namespace Melderio.Tests
                 Assert.Contains("[alert] Update done", Wait(phone, "[alert]", 40));
                 Assert.Contains("label: 1.1;1.1;1.1", phone.Do("OK"));
                 Assert.Contains("label: Unknown", phone.Do("tap Linked users"));
+                var host = MelderioCloud.CloudHost;
+                MelderioCloud.CloudHost = "http://127.0.0.1:" + CloudFixture.FreePort();
+                try {
+                    phone.Do("tap Unlink");
+                    Assert.Contains("[alert] Error: " + AppResources.NetworkError, WaitFor(phone, "[alert]"));
+                } finally {
+                    MelderioCloud.CloudHost = host;
+                }
+                Assert.Contains("label: Unknown", phone.Do("OK"));
                 phone.Do("tap Unlink");
                 Assert.Empty(MelderioCloud.GetDevice(device.Serial).Result.Users);
             }
@@ -175,6 +192,26 @@ namespace Melderio.Tests
                 Assert.Contains("label: Offline", WaitFor(phone, "label: Offline"));
                 MelderioCloud.AddValues("00000000A072", new Dictionary<int, MelderioValue[]> { [0] = new[] { new MelderioValue { Timestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), ValueC = 20 } } }).Wait();
                 Assert.Contains("label: Online", WaitFor(phone, "label: Online"));
+            }
+        }
+
+        [Fact]
+        public void NowCookingShowsTheDeviceOfTheCookNotConnectedWhileTheCloudIsOffline()
+        {
+            User("00000000A014");
+            var session = MelderioCloud.NewSession("00000000A014").Result;
+            (session.Meat, session.Cut) = ("beef", "Brisket");
+            MelderioCloud.EditSession(session).Wait();
+            using (var phone = Start()) {
+                Assert.Contains("icon_error_red.png", WaitFor(phone, "icon_error_red.png"));
+                var host = MelderioCloud.CloudHost;
+                MelderioCloud.CloudHost = "http://127.0.0.1:" + CloudFixture.FreePort();
+                try {
+                    // The status is polled every 4 seconds.
+                    Assert.DoesNotContain("icon_check_circle_green.png", Wait(phone, "icon_check_circle_green.png", 9));
+                } finally {
+                    MelderioCloud.CloudHost = host;
+                }
             }
         }
 

@@ -44,10 +44,19 @@ namespace Melderio
             // after them goes back through BeginInvokeOnMainThread.
             Task.Factory.StartNew(async () =>
             {
-                // Version lookup
-                await Melderio.LookupDeviceVersion();
+                // A failed check keeps the last known result.
+                bool updateNeeded = Melderio.UpdateNeeded;
+                try
+                {
+                    // Version lookup
+                    await Melderio.LookupDeviceVersion();
 
-                bool updateNeeded = await Melderio.CheckUpdateNeeded();
+                    updateNeeded = await Melderio.CheckUpdateNeeded();
+                }
+                catch (Exception e)
+                {
+                    Log.WriteLine(String.Format("failed to check for update {0}", e.Message));
+                }
 
                 Device.BeginInvokeOnMainThread(async () =>
                 {

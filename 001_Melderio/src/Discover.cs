@@ -79,7 +79,7 @@ namespace Melderio
             var lines = result.Split(new string[] { "\r\n", "\n" }, StringSplitOptions.None);
             foreach (var line in lines) {
 
-                var name = line.ToLower().Trim();
+                var name = line.ToLowerInvariant().Trim();
 
                 if (name.StartsWith("location:", StringComparison.CurrentCulture)) {
                     var parts = line.Substring(9).Split('/')[2].Split(':');
@@ -162,16 +162,16 @@ namespace Melderio
         }
 
         /// <summary>
-        /// Receive loop for one UDP client; runs until the token is cancelled or _cts is cleared by
-        /// Stop. Errors are logged and the loop continues.
+        /// Receive loop for one UDP client; runs until its start's token is cancelled by Stop or by
+        /// the next Start, then closes the client. Errors are logged and the loop continues.
         /// </summary>
-        async void runReceiver(UdpClient client)
+        async void runReceiver(UdpClient client, CancellationToken token)
         {
-            while (_cts != null && !_cts.IsCancellationRequested)
+            while (!token.IsCancellationRequested)
             {
                 try {
                     var app = (App)Application.Current;
-                    var result = await client.ReceiveAsync().WithCancellation(_cts.Token);
+                    var result = await client.ReceiveAsync().WithCancellation(token);
                     var response = Encoding.UTF8.GetString(result.Buffer, 0, result.Buffer.Length);
 
                     var device = parseLocation(response);
@@ -181,7 +181,7 @@ namespace Melderio
                         var dev = Devices.FirstOrDefault(z => z.UUID == device.UUID);
                         if (dev == null) {
                             Log.WriteLine("[discover] Found device: " + device.UUID + " IP: " + device.IP);
-                            addDevice(device);
+                            await Device.InvokeOnMainThreadAsync(() => addDevice(device));
                             continue;
                         } else {
                             dev.IP = device.IP;
@@ -194,13 +194,15 @@ namespace Melderio
                     Log.WriteLine($"[discover] recv failed {e}");
                 }
             }
+            client.Dispose();
         }
 
-        void scheduleStart(int ms)
+        void scheduleStart(int ms, CancellationToken token)
         {
             Task.Factory.StartNew(async () => {
                 await Task.Delay(ms);
-                Start();
+                if (!token.IsCancellationRequested)
+                    Start();
             });
         }
 
@@ -230,7 +232,10 @@ namespace Melderio
 
             var app = (App)Application.Current;
             var localIP = app.WifiConfig.IP;
+            // A start after a failed one cancels it, so its receiver stops.
+            _cts?.Cancel();
             _cts = new CancellationTokenSource();
+            var token = _cts.Token;
 
             timer.Start();
             Task.Run(async () => {
@@ -257,18 +262,18 @@ namespace Melderio
                     // free port, and replies arrive on that same socket.
                     var client = new UdpClient(localEp) { Ttl = 5 };
 
-                    runReceiver(client);
+                    runReceiver(client, token);
 
-                    while (_cts != null && !_cts.IsCancellationRequested) {
+                    while (!token.IsCancellationRequested) {
                         if (app.WifiConfig.IsWifiEnabled) {
-                            await client.SendAsync(msearch, msearch.Length, multicastAddress, port).WithCancellation(_cts.Token);
+                            await client.SendAsync(msearch, msearch.Length, multicastAddress, port).WithCancellation(token);
                         }
                         var timeout = TIMEOUT;
                         if (Devices.FirstOrDefault(z => z.IP != null) == null && timer.ElapsedMilliseconds < INITIAL_FAST_TIMEOUT)
                         {
                             timeout = SHORT_TIMEOUT;
                         }
-                        await Task.Delay(timeout).WithCancellation(_cts.Token);
+                        await Task.Delay(timeout).WithCancellation(token);
                     }
                 } catch (OperationCanceledException) { // Need this so token cancel in Task.Delay doesn't go to the generic exception handler
                     // Cancellation is a normal stop, so no retry is scheduled.
@@ -279,8 +284,8 @@ namespace Melderio
                     Log.WriteLine($"[discover] failed {e.Message}");
                     Log.WriteLine("[discover] scheduling another start");
                     // Any other failure, such as a socket error, restarts discovery after one
-                    // second.
-                    scheduleStart(1000);
+                    // second unless Stop comes first.
+                    scheduleStart(1000, token);
                 }
             }, _cts.Token);
         }

@@ -28,6 +28,7 @@ namespace Melderio
         protected override void OnAppearing()
         {
             base.OnAppearing();
+            linkedUsersLayout.Children.Clear();
 
             // Loads users off the UI thread, because each name needs its own cloud call.
             Task.Factory.StartNew(async () =>
@@ -87,11 +88,18 @@ namespace Melderio
 
                             // The command uses the uid from this loop pass, so each button unlinks
                             // its own user. The row is removed only after the cloud call returns
-                            // without throwing.
+                            // without throwing; a failure is shown instead.
                             unlinkButton.Command = new Command(async () =>
                             {
-                                await MelderioCloud.UnlinkDevice(Melderio.SerialNumber, uid);
-                                linkedUsersLayout.Children.Remove(userLayout);
+                                try
+                                {
+                                    await MelderioCloud.UnlinkDevice(Melderio.SerialNumber, uid);
+                                    linkedUsersLayout.Children.Remove(userLayout);
+                                }
+                                catch (Exception)
+                                {
+                                    await DisplayAlert(AppResources.Error, AppResources.NetworkError, AppResources.OK);
+                                }
                             });
                         });
                     }

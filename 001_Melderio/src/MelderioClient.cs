@@ -169,7 +169,7 @@ namespace Melderio
 
 		public async Task UploadFirmware(byte[] bootloader_fw, byte[] main_fw, byte[] wifi_fw)
 		{
-			var fw_client = new Sockets.Plugin.TcpSocketClient();
+			using var fw_client = new Sockets.Plugin.TcpSocketClient();
 			// Uses the same host as the JSON-RPC endpoint but a different port.
 			await fw_client.ConnectAsync(Endpoint.Address.ToString(), FW_PORT);
 
@@ -194,9 +194,6 @@ namespace Melderio
 			// closes.
 			await fw_client.WriteStream.FlushAsync();
 			await fw_client.DisconnectAsync();
-			// Dispose is not reached if a connect or write throws, because there is no
-			// try/finally.
-			fw_client.Dispose();
 		}
 
 		public async Task<MelderioWifiNetwork[]> GetWifiSSIDs()

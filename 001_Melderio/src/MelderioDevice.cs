@@ -303,7 +303,7 @@ namespace Melderio
             if (dev != null)
             {
                 await dev.UpdateDeviceInfo();
-                return dev.LastContactOk;
+                return dev.DeviceInfo != null && dev.LastContactOk;
             }
             return false;
         }
@@ -507,6 +507,7 @@ namespace Melderio
 			}
 			if (app.ParkMode && app.ParkModeService.Devices.Count > 0)
 			{
+				dev = null;
 				if (null != app.User)
 				{
 					foreach (var melderio_id in app.User.Lokis)

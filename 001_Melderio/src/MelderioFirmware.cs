@@ -67,8 +67,8 @@ namespace Melderio
                 if (fw != null)
                 {
                     // The new version list is written before the images are downloaded. If a
-                    // download throws, the catch deletes it again, so the versions never claim
-                    // images that are not there.
+                    // download throws or comes back empty, the catch deletes it again, so the
+                    // versions never claim images that are not there.
                     File.WriteAllText(Path.Combine(documentsPath, "firmware.json"), JsonConvert.SerializeObject(fw));
                 }
                 else
@@ -81,9 +81,11 @@ namespace Melderio
                 if (savedFw == null || !savedFw.Bootloader.Equals(fw.Bootloader))
                 {
                     var bootloader = await MelderioCloud.DownloadBootloader(fw.Bootloader, null);
-                    // A null or empty download leaves any earlier image file in place.
+                    // A null or empty download counts as a failure, like a download that throws.
                     if (bootloader != null && bootloader.Length > 0) {
                         File.WriteAllBytes(Path.Combine(documentsPath, "bootloader.fw"), bootloader);
+                    } else {
+                        throw new InvalidDataException("empty bootloader.fw");
                     }
                 }
 
@@ -94,6 +96,10 @@ namespace Melderio
                     {
                         File.WriteAllBytes(Path.Combine(documentsPath, "main.fw"), main);
                     }
+                    else
+                    {
+                        throw new InvalidDataException("empty main.fw");
+                    }
                 }
 
                 if (savedFw == null || !savedFw.WiFi.Equals(fw.WiFi))
@@ -102,6 +108,10 @@ namespace Melderio
                     if (wifi != null && wifi.Length > 0)
                     {
                         File.WriteAllBytes(Path.Combine(documentsPath, "wifi.fw"), wifi);
+                    }
+                    else
+                    {
+                        throw new InvalidDataException("empty wifi.fw");
                     }
                 }
 

@@ -47,10 +47,15 @@ namespace Melderio
             {
                 Log.WriteLine($"stop park mode");
                 var app = Xamarin.Forms.Application.Current as App;
-                // Disconnect only when associated; the association is cleared either way.
+                // Disconnect only when associated; the association is cleared either way, unless
+                // park mode was switched on again meanwhile and its start work resets and scans.
                 if (bleDev.Associated)
                 {
                     await app.Ble.Disconnect(bleDev.Device);
+                }
+                if (Enabled)
+                {
+                    return;
                 }
                 await bleDev.Disassociate();
                 await app.Ble.StopScan();

@@ -60,8 +60,8 @@ namespace Melderio
 			var image = new Image
 			{
 				WidthRequest = 200,
-				Source = Device.OnPlatform(null,
-									"ios_settings_callout.jpg",
+				Source = Device.OnPlatform("ios_settings_callout.jpg",
+									null,
 									null),
 			};
 

@@ -519,7 +519,7 @@ namespace Melderio
 		private async Task getSSIDList()
 		{
 			var app = (App) Application.Current;
-			var device = app.Discover.Devices.First();
+			var device = app.Discover.Devices.FirstOrDefault();
 			// Skips the request if one is already running, for example after several
 			// DevicesChanged events or reload taps.
 			if( gettingSsids) { return;}

@@ -184,7 +184,8 @@ namespace Melderio.Droid {
 		{
 			new Task(() => {
 				int networkId = -1;
-				foreach (var config in wifiManager.ConfiguredNetworks) {
+				// The configured list is null while Wi-Fi is off.
+				foreach (var config in wifiManager.ConfiguredNetworks ?? new List<WifiConfiguration>()) {
 					// Configured SSIDs are quoted the same way, so the quotes are stripped before
 					// comparing.
 					if (config.Ssid.Substring(1, config.Ssid.Length-2).Equals(device.Ssid)) {
