@@ -250,6 +250,28 @@ namespace Melderio.Tests
         }
 
         [Fact]
+        public void DiagnosticReportThatFailsToSendCanBeSentAgain()
+        {
+            var user = SignedIn();
+            using (var phone = Started()) {
+                Open(phone, new DiagnosticPage("4712"));
+                phone.Do($"type {After(phone.Show(), "Description", "editor")} No readings");
+                var host = MelderioCloud.CloudHost;
+                MelderioCloud.CloudHost = "http://127.0.0.1:" + CloudFixture.FreePort();
+                try {
+                    phone.Do("tap Submit diagnostic");
+                    Assert.Contains("[alert] Error: Could not reach the server", WaitFor(phone, "[alert]"));
+                } finally {
+                    MelderioCloud.CloudHost = host;
+                }
+                phone.Do("OK");
+                phone.Do("tap Submit diagnostic");
+                Assert.Contains("label: Thank you! Your diagnostic report was sent.", WaitFor(phone, "Thank you"));
+            }
+            Assert.Equal("4712", (string)cloud.Server.Reports.Last(r => (string)r["uid"] == user.UID)["ticket"]);
+        }
+
+        [Fact]
         public void HelpRefusesATicketNumberTooShort()
         {
             SignedIn();
@@ -259,6 +281,19 @@ namespace Melderio.Tests
                 var screen = phone.Do("12");
                 Assert.Contains("== HomePage > HelpPage", screen);
                 Assert.Contains("[alert] Error: That ticket number is not valid.", screen);
+            }
+        }
+
+        [Fact]
+        public void HelpTicketPromptCancelledShowsNoError()
+        {
+            SignedIn();
+            using (var phone = Started()) {
+                Open(phone, new HelpPage());
+                phone.Do("tap Submit diagnostic");
+                var screen = phone.Do("Cancel");
+                Assert.Contains("== HomePage > HelpPage", screen);
+                Assert.DoesNotContain("[alert]", screen);
             }
         }
 

@@ -28,6 +28,19 @@ namespace Melderio.Tests
 
         static MelderioSensor Sensor(MelderioSession session, byte id) => MelderioCloud.GetValues(session.SessionID, false).Result.Single(s => s.ID == id);
 
+        /// <summary>Runs the command with the cloud unreachable; returns the screen once it shows an alert.</summary>
+        static string Offline(PhoneHost phone, string command)
+        {
+            var host = MelderioCloud.CloudHost;
+            MelderioCloud.CloudHost = "http://127.0.0.1:" + CloudFixture.FreePort();
+            try {
+                phone.Do(command);
+                return WaitFor(phone, "[alert]");
+            } finally {
+                MelderioCloud.CloudHost = host;
+            }
+        }
+
         [Fact]
         public void NowCookingShowsTheActiveSessionsProbesAndTheNotifications()
         {
@@ -86,6 +99,26 @@ namespace Melderio.Tests
         }
 
         [Fact]
+        public void StoppedCookStaysOpenWhenSavingOrDiscardingFailsOffline()
+        {
+            var session = Cook(Me, "Ann brisket", stop: false);
+            using (var phone = StartPrinting()) {
+                WaitFor(phone, "RED PROBE");
+                phone.Do("tap icon_stop.png");
+                phone.Do("type " + Number(WaitFor(phone, "Session finished"), "entry:") + " Sunday brisket");
+                Assert.Contains("[alert] Error: Could not reach the server", Offline(phone, "tap Save"));
+                phone.Do("OK");
+                phone.Do("tap Discard");
+                Assert.Contains("[alert] Error: Could not reach the server", Offline(phone, "Delete"));
+                Assert.Contains("== HomePage > SessionEditPage", phone.Do("OK"));
+                phone.Do("tap Save");
+                Assert.Contains("FeedsTabbedPage", WaitFor(phone, "FeedsTabbedPage"));
+                Eventually("Sunday brisket", () => CloudSession(session.SessionID).Title);
+                Assert.False(Crashed());
+            }
+        }
+
+        [Fact]
         public void QuickstartAlertsWithoutAThermometerAndStartsOnOne()
         {
             MelderioCloud.LinkDevice("00000000C014", Me.UID).Wait();
@@ -118,6 +151,44 @@ namespace Melderio.Tests
                 var session = Active(Me);
                 Assert.Equal("Bob's brisket", session.Recipe.Title);
                 Assert.Equal((93, 100), (Sensor(session, 0).GoalC, Math.Round(Sensor(session, 1).UnderAlertC)));
+            }
+        }
+
+        [Fact]
+        public void StartFailingOfflineAlertsAndCanBeTriedAgain()
+        {
+            MelderioCloud.NewRecipe(new MelderioRecipe { Title = "Bob's offline brisket", Meat = "beef", Cut = "Brisket", MinCookingTemp = 107, MaxCookingTemp = 121, FinalTemp = 93, Public = true }, User("Bob Grill")).Wait();
+            using (var phone = StartPrinting()) {
+                WaitFor(phone, "beef_menu.png");
+                phone.Do("tap beef_menu.png");
+                phone.Do("tap Brisket");
+                Assert.Contains("[alert] Error: Could not reach the server", Offline(phone, "tap START SESSION"));
+                Assert.Contains("button: START SESSION\n", phone.Do("OK"));
+                phone.Do("tap RECIPES");
+                TapOn(phone, "Bob's offline brisket");
+                Assert.Contains("[alert] Error: Could not reach the server", Offline(phone, "tap START SESSION"));
+                phone.Do("OK");
+                phone.Do("tap START SESSION");
+                Assert.Contains("label: BOB'S OFFLINE BRISKET", WaitFor(phone, "NowCookingPage"));
+                Assert.False(Crashed());
+            }
+        }
+
+        [Fact]
+        public void CookFromARecipeOfACutThisAppDoesNotKnow()
+        {
+            MelderioCloud.NewRecipe(new MelderioRecipe { Title = "Bob's ostrich", Meat = "ostrich", Cut = "Neck", MinCookingTemp = 107, MaxCookingTemp = 121, FinalTemp = 93, Public = true }, User("Bob Grill")).Wait();
+            using (var phone = Start()) {
+                WaitFor(phone, "MeatPickerPage");
+                phone.Do("tap menu");
+                phone.Do("tap The feed");
+                phone.Do("tap More");
+                phone.Do("Search");
+                phone.Do("type Search ostrich");
+                TapOn(phone, "Bob's ostrich");
+                phone.Do("tap START SESSION");
+                Assert.Contains("label: BOB'S OSTRICH", WaitFor(phone, "NowCookingPage"));
+                Assert.Equal(("ostrich", "Neck"), (Active(Me).Meat, Active(Me).Cut));
             }
         }
 

@@ -136,6 +136,13 @@ namespace Melderio
                 // Marks a new session so the flow ends on the now-cooking page rather than popping
                 // back.
                 Request.PickForNewSession = Request.Session != null;
+                if (session == null)
+                {
+                    startButton.IsEnabled = true;
+                    startButton.Text = AppResources.StartSession.ToUpperInvariant();
+                    await DisplayAlert(AppResources.Error, AppResources.NetworkError, AppResources.OK);
+                    return;
+                }
             }
             else
             {
@@ -162,8 +169,6 @@ namespace Melderio
                 }
             }
 
-            // Assumes Request.Session is set; if StartNew returned null this throws inside an
-            // async void handler.
             Request.Session.Title = cut.Name;
             Request.Session.Meat = meat.Name;
             Request.Session.Cut = cut.Name;

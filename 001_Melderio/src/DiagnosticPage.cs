@@ -147,15 +147,18 @@ namespace Melderio
                                     sessionProbeString[i] = $"{probe.Title} Main {mainString} Air {airString} Last Time Updated {timeString}";
                                 }
                             }
-                            // Anything thrown while gathering data or sending is only logged.
+                            // Anything thrown while gathering data or sending brings the form
+                            // back with an error, so the report can be sent again.
                             await MelderioCloud.DiagnosticReport(ticketNumber, nameEntry.Text, emailEntry.Text, app.User?.UID, descriptionEntry.Text, melderioIDs, log, app.WifiConfig.SSIDs.ToArray(), app.Ble.State.ToString(), devices, deviceInfoString, appVersionString, sessionInfoString, sessionProbeString);
                         }
                         catch (Exception e)
                         {
                             Log.WriteLine($"failed to submit diagnostic {e.Message}");
+                            submittingIndicator.IsVisible = false;
+                            submitButton.IsVisible = true;
+                            await DisplayAlert(AppResources.Error, AppResources.NetworkError, AppResources.OK);
+                            return;
                         }
-                        // The form is hidden and the submitted message shown even when sending
-                        // failed, since the catch falls through to here.
                         submittingIndicator.IsVisible = false;
                         descriptionLabel.IsVisible = false;
                         descriptionEntry.IsVisible = false;

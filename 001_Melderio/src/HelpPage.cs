@@ -52,9 +52,12 @@ namespace Melderio
             };
             submit.Command = new Command(async () =>
             {
-                // The prompt result's Text is read directly below, so the check relies on it being
-                // non-null when the dialog closes.
+                // Cancel closes the prompt with nothing to check.
                 var ticket = await UserDialogs.Instance.PromptAsync(AppResources.EnterSupportTicketNumber, null, null, null, AppResources.TicketNumber, Acr.UserDialogs.InputType.Default);
+                if (!ticket.Ok)
+                {
+                    return;
+                }
                 int i = 0;
                 // A ticket must be at least three characters and parse as an int, so "12", "abc"
                 // and values beyond int range are rejected. Leading zeros and a leading sign still

@@ -281,7 +281,10 @@ namespace Melderio
                                 {
                                     imageLayout.Children.Add(imageLoadingIndicator);
                                 }
-                                await Session.AddPicture(path);
+                                if (await Session.AddPicture(path) == null)
+                                {
+                                    imageLayout.Children.Remove(imageLoadingIndicator);
+                                }
                                 // The local file is deleted only after AddPicture completes; if it
                                 // throws, the file is left in place and the error is only logged.
                                 File.Delete(path);

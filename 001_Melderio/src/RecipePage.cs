@@ -130,7 +130,7 @@ namespace Melderio
                 // 93.33 and 121.11.
                 var LowAlertTemp = recipeSetupLayout.CookingTemp - 13.8889;
                 var HighAlertTemp = recipeSetupLayout.CookingTemp + 13.8889;
-                MelderioSensor[] Sensors = MelderioSensor.SensorTemplate(GoalTemp, LowAlertTemp, HighAlertTemp, cut.StallAlert);
+                MelderioSensor[] Sensors = MelderioSensor.SensorTemplate(GoalTemp, LowAlertTemp, HighAlertTemp, cut != null && cut.StallAlert);
                 //disable start button
                 startButton.IsEnabled = false;
                 startButton.Text = AppResources.StartingSession;
@@ -153,6 +153,13 @@ namespace Melderio
                     // This flag records whether StartNew returned a session. It later decides
                     // between navigating to the now-cooking page and popping back.
                     Request.PickForNewSession = Request.Session != null;
+                    if (session == null)
+                    {
+                        startButton.IsEnabled = true;
+                        startButton.Text = AppResources.StartSession.ToUpperInvariant();
+                        await DisplayAlert(AppResources.Error, AppResources.NetworkError, AppResources.OK);
+                        return;
+                    }
                 }
                 else
                 {
@@ -177,13 +184,13 @@ namespace Melderio
                         }
                     }
                 }
-                // This step runs for both a new and an existing session. If StartNew returned
-                // null, Request.Session is null at this point.
+                // This step runs for both a new and an existing session.
                 Request.Session.Title = Recipe.Title;
                 // The meat and cut are resolved once, from the recipe as it was when the page was
-                // built, not from any later edit.
-                Request.Session.Meat = meat.Name;
-                Request.Session.Cut = cut.Name;
+                // built, not from any later edit; names this app does not know are kept as the
+                // recipe gives them.
+                Request.Session.Meat = meat?.Name ?? Recipe.Meat;
+                Request.Session.Cut = cut?.Name ?? Recipe.Cut;
                 Request.Session.Weight = recipeSetupLayout.Weight;
                 Request.Session.Recipe = Recipe;
                 // A session is public only when a user is signed in and has public-by-default set.

@@ -164,7 +164,8 @@ namespace Melderio
                                 if (!imageLayout.Children.Contains(imageLoadingIndicator))
                                     imageLayout.Children.Add(imageLoadingIndicator);
 
-                                await Session.AddPicture(file);
+                                if (await Session.AddPicture(file) == null)
+                                    imageLayout.Children.Remove(imageLoadingIndicator);
                                 // The local file is deleted once AddPicture finishes; if it
                                 // throws, the catch skips the delete and the file stays.
                                 File.Delete(file);
@@ -239,13 +240,14 @@ namespace Melderio
                 Value = Session.Public
             };
 
-            // Disabled at once to block a second tap while the cloud calls run; it is not
-            // re-enabled, because the page navigates away at the end.
+            // Disabled at once to block a second tap while the cloud calls run; it is enabled
+            // again only when a call fails and the page stays open.
             saveButton.Clicked += async (sender, e) => {
                 saveButton.IsEnabled = false;
 
                 // If creating the session fails here, the sensor and session edits below run with
-                // a null id; their failures are only logged.
+                // a null id; sensor failures are only logged, a failed session edit keeps the page
+                // open.
                 if (Session.SessionID == null)
                     await saveSession();
 
@@ -276,6 +278,9 @@ namespace Melderio
                     await MelderioCloud.EditSession(Session);
                 } catch (Exception ex) {
                     Log.WriteLine($"Edit session failed {ex}");
+                    saveButton.IsEnabled = true;
+                    await DisplayAlert(AppResources.Error, AppResources.NetworkError, AppResources.OK);
+                    return;
                 }
 
                 // A finished session goes to the feeds page instead of returning to the page that
@@ -302,7 +307,13 @@ namespace Melderio
                 // The session is deleted only when the user picks Delete; cancelling or dismissing
                 // returns null.
                 if (result != null && result.Equals(AppResources.Delete)) {
-                    await MelderioCloud.DeleteSession(Session.SessionID);
+                    try {
+                        await MelderioCloud.DeleteSession(Session.SessionID);
+                    } catch (Exception ex) {
+                        Log.WriteLine($"Delete session failed {ex}");
+                        await DisplayAlert(AppResources.Error, AppResources.NetworkError, AppResources.OK);
+                        return;
+                    }
 
                     await Navigation.PopAsync();
                 }
