@@ -72,6 +72,18 @@ namespace Melderio.Tests
             Assert.Equal(expected, actual());
         }
 
+        /// <summary>Runs the step with the cloud unreachable (a closed loopback port).</summary>
+        protected static void Offline(Action step)
+        {
+            var host = MelderioCloud.CloudHost;
+            MelderioCloud.CloudHost = "http://127.0.0.1:" + CloudFixture.FreePort();
+            try {
+                step();
+            } finally {
+                MelderioCloud.CloudHost = host;
+            }
+        }
+
         protected static string Photo()
         {
             var path = Path.GetTempFileName();
@@ -130,6 +142,10 @@ namespace Melderio.Tests
                 Assert.Contains("label: Bob cook 7", WaitFor(phone, "Bob cook 7"));
                 phone.Do("doubletap Bob cook 7");
                 Assert.True(Until(() => CloudSession(newest.SessionID).Likes.Contains(Me.UID)));
+                Cook(bob, "Bob cook 8");
+                phone.Do("tap More");
+                phone.Do("Refresh");
+                Assert.Contains("label: Bob cook 8", WaitFor(phone, "Bob cook 8"));
 
                 phone.Do("tap You");
                 screen = WaitFor(phone, "Ann brisket");
@@ -151,12 +167,24 @@ namespace Melderio.Tests
                 Assert.Contains("LikesPage", WaitFor(phone, "Ann Cook"));
                 phone.Do("back");
 
+                Offline(() => {
+                    phone.Do("tap More");
+                    Assert.Contains(AppResources.NetworkError, phone.Do("Make private"));
+                });
+                phone.Do("OK");
+                Assert.False(Crashed());
                 phone.Do("tap More");
                 phone.Do("Make private");
                 Assert.True(Until(() => !CloudSession(session.SessionID).Public));
                 phone.Do("tap More");
                 phone.Do("Share");
                 Assert.True(Saw(l => l.StartsWith("[share] Ann brisket:") && l.EndsWith(session.SessionID)));
+                Offline(() => {
+                    phone.Do("tap More");
+                    phone.Do("Delete");
+                    Assert.Contains(AppResources.NetworkError, phone.Do("Delete"));
+                });
+                phone.Do("OK");
                 phone.Do("tap More");
                 phone.Do("Delete");
                 phone.Do("Delete");
@@ -171,7 +199,7 @@ namespace Melderio.Tests
             var bob = User("Bob Grill");
             var session = Cook(bob, "Bob brisket");
             MelderioCloud.FollowUser(Me, bob).Wait();
-            using (var phone = Start()) {
+            using (var phone = StartPrinting()) {
                 OpenFeed(phone, "Following", "Add comment");
                 TapOn(phone, "Add comment");
                 phone.Do("type \"Add a comment...\" ");
@@ -180,6 +208,12 @@ namespace Melderio.Tests
                 Assert.Contains("label: Nice bark", WaitFor(phone, "Nice bark"));
                 Assert.Equal("Nice bark", CloudSession(session.SessionID).Comments.Single().Comment);
                 phone.Do("tap Nice bark");
+                Offline(() => {
+                    phone.Do("tap icon_delete.png");
+                    Assert.Contains(AppResources.NetworkError, phone.Do("Delete"));
+                });
+                Assert.Contains("label: Nice bark", phone.Do("OK"));
+                Assert.False(Crashed());
                 phone.Do("tap icon_delete.png");
                 phone.Do("Delete");
                 Assert.True(Until(() => !phone.Show().Contains("Nice bark") && CloudSession(session.SessionID).Comments.Length == 0));

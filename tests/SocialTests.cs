@@ -49,6 +49,8 @@ namespace Melderio.Tests
                 var screen = phone.Do("tap Refresh");
                 phone.Do("type " + Number(screen, "entry: Recipe title") + " Ann's brisket");
                 phone.Do("type " + Number(screen, "entry: Source") + " Grandma's notebook");
+                Offline(() => Assert.Contains("[alert]", phone.Do("tap Save")));
+                phone.Do("Cancel");
                 phone.Do("tap icon_add_picture.png");
                 phone.Do("Select from gallery");
                 phone.Do(Photo());
@@ -97,6 +99,11 @@ namespace Melderio.Tests
             MelderioCloud.FollowUser(bob, Me).Wait();
             using (var phone = Start()) {
                 Menu(phone, "Profile");
+                Offline(() => {
+                    phone.Do("tap menu");
+                    phone.Do("tap Profile");
+                    Assert.Contains("label: None found", WaitFor(phone, "None found"));
+                });
                 TapOn(phone, "FOLLOWERS");
                 TapOn(phone, "Bob Grill");
                 TapOn(phone, "button: FOLLOW");
@@ -111,6 +118,8 @@ namespace Melderio.Tests
                 phone.Do("Select from gallery");
                 phone.Do(Photo());
                 phone.Do("type \"City, country\" Austin");
+                Offline(() => Assert.Contains(AppResources.NetworkError, phone.Do("tap Save")));
+                Assert.Contains("EditProfilePage", phone.Do("OK"));
                 phone.Do("tap Save");
                 Assert.Contains("ProfilePage", WaitFor(phone, "label: Austin"));
                 var me = MelderioCloud.GetUser(Me.UID, false).Result;
@@ -172,6 +181,13 @@ namespace Melderio.Tests
                 phone.Do("tap Save");
                 Assert.Contains("label: Ann's best brisket", WaitFor(phone, "== HomePage > RecipePage"));
                 Eventually("Ann's best brisket", () => CloudRecipe(recipe.ID).Title);
+                phone.Do("back");
+                phone.Do("tap icon_add_picture.png");
+                phone.Do("Select from gallery");
+                phone.Do(Photo());
+                Assert.True(Until(() => CloudRecipe(recipe.ID).Pictures.Length == 2));
+                var added = CloudRecipe(recipe.ID).Pictures[1];
+                Assert.Contains("image: " + added, WaitFor(phone, added));
             }
         }
 

@@ -61,11 +61,22 @@ namespace Melderio
                 // because the tap handler can clear it while the sheet is open.
                 if (action != null && action.Equals(AppResources.Delete) && selectedComment != null)
                 {
-                    await Session.DeleteComment(selectedComment.Comment.CommentID);
+                    // The id is read before the await, as the tap handler can clear selectedComment
+                    // while the request runs; a failed request leaves the row and tells the user.
+                    var cid = selectedComment.Comment.CommentID;
+                    try
+                    {
+                        await Session.DeleteComment(cid);
+                    }
+                    catch (Exception)
+                    {
+                        await DisplayAlert(AppResources.Error, AppResources.NetworkError, AppResources.OK);
+                        return;
+                    }
 
                     // The row is found by CommentID rather than by reference so the list entry and
                     // the on-screen child are removed together.
-                    var e = comments.Find(c => c.Comment.CommentID.Equals(selectedComment.Comment.CommentID));
+                    var e = comments.Find(c => c.Comment.CommentID.Equals(cid));
                     comments.Remove(e);
                     commentsList.Children.Remove(e);
                     selectedComment = null;

@@ -131,10 +131,11 @@ namespace Melderio
                 }
             };
 
-            // Fields are copied onto the live user before the cloud call, so a failed save still
-            // leaves the edits in memory.
+            // Fields are copied onto the live user before the cloud call; a failed save puts the
+            // old values back, tells the user and leaves the page open for another try.
             saveButton.Clicked += async (sender, e) => {
                 saveButton.IsEnabled = false;
+                var old = (app.User.Name, app.User.Location, app.User.Bio, app.User.Email);
                 try
                 {
                     app.User.Name = nameEntry.Text;
@@ -147,9 +148,13 @@ namespace Melderio
                 catch (Exception ex)
                 {
                     Log.WriteLine(string.Format("Save Profile failed {0}", ex.Message));
+                    (app.User.Name, app.User.Location, app.User.Bio, app.User.Email) = old;
+                    await DisplayAlert(AppResources.Error, AppResources.NetworkError, AppResources.OK);
+                    saveButton.IsEnabled = true;
+                    return;
                 }
-                // The page closes whether or not the save succeeded; the button stays disabled
-                // until then to block double submits.
+                // The page closes once the save succeeded; the button stays disabled until then
+                // to block double submits.
                 await this.Navigation.PopAsync();
             };
 

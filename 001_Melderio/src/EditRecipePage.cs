@@ -85,9 +85,8 @@ namespace Melderio
 
             if (recipe != null)
             {
-                // Unhooks the handler from the current instance, because on a first save the
-                // NewRecipe call below replaces recipe with the object it returns, and only that
-                // object is hooked again.
+                // Unhooks the handler from the current instance; the edit branch below hooks it
+                // again, and a first save hooks the object NewRecipe returns.
                 recipe.RecipeChanged -= recipeUpdated;
             }
 
@@ -125,15 +124,19 @@ namespace Melderio
                 }
                 else
                 {
+                    recipe.RecipeChanged += recipeUpdated;
                     await MelderioCloud.EditRecipe(recipe, app.User);
                 }
             }
             catch (Exception ex)
             {
-                // Any cloud failure is logged and reported as false, leaving the page open; on a
-                // first save recipe already points at the unsaved new instance, so a retry goes
-                // through the edit branch.
+                // Any cloud failure is logged and reported as false, leaving the page open; a
+                // failed first save drops the unsaved new instance, so a retry creates it again.
                 Log.WriteLine($"new/edit recipe failed {ex.Message}");
+                if (_new != null)
+                {
+                    recipe = null;
+                }
                 return false;
             }
             return true;

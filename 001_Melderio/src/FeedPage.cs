@@ -89,14 +89,15 @@ namespace Melderio
                     else if (answer.Equals(AppResources.Refresh))
                     {
                         clearCache();
-                        loadSessions(false);
+                        loadSessions(true);
                     }
 
                 })
             });
 
 
-            MessagingCenter.Subscribe<App, MelderioSession>(Application.Current, "SessionDeleted", (arg1, session) =>
+            // Keyed to this page, so a closed page is not kept alive by the subscription.
+            MessagingCenter.Subscribe<App, MelderioSession>(this, "SessionDeleted", (arg1, session) =>
             {
 
                 Device.BeginInvokeOnMainThread(() =>

@@ -63,8 +63,8 @@ namespace Melderio
             };
 
 
-            // The white background is set once here; notificationChanged switches it to light gray
-            // for read notifications.
+            // The background starts white; notificationChanged sets light gray for read
+            // notifications and white for unread ones.
             BackgroundColor = Color.White;
             HorizontalOptions = LayoutOptions.FillAndExpand;
             Orientation = StackOrientation.Horizontal;
@@ -101,8 +101,7 @@ namespace Melderio
                 // MINS AGO".
                 timeLabel.Text = DateUtil.FriendlyDate(Notification.Date).ToUpper();
 
-                if (Notification.Read)
-                    BackgroundColor = Color.LightGray;
+                BackgroundColor = Notification.Read ? Color.LightGray : Color.White;
 
                 // The notification's own icon replaces the default alarm icon set in the
                 // constructor.

@@ -606,10 +606,14 @@ namespace Melderio {
 					Log.WriteLine($"failed to get user {e.Message}");
 				}
 
-				// Sessions load before recipes; the grid is built once both finish, and the
-				// spinner hides then.
-				await populateRecentCooksImages();
-				await populateRecentRecipeImages();
+				// Sessions load before recipes; the grid is built once both finish or one fails,
+				// with what was found, and the spinner hides then.
+				try {
+					await populateRecentCooksImages();
+					await populateRecentRecipeImages();
+				} catch (Exception e) {
+					Log.WriteLine($"failed to get pictures {e.Message}");
+				}
 
                 Device.BeginInvokeOnMainThread (() => {
     				loadingIndicator.IsVisible = false;

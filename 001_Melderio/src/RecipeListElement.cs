@@ -209,12 +209,17 @@ namespace Melderio
 			firstPicture.IsVisible = false;
 
 			// The lookup runs off the UI thread and nothing awaits it; if the user is not found,
-			// the like and comment buttons stay hidden.
+			// the like and comment buttons stay hidden, and a card given another recipe meanwhile
+			// ignores it.
+			var shown = Recipe;
 			if (Recipe.UserID != null) {Task.Factory.StartNew(async () => {
-					var user = await MelderioCloud.GetUser(Recipe.UserID, true);
+					var user = await MelderioCloud.GetUser(shown.UserID, true);
 					if (user != null) {
 						// View properties must be set on the main thread.
 						Device.BeginInvokeOnMainThread(() => {       
+							if (shown != Recipe) {
+								return;
+							}
 							if (!string.IsNullOrEmpty (user.Name)) {
 								userNameLabel.Text = user.Name;
 								userNameLabel.IsVisible = true;

@@ -95,8 +95,9 @@ namespace Melderio
             }
 
             // Deletions can come from any App sender. List changes run on the main thread because
-            // they touch the layout.
-            MessagingCenter.Subscribe<App, MelderioRecipe>(currentApp, "RecipeDeleted", (arg1, recipe) => {
+            // they touch the layout. The subscription is keyed to this page, so a closed page is
+            // not kept alive by it.
+            MessagingCenter.Subscribe<App, MelderioRecipe>(this, "RecipeDeleted", (arg1, recipe) => {
                 Device.BeginInvokeOnMainThread(()=>{
                     Log.WriteLine("removing recipe " + recipe.ID);
                     var c = recipes.Find((RecipeListElement obj)=>{return obj.Recipe.ID.Equals(recipe.ID);});
@@ -180,7 +181,7 @@ namespace Melderio
                     Boolean popular = Title.Equals(AppResources.PopularText);
                     // When the request names a user, that user's recipes are listed in place of
                     // the signed-in user's.
-                    String uid = currentApp.User.UID;
+                    String uid = currentApp.User?.UID;
                     int refreshFeedSeconds = 30;
                     if (User != null)
                     {

@@ -62,9 +62,8 @@ namespace Melderio
 
         void doSearch(string search_str)
         {
-            // Cancels the previous search token before a new search starts. Cancellation only
-            // stops a task that has not started yet; a search already running keeps adding its
-            // rows.
+            // Cancels the previous search token before a new search starts. A task that has not
+            // started yet does not run; one already running adds nothing more to the list.
             if (cancelSearch != null) {
                 Log.WriteLine("[search] Stopping");
                 cancelSearch.Token.ThrowIfCancellationRequested();
@@ -82,9 +81,11 @@ namespace Melderio
             if (string.IsNullOrWhiteSpace(search_str))
                 return;
 
+            // Cancel runs on the main thread, so a row checked there never joins a newer search.
+            var token = cancelSearch.Token;
             Task.Factory.StartNew(async () => {
                 try {
-                    Device.BeginInvokeOnMainThread(() => { searchResultsLayout.Children.Add(loadingIndicator); });
+                    Device.BeginInvokeOnMainThread(() => { if (!token.IsCancellationRequested) searchResultsLayout.Children.Add(loadingIndicator); });
                     var rets = await MelderioCloud.Search(Settings.UserID, search_str, users, recipes);
                     var app = (App)Application.Current;
 
@@ -105,25 +106,27 @@ namespace Melderio
                             var user = await MelderioCloud.GetUser(ret.User.UID, true);
 
                             Device.BeginInvokeOnMainThread(() => {
-                                searchResultsLayout.Children.Add(new UserRow(user));
+                                if (!token.IsCancellationRequested)
+                                    searchResultsLayout.Children.Add(new UserRow(user));
                             });
                         }
 
                         if (ret.Recipe != null && !string.IsNullOrWhiteSpace(ret.Recipe.Title)) {
                             Device.BeginInvokeOnMainThread(() => {
-                                searchResultsLayout.Children.Add(new RecipeRow(ret.Recipe));
+                                if (!token.IsCancellationRequested)
+                                    searchResultsLayout.Children.Add(new RecipeRow(ret.Recipe));
                             });
                         }
                     }
 
                     // On an exception this line is skipped, so the loading indicator stays until
                     // the next search clears the list.
-                    Device.BeginInvokeOnMainThread(() => { searchResultsLayout.Children.Remove(loadingIndicator); });
+                    Device.BeginInvokeOnMainThread(() => { if (!token.IsCancellationRequested) searchResultsLayout.Children.Remove(loadingIndicator); });
 
                 } catch (Exception e) {
                     Log.WriteLine($"Search Failed {e.Message}");
                 }
-            }, cancelSearch.Token);
+            }, token);
         }
     }
 }

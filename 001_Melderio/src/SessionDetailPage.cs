@@ -77,7 +77,8 @@ namespace Melderio
 
             // The page subscribes to its session's change events so pictures that finish
             // uploading, or are removed, show up without reopening the page. Only the "Pictures"
-            // property is acted on, in sessionUpdated.
+            // property is acted on, in sessionUpdated. OnDisappearing unsubscribes, so a closed
+            // page is not kept alive by its session, and OnAppearing subscribes again.
             Session.SessionChanged += sessionUpdated;
 
             profileImage = new ProfileBubble()
@@ -395,6 +396,9 @@ namespace Melderio
         {
             base.OnAppearing();
 
+            Session.SessionChanged -= sessionUpdated;
+            Session.SessionChanged += sessionUpdated;
+
             // Registered users are fetched only once. If they are missing, the fetch runs off the
             // UI thread and the header is updated back on the main thread. Otherwise the header is
             // filled at once from the users already loaded.
@@ -436,6 +440,12 @@ namespace Melderio
             // Notes are read again here because the edit page may have changed them while this
             // page was hidden.
             notesLabel.Text = (Session.Notes != null) ? Session.Notes : "";
+        }
+
+        protected override void OnDisappearing()
+        {
+            base.OnDisappearing();
+            Session.SessionChanged -= sessionUpdated;
         }
 
         void ProbeDetail_GraphTouchesEnded()
@@ -488,10 +498,18 @@ namespace Melderio
                 if (Session != null)
                 {
                     // The flag is flipped locally first and then the whole session is sent to the
-                    // cloud.
+                    // cloud; a failed call flips it back and tells the user.
                     Session.Public = !Session.Public;
 
-                    await MelderioCloud.EditSession(Session);
+                    try
+                    {
+                        await MelderioCloud.EditSession(Session);
+                    }
+                    catch (Exception)
+                    {
+                        Session.Public = !Session.Public;
+                        await DisplayAlert(AppResources.Error, AppResources.NetworkError, AppResources.OK);
+                    }
                 }
             }
             else if (action.Equals(AppResources.Share))
@@ -519,17 +537,18 @@ namespace Melderio
 
                     if (action != null && action.Equals(AppResources.Delete))
                     {
-                        // The deletion message is sent before the cloud call, so listeners drop
-                        // the session from their lists even if the delete then throws. In that
-                        // case the error is only logged and the page stays open.
-                        MessagingCenter.Send((App)Application.Current, "SessionDeleted", Session);
+                        // The deletion message is sent after the cloud call, so listeners keep
+                        // the session in their lists if the delete throws. In that case the user
+                        // is told and the page stays open.
                         await MelderioCloud.DeleteSession(Session.SessionID);
+                        MessagingCenter.Send((App)Application.Current, "SessionDeleted", Session);
                         await Navigation.PopAsync();
                     }
                 }
                 catch (Exception e)
                 {
                     Log.WriteLine($"failed to delete session {e.Message}");
+                    await DisplayAlert(AppResources.Error, AppResources.NetworkError, AppResources.OK);
                 }
             }
         }

@@ -311,16 +311,25 @@ namespace Melderio
                 graph.IsVisible = true;
 
                 // Loading values runs off the UI thread; the probe is set and the event raised on
-                // the main thread because graph is a view.
+                // the main thread because graph is a view. The session is held, so a card given
+                // another session meanwhile does not draw this one's values.
+                var s = Session;
                 Task.Factory.StartNew(async () =>
                 {
-                    await Session.GetValues(true);
+                    try
+                    {
+                        await s.GetValues(true);
+                    }
+                    catch (Exception e)
+                    {
+                        Log.WriteLine($"failed to get values {e.Message}");
+                    }
 
                     Device.BeginInvokeOnMainThread(async () =>
                     {
                         // With no probes the graph stays empty, but FinishedLoading is still
                         // raised so the caller is not left waiting.
-                        if ((Session?.Probes != null) && (Session.Probes.Count > 0))
+                        if (s == Session && (Session?.Probes != null) && (Session.Probes.Count > 0))
                         {
                             graph.Probe = Session.Probes[0];
                         }
@@ -435,10 +444,12 @@ namespace Melderio
             // not been resolved yet; the header is then filled on the main thread.
             if (Session?.Users != null && Session?.RegisteredUsers == null)
             {
+                // A card given another session meanwhile is left to that session's own lookup.
+                var s = Session;
                 Task.Factory.StartNew(async () =>
                 {
-                    await Session?.PopulateRegisteredUsers();
-                    Device.BeginInvokeOnMainThread(updateUsers);
+                    await s.PopulateRegisteredUsers();
+                    Device.BeginInvokeOnMainThread(() => { if (s == Session) updateUsers(); });
                 });
             }
             else
