@@ -215,17 +215,13 @@ namespace Melderio.Tests
         [Fact]
         public void UnitsArePickedWhileNoUserIsLoaded()
         {
-            var host = MelderioCloud.CloudHost;
-            MelderioCloud.CloudHost = "http://127.0.0.1:" + CloudFixture.FreePort();
-            try {
+            Offline(() => {
                 using (var phone = Start()) {
                     Open(phone, new SettingsPage());
                     phone.Do("tap Imperial");
                     Assert.Contains("label: Metric", phone.Do("Metric"));
                 }
-            } finally {
-                MelderioCloud.CloudHost = host;
-            }
+            });
         }
 
         // Help and diagnostics
@@ -272,14 +268,10 @@ namespace Melderio.Tests
             using (var phone = Started()) {
                 Open(phone, new DiagnosticPage("4712"));
                 phone.Do($"type {After(phone.Show(), "Description", "editor")} No readings");
-                var host = MelderioCloud.CloudHost;
-                MelderioCloud.CloudHost = "http://127.0.0.1:" + CloudFixture.FreePort();
-                try {
+                Offline(() => {
                     phone.Do("tap Submit diagnostic");
                     Assert.Contains("[alert] Error: Could not reach the server", WaitFor(phone, "[alert]"));
-                } finally {
-                    MelderioCloud.CloudHost = host;
-                }
+                });
                 phone.Do("OK");
                 phone.Do("tap Submit diagnostic");
                 Assert.Contains("label: Thank you! Your diagnostic report was sent.", WaitFor(phone, "Thank you"));
@@ -288,20 +280,7 @@ namespace Melderio.Tests
         }
 
         [Fact]
-        public void HelpRefusesATicketNumberTooShort()
-        {
-            SignedIn();
-            using (var phone = Started()) {
-                Open(phone, new HelpPage());
-                phone.Do("tap Submit diagnostic");
-                var screen = phone.Do("12");
-                Assert.Contains("== HomePage > HelpPage", screen);
-                Assert.Contains("[alert] Error: That ticket number is not valid.", screen);
-            }
-        }
-
-        [Fact]
-        public void HelpTicketPromptCancelledShowsNoError()
+        public void HelpRefusesATicketNumberTooShortAndACancelledPromptShowsNoError()
         {
             SignedIn();
             using (var phone = Started()) {
@@ -310,6 +289,10 @@ namespace Melderio.Tests
                 var screen = phone.Do("Cancel");
                 Assert.Contains("== HomePage > HelpPage", screen);
                 Assert.DoesNotContain("[alert]", screen);
+                phone.Do("tap Submit diagnostic");
+                screen = phone.Do("12");
+                Assert.Contains("== HomePage > HelpPage", screen);
+                Assert.Contains("[alert] Error: That ticket number is not valid.", screen);
             }
         }
 

@@ -31,14 +31,12 @@ namespace Melderio.Tests
         /// <summary>Runs the command with the cloud unreachable; returns the screen once it shows an alert.</summary>
         static string Offline(PhoneHost phone, string command)
         {
-            var host = MelderioCloud.CloudHost;
-            MelderioCloud.CloudHost = "http://127.0.0.1:" + CloudFixture.FreePort();
-            try {
+            string screen = null;
+            Offline(() => {
                 phone.Do(command);
-                return WaitFor(phone, "[alert]");
-            } finally {
-                MelderioCloud.CloudHost = host;
-            }
+                screen = WaitFor(phone, "[alert]");
+            });
+            return screen;
         }
 
         [Fact]

@@ -167,14 +167,10 @@ namespace Melderio.Tests
                 Assert.Contains("[alert] Update done", Wait(phone, "[alert]", 40));
                 Assert.Contains("label: 1.1;1.1;1.1", phone.Do("OK"));
                 Assert.Contains("label: Unknown", phone.Do("tap Linked users"));
-                var host = MelderioCloud.CloudHost;
-                MelderioCloud.CloudHost = "http://127.0.0.1:" + CloudFixture.FreePort();
-                try {
+                Offline(() => {
                     phone.Do("tap Unlink");
                     Assert.Contains("[alert] Error: " + AppResources.NetworkError, WaitFor(phone, "[alert]"));
-                } finally {
-                    MelderioCloud.CloudHost = host;
-                }
+                });
                 Assert.Contains("label: Unknown", phone.Do("OK"));
                 phone.Do("tap Unlink");
                 Assert.Empty(MelderioCloud.GetDevice(device.Serial).Result.Users);
@@ -204,14 +200,8 @@ namespace Melderio.Tests
             MelderioCloud.EditSession(session).Wait();
             using (var phone = Start()) {
                 Assert.Contains("icon_error_red.png", WaitFor(phone, "icon_error_red.png"));
-                var host = MelderioCloud.CloudHost;
-                MelderioCloud.CloudHost = "http://127.0.0.1:" + CloudFixture.FreePort();
-                try {
-                    // The status is polled every 4 seconds.
-                    Assert.DoesNotContain("icon_check_circle_green.png", Wait(phone, "icon_check_circle_green.png", 9));
-                } finally {
-                    MelderioCloud.CloudHost = host;
-                }
+                // The status is polled every 4 seconds.
+                Offline(() => Assert.DoesNotContain("icon_check_circle_green.png", Wait(phone, "icon_check_circle_green.png", 9)));
             }
         }
 

@@ -72,18 +72,6 @@ namespace Melderio.Tests
             Assert.Equal(expected, actual());
         }
 
-        /// <summary>Runs the step with the cloud unreachable (a closed loopback port).</summary>
-        protected static void Offline(Action step)
-        {
-            var host = MelderioCloud.CloudHost;
-            MelderioCloud.CloudHost = "http://127.0.0.1:" + CloudFixture.FreePort();
-            try {
-                step();
-            } finally {
-                MelderioCloud.CloudHost = host;
-            }
-        }
-
         protected static string Photo()
         {
             var path = Path.GetTempFileName();

@@ -1,5 +1,6 @@
 // Test helper: each test gets a fresh app data folder (MELDERIO_DATA) and starts the phone stand-in
-// (stubs/Phone) against the cloud stand-in of CloudFixture, printing to nowhere.
+// (stubs/Phone) against the cloud stand-in of CloudFixture, printing to nowhere; a step can run
+// with that cloud unreachable.
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -17,6 +18,18 @@ namespace Melderio.Tests
         }
 
         protected static PhoneHost Start(string type = null, string id = null) => PhoneHost.Start(type, id, line => { });
+
+        /// <summary>Runs the step with the cloud unreachable (a closed loopback port).</summary>
+        protected static void Offline(Action step)
+        {
+            var host = MelderioCloud.CloudHost;
+            MelderioCloud.CloudHost = "http://127.0.0.1:" + CloudFixture.FreePort();
+            try {
+                step();
+            } finally {
+                MelderioCloud.CloudHost = host;
+            }
+        }
 
         /// <summary>The screen once it shows the text (or as it is after ten seconds).</summary>
         protected static string WaitFor(PhoneHost phone, string text)
