@@ -71,13 +71,16 @@ namespace Melderio.Tests
         [Fact]
         public void SetUpThroughTheAccessPointThenNameTheDevice()
         {
-            using (var device = Thermometer("00000000A003", "--setup", "home:secret"))
+            // The list also holds a network whose name ends in a backslash.
+            using (var device = Thermometer("00000000A003", "--setup", @"attic\:dust", "home:secret"))
             using (var phone = Start()) {
                 phone.Show();
                 phone.Do("tap SET UP MELDERIO");
                 phone.Do("tap NEXT");
                 phone.Do("tap NEXT");
-                Assert.Contains("label: home", WaitFor(phone, "label: home"));
+                var list = phone.Do("tap " + Number(WaitFor(phone, "label: home"), "label: home"));
+                Assert.Contains(@"row: attic\", list);
+                Assert.Contains("label: home", phone.Do("tap " + Number(list, "row: home")));
                 phone.Do("set off on");
                 Assert.Contains("[alert] Error: Please enter a network name.", phone.Do("tap SAVE"));
                 Assert.DoesNotContain("SAVE (disabled)", phone.Do("OK"));

@@ -55,7 +55,8 @@ namespace Melderio
                     currentApp.NextPage();
                 }
             }
-            catch (InvalidOperationException)
+            // A network failure is a WebException, which is an InvalidOperationException too.
+            catch (InvalidOperationException e) when (!(e is System.Net.WebException))
             {
                 emailEntry.Text = "";
                 emailEntry.Placeholder = AppResources.EmailAlreadyInUse;
