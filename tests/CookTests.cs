@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using Xunit;
 using PhoneHost = Melderio.Phone.Phone;
@@ -137,7 +136,7 @@ namespace Melderio.Tests
         [Fact]
         public void CookFromARecipeTakesItsTitleAndTemperatures()
         {
-            MelderioCloud.NewRecipe(new MelderioRecipe { Title = "Bob's brisket", Meat = "beef", Cut = "Brisket", MinCookingTemp = 107, MaxCookingTemp = 121, FinalTemp = 93, Public = true }, User("Bob Grill")).Wait();
+            Recipe(User("Bob Grill"), "Bob's brisket");
             using (var phone = Start()) {
                 WaitFor(phone, "beef_menu.png");
                 phone.Do("tap beef_menu.png");
@@ -155,7 +154,7 @@ namespace Melderio.Tests
         [Fact]
         public void StartFailingOfflineAlertsAndCanBeTriedAgain()
         {
-            MelderioCloud.NewRecipe(new MelderioRecipe { Title = "Bob's offline brisket", Meat = "beef", Cut = "Brisket", MinCookingTemp = 107, MaxCookingTemp = 121, FinalTemp = 93, Public = true }, User("Bob Grill")).Wait();
+            Recipe(User("Bob Grill"), "Bob's offline brisket");
             using (var phone = StartPrinting()) {
                 WaitFor(phone, "beef_menu.png");
                 phone.Do("tap beef_menu.png");
@@ -175,7 +174,7 @@ namespace Melderio.Tests
         [Fact]
         public void CookFromARecipeOfACutThisAppDoesNotKnow()
         {
-            MelderioCloud.NewRecipe(new MelderioRecipe { Title = "Bob's ostrich", Meat = "ostrich", Cut = "Neck", MinCookingTemp = 107, MaxCookingTemp = 121, FinalTemp = 93, Public = true }, User("Bob Grill")).Wait();
+            Recipe(User("Bob Grill"), "Bob's ostrich", meat: "ostrich", cut: "Neck");
             using (var phone = Start()) {
                 WaitFor(phone, "MeatPickerPage");
                 phone.Do("tap menu");
@@ -221,17 +220,16 @@ namespace Melderio.Tests
             var session = MelderioCloud.NewSession("00000000C033").Result;
             session.Title = "Ann brisket";
             MelderioCloud.EditSession(session).Wait();
-            Action<int, double> reading = (id, c) => MelderioCloud.AddValues("00000000C033", new Dictionary<int, MelderioValue[]> { [id] = new[] { new MelderioValue { Timestamp = DateUtil.ToJsTime(DateTime.UtcNow), ValueC = c } } }).Wait();
-            reading(0, 50);
+            Reading("00000000C033", 0, 50);
             using (var phone = StartPrinting()) {
                 Assert.True(Until(() => Saw(l => l == "[notification] Ann brisket: Red Probe: 122.0°")));
-                reading(0, 60);
+                Reading("00000000C033", 0, 60);
                 phone.App.UpdateActiveSessions().Wait();
                 Assert.True(Until(() => Saw(l => l == "[notification] Ann brisket: Red Probe: 140.0°")));
                 // An air alarm set before the red air sensor reports, and the green probe's air sensor reporting alone.
                 MelderioCloud.EditSensor(session.SessionID, new MelderioSensor { ID = 1, OverAlertC = 150 }).Wait();
-                reading(3, 120);
-                reading(0, 70);
+                Reading("00000000C033", 3, 120);
+                Reading("00000000C033", 0, 70);
                 phone.App.UpdateActiveSessions().Wait();
                 Assert.True(Until(() => Saw(l => l == "[notification] Ann brisket: Red Probe: 158.0°")));
             }
@@ -261,11 +259,10 @@ namespace Melderio.Tests
             (session.Title, session.Quickstart) = ("Ann ribs", true);
             MelderioCloud.EditSession(session).Wait();
             MelderioCloud.EditSensor(session.SessionID, new MelderioSensor { ID = 0, StallAlert = true }).Wait();
-            Action<long, double> reading = (ts, c) => MelderioCloud.AddValues("00000000C036", new Dictionary<int, MelderioValue[]> { [0] = new[] { new MelderioValue { Timestamp = ts, ValueC = c } } }).Wait();
-            reading(DateUtil.ToJsTime(DateTime.UtcNow.AddMinutes(-40)), 70);
+            Reading("00000000C036", 0, 70, DateTime.UtcNow.AddMinutes(-40));
             using (var phone = StartPrinting()) {
                 Assert.True(Until(() => Saw(l => l == "[notification] Ann ribs: Red Probe: 158.0°")));
-                reading(DateUtil.ToJsTime(DateTime.UtcNow), 80);
+                Reading("00000000C036", 0, 80);
                 Assert.True(Until(() => Saw(l => l == "[notification] Ann ribs: Red Probe: 176.0°")));
                 // Its detail page, without an air reading.
                 Assert.Contains("label: --°", TapOn(phone, "RED PROBE"));

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Threading;
@@ -189,7 +188,7 @@ namespace Melderio.Tests
                 Assert.True(Until(() => phone.App.Discover.Devices.Any(d => d.SerialNumber == first.Serial)));
                 OpenDeviceSettings(phone, "00000000A072");
                 Assert.Contains("label: Offline", WaitFor(phone, "label: Offline"));
-                MelderioCloud.AddValues("00000000A072", new Dictionary<int, MelderioValue[]> { [0] = new[] { new MelderioValue { Timestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), ValueC = 20 } } }).Wait();
+                Reading("00000000A072", 0, 20);
                 Assert.Contains("label: Online", WaitFor(phone, "label: Online"));
             }
         }

@@ -36,6 +36,16 @@ namespace Melderio.Tests
 
         protected bool Crashed() => Saw(l => l.Contains("[unhandled exception"));
 
+        /// <summary>A public recipe of the user, beef brisket unless another meat and cut are given.</summary>
+        protected static MelderioRecipe Recipe(MelderioUser user, string title, bool picture = false, string meat = "beef", string cut = "Brisket")
+        {
+            var recipe = MelderioCloud.NewRecipe(new MelderioRecipe { Title = title, Meat = meat, Cut = cut, MinCookingTemp = 107, MaxCookingTemp = 121, FinalTemp = 93, Public = true }, user).Result;
+            if (picture) {
+                MelderioCloud.AddPictureRecipe(recipe, Photo()).Wait();
+            }
+            return recipe;
+        }
+
         /// <summary>A finished or running session without a thermometer, with two readings per sensor (food 60 then 65 °C, air 110 °C).</summary>
         protected static MelderioSession Cook(MelderioUser user, string title, bool stop = true)
         {

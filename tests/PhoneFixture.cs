@@ -2,6 +2,7 @@
 // (stubs/Phone) against the cloud stand-in of CloudFixture, printing to nowhere; a step can run
 // with that cloud unreachable.
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
@@ -29,6 +30,12 @@ namespace Melderio.Tests
             } finally {
                 MelderioCloud.CloudHost = host;
             }
+        }
+
+        /// <summary>The device sends one reading of the sensor to the cloud, taken now unless at is given.</summary>
+        protected static void Reading(string serial, int id, double valueC, DateTime? at = null)
+        {
+            MelderioCloud.AddValues(serial, new Dictionary<int, MelderioValue[]> { [id] = new[] { new MelderioValue { Timestamp = DateUtil.ToJsTime(at ?? DateTime.UtcNow), ValueC = valueC } } }).Wait();
         }
 
         /// <summary>The screen once it shows the text (or as it is after ten seconds).</summary>

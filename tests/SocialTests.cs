@@ -13,15 +13,6 @@ namespace Melderio.Tests
         {
         }
 
-        static MelderioRecipe Recipe(MelderioUser user, string title, bool picture = false)
-        {
-            var recipe = MelderioCloud.NewRecipe(new MelderioRecipe { Title = title, Meat = "beef", Cut = "Brisket", MinCookingTemp = 107, MaxCookingTemp = 121, FinalTemp = 93, Public = true }, user).Result;
-            if (picture) {
-                MelderioCloud.AddPictureRecipe(recipe, Photo()).Wait();
-            }
-            return recipe;
-        }
-
         static MelderioRecipe CloudRecipe(string id) => MelderioCloud.GetRecipe(id).Result;
 
         /// <summary>Opens the recipe lists of beef brisket from a new cook.</summary>
