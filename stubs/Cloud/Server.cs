@@ -4,7 +4,7 @@
 // GET /fw/<part>_<version>.fw and picture uploads. Written from what the client expects
 // (MelderioCloud.cs and its models). All state is kept in memory for the life of the process.
 // Usage: dotnet run --project stubs/Cloud -- <port> [--meats PATH] [--fw BOOT;MAIN;WIFI] [--signin URL]
-// Listens on http://127.0.0.1:<port>/ only. --meats defaults to 001_Melderio/src/meats.json found
+// Listens on http://127.0.0.1:<port>/ only. --meats defaults to Melderio/src/meats.json found
 // above the working or program folder; --fw defaults to 1.1;1.1;1.1. --signin is the address of the
 // sign-in stand-in (stubs/SignIn) that vouches for loginUser / signupUser tokens; without it none is.
 using System;
@@ -698,8 +698,8 @@ namespace Cloud
 		{
 			foreach (var start in new[] { Directory.GetCurrentDirectory(), AppContext.BaseDirectory })
 				for (var d = new DirectoryInfo(start); d != null; d = d.Parent)
-					if (File.Exists(Path.Combine(d.FullName, "001_Melderio", "src", "meats.json")))
-						return Path.Combine(d.FullName, "001_Melderio", "src", "meats.json");
+					if (File.Exists(Path.Combine(d.FullName, "Melderio", "src", "meats.json")))
+						return Path.Combine(d.FullName, "Melderio", "src", "meats.json");
 			return null;
 		}
 

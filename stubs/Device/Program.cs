@@ -1,5 +1,5 @@
 // Stands in for the thermometer (the device and its firmware), on loopback only, so the app's own
-// code can run against it (docs: CONTRACTS.md "Thermometer over TCP", "SSDP", "Bluetooth LE", "Wi-Fi set-up").
+// code can run against it: its JSON-RPC over TCP, SSDP, Bluetooth LE service and Wi-Fi set-up.
 //
 // Usage: Device <serial> <rpc port> <radio port> <cloud url> [--setup] [--version boot;main;wifi]
 //               [--fw-port <port>] [<name>:<password> ...]

@@ -1,4 +1,4 @@
-// Stands in for the Android phone that hosts the app (001_Melderio/src/Droid: MainActivity,
+// Stands in for the Android phone that hosts the app (Melderio/src/Droid: MainActivity,
 // WatcherService and the platform services), so the app's own code runs here. A plain stand-in for a
 // phone screen, not a framework: after start and after each command it prints the page on top with
 // its elements numbered, and dialogs, notifications and the share sheet as text.
