@@ -162,8 +162,8 @@ namespace Melderio
 					// Probe
 					if ((sensor.ID % 2) == 0) {
 						txt = $"{sensor.Title}: {sensor.Last.Value:F1}°";
-						MelderioSensor ps = sensors.FirstOrDefault (arg => arg.ID == sensor.ID + 1);
-						if (ps == null || ps.Last == null) {
+						MelderioSensor airSensor = sensors.FirstOrDefault (arg => arg.ID == sensor.ID + 1);
+						if (airSensor == null || airSensor.Last == null) {
 							labels.Add (txt);
 						}
 					} else if (sensors.Any (arg => arg != null && arg.ID == sensor.ID - 1 && arg.Last != null)) {

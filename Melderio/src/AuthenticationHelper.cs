@@ -46,12 +46,12 @@ namespace Melderio
             }
             if (user == null)
             {
-                string fid = null;
+                string oldUid = null;
                 MelderioUser prevUser = MelderioUser.GetAppUser();
-                // The current app user's UID, if any, goes to SignupUser as fid so the server can
+                // The current app user's UID, if any, goes to SignupUser as oldUid so the server can
                 // link the new account to it.
-                if (prevUser != null) fid = prevUser.UID;
-                user = await MelderioCloud.SignupUser(name, email, null, fid, token);
+                if (prevUser != null) oldUid = prevUser.UID;
+                user = await MelderioCloud.SignupUser(name, email, null, oldUid, token);
                 if (user == null)
                 {
                     throw new Exception("Failed to signup");

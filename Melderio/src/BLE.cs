@@ -122,11 +122,11 @@ namespace Melderio
                 Device.BeginInvokeOnMainThread(() =>
                 {
                     var scanDevice = this.scanDevices.FirstOrDefault(d => d.Id == device.Id);
-                    var devs = this.Devices.FirstOrDefault(d => d.Id == device.Id);
+                    var shownDevice = this.Devices.FirstOrDefault(d => d.Id == device.Id);
 
                     // Skips a device already waiting in scanDevices or already shown in Devices,
                     // so repeat advertisements add nothing.
-                    if ((scanDevice == null) && (devs == null))
+                    if ((scanDevice == null) && (shownDevice == null))
                     {
                         Log.WriteLine($"melderio device discovered {device.Id}");
                         // add to collection with timeout

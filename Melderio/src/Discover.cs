@@ -79,9 +79,9 @@ namespace Melderio
             var lines = result.Split(new string[] { "\r\n", "\n" }, StringSplitOptions.None);
             foreach (var line in lines) {
 
-                var name = line.ToLowerInvariant().Trim();
+                var header = line.ToLowerInvariant().Trim();
 
-                if (name.StartsWith("location:", StringComparison.CurrentCulture)) {
+                if (header.StartsWith("location:", StringComparison.CurrentCulture)) {
                     var parts = line.Substring(9).Split('/')[2].Split(':');
                     device.IP = parts[0];
                     if (parts.Length > 1) {
@@ -91,7 +91,7 @@ namespace Melderio
                         device.Port = 3000;
                     }
                     device.Client = new MelderioClient(device.IP, device.Port);
-                } else if (name.StartsWith("usn", StringComparison.CurrentCulture)) {
+                } else if (header.StartsWith("usn", StringComparison.CurrentCulture)) {
                     Regex regex = new Regex(@".*urn:welsatix-com:melderio:1.*", RegexOptions.Compiled | RegexOptions.IgnoreCase);
                     Match match = regex.Match(line);
                     if (match.Success) {
@@ -142,8 +142,7 @@ namespace Melderio
                         }
                     }
                     await device.LookupDeviceVersion();
-                    var result = await device.CheckUpdateNeeded();
-                    if (result) {
+                    if (await device.CheckUpdateNeeded()) {
                         app.SyncUpdatePending();
                     }
                 }
@@ -178,14 +177,14 @@ namespace Melderio
                     if (device != null) {
                         // A UUID already in the list only has its address refreshed, so a device
                         // that changed IP or port keeps its existing object.
-                        var dev = Devices.FirstOrDefault(z => z.UUID == device.UUID);
-                        if (dev == null) {
+                        var knownDevice = Devices.FirstOrDefault(z => z.UUID == device.UUID);
+                        if (knownDevice == null) {
                             Log.WriteLine("[discover] Found device: " + device.UUID + " IP: " + device.IP);
                             await Device.InvokeOnMainThreadAsync(() => addDevice(device));
                             continue;
                         } else {
-                            dev.IP = device.IP;
-                            dev.Port = device.Port;
+                            knownDevice.IP = device.IP;
+                            knownDevice.Port = device.Port;
                         }
                     }
                 } catch (OperationCanceledException) {

@@ -47,7 +47,7 @@ namespace Melderio
                         using (JsonReader reader = new JsonTextReader(new StreamReader(responseStream)))
                         {
                             JsonSerializer serializer = new JsonSerializer();
-                            FacebookUser decodedUser = (FacebookUser)serializer.Deserialize<FacebookUser>(reader);
+                            FacebookUser decodedUser = serializer.Deserialize<FacebookUser>(reader);
                             // Only the URL is built here; the picture itself is not downloaded.
                             var imageUri = string.Format("{0}/v2.7/me/picture?access_token={1}&type=normal&width=300", GraphHost, access_token);
                             Log.WriteLine(String.Format("User: {0} {1}", decodedUser.Name, decodedUser.Email));

@@ -68,9 +68,8 @@ namespace Melderio
 		/// </summary>
 		public static void RemoveMissing(StackLayout layout, string[] pictures){
 			var deleteImages = new System.Collections.Generic.List<CachedImage> ();
-			foreach(var m in layout.Children.OfType<CachedImage>()){
+			foreach(var image in layout.Children.OfType<CachedImage>()){
 				string url=null;
-				var image = (CachedImage)m;
 				if(image.Source is FileImageSource){
 					url = ((FileImageSource)image.Source).File;
 				}

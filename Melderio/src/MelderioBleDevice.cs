@@ -385,9 +385,7 @@ namespace Melderio
 
                     // Keys must be integer strings such as {"1":...}; anything else throws, and
                     // the catch returns null.
-                    var parsedsensors = JsonConvert.DeserializeObject<Dictionary<int, MelderioValue>>(Encoding.UTF8.GetString(result));
-
-                    return parsedsensors;
+                    return JsonConvert.DeserializeObject<Dictionary<int, MelderioValue>>(Encoding.UTF8.GetString(result));
                 }
                 catch (Exception e)
                 {

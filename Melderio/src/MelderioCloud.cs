@@ -880,9 +880,9 @@ namespace Melderio
             {
                 // A non-null cached array, even an empty one, is returned without contacting the
                 // server.
-                var sessionCache = MelderioCache.GetRecipes(uid, meat, cut, skip, limit, includeFollowing, popular);
-                if (sessionCache != null)
-                    return sessionCache;
+                var recipesCache = MelderioCache.GetRecipes(uid, meat, cut, skip, limit, includeFollowing, popular);
+                if (recipesCache != null)
+                    return recipesCache;
             }
 
             // Get from the cloud.

@@ -475,8 +475,7 @@ namespace Melderio
 
 	    public static MelderioDevice CreateDevice(string sn)
 	    {
-	        var d = new MelderioDevice {SerialNumber = sn};
-	        return d;
+	        return new MelderioDevice {SerialNumber = sn};
 	    }
 
 		/// <summary>

@@ -75,7 +75,7 @@ namespace Melderio
 		{
 			get
 			{
-				DateTime date = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+				DateTime date = DateUtil.UnixEpoch;
 				date = date.AddSeconds(Timestamp / 1000);
 				return date.ToLocalTime();
 			}

@@ -71,11 +71,11 @@ namespace Melderio
 				{
 					// The air alarm band is the recipe cooking temperature plus or minus 13.8889
 					// °C, a 25 °F span; for 110 °C that is 96.11 to 123.89 °C.
-					this.Air.UnderAlertC = recipe.CookingTemp - 13.8889;
+					this.Air.UnderAlertC = recipe.CookingTemp - MelderioSensor.AirAlertWindow;
 					// Resetting the notified counters lets both air alarms fire again at the new
 					// thresholds.
 					this.Air.UnderAlertNotified = 0;
-					this.Air.OverAlertC = recipe.CookingTemp + 13.8889;
+					this.Air.OverAlertC = recipe.CookingTemp + MelderioSensor.AirAlertWindow;
 					this.Air.OverAlertNotified = 0;
 					this.Air.SyncUserSettings();
 				}

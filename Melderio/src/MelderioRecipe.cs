@@ -174,8 +174,7 @@ namespace Melderio
                     return null;
                 }
                 if (!fileOrUrl.StartsWith("http", StringComparison.OrdinalIgnoreCase)) {
-                    var pathUrl = await MelderioCloud.AddPictureRecipe(this, fileOrUrl);
-                    url = pathUrl;
+                    url = await MelderioCloud.AddPictureRecipe(this, fileOrUrl);
                 }
                 if (Pictures == null) {
                     Pictures = new string[1];

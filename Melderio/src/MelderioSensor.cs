@@ -19,7 +19,7 @@ namespace Melderio
 		public static Color Smoke = Color.FromRgb(84, 160, 238);
 
 		/// <summary>
-		/// Not referenced in this class.
+		/// The air alarm band: this far below and above the cooking temperature (25 °F).
 		/// </summary>
 		public const double AirAlertWindow = 13.8889;
 
@@ -269,7 +269,7 @@ namespace Melderio
 			{
 				if (Data != null)
 				{
-                    return Data.Select(arg => (double) arg.ValueC).ToArray();
+                    return Data.Select(arg => arg.ValueC).ToArray();
 				}
 
 				return null;
@@ -445,7 +445,7 @@ namespace Melderio
 			var dataSplit = Data.Where(arg => arg.Timestamp > windowStart);
 
 			double[] sx = dataSplit.Select(arg => (double)arg.Timestamp).ToArray();
-			double[] sy = dataSplit.Select(arg => (double)arg.ValueC).ToArray();
+			double[] sy = dataSplit.Select(arg => arg.ValueC).ToArray();
 
 			// Item2 of Fit.Line is the slope. It needs at least two points in the window.
 			if (sx.Length < 2)

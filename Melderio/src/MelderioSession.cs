@@ -160,7 +160,7 @@ namespace Melderio
         {
             var app = (App)Xamarin.Forms.Application.Current;
             var recipe = MelderioRecipe.QuickstartRecipe();
-            var sensors = MelderioSensor.SensorTemplate(recipe.FinalTemp, recipe.CookingTemp - 13.8889, recipe.CookingTemp + 13.8889, false);
+            var sensors = MelderioSensor.SensorTemplate(recipe.FinalTemp, recipe.CookingTemp - MelderioSensor.AirAlertWindow, recipe.CookingTemp + MelderioSensor.AirAlertWindow, false);
             try
             {
                 if (session == null)

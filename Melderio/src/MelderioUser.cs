@@ -175,17 +175,17 @@ namespace Melderio
         /// </summary>
         public async Task MarkNotificationsRead()
         {
-            var t = false;
+            var anyUnread = false;
             if (this.Notifications != null)
             {
                 foreach (var n in this.Notifications)
                 {
                     if (!n.Read)
-                        t = true;
+                        anyUnread = true;
                     n.Read = true;
                 }
             }
-            if (t)
+            if (anyUnread)
                 await MelderioCloud.MarkNotificationsRead(this.UID);
         }
 

@@ -128,9 +128,7 @@ namespace Melderio
         public SKPoint ReflectedAround(SKPoint A, SKPoint B)
         {
             var difference = A - B;
-            var result = B - difference;
-
-            return result;
+            return B - difference;
         }
 
         /// <summary>
