@@ -76,9 +76,9 @@ namespace Melderio
 
                     // The row is found by CommentID rather than by reference so the list entry and
                     // the on-screen child are removed together.
-                    var e = comments.Find(c => c.Comment.CommentID.Equals(cid));
-                    comments.Remove(e);
-                    commentsList.Children.Remove(e);
+                    var row = comments.Find(c => c.Comment.CommentID.Equals(cid));
+                    comments.Remove(row);
+                    commentsList.Children.Remove(row);
                     selectedComment = null;
                     ToolbarItems.Remove(deleteAction);
                 }

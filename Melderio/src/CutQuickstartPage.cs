@@ -114,8 +114,8 @@ namespace Melderio
             var goalTemp = recipeSetupLayout.GoalTemp;
             // Alert band is the cooking temperature ±13.8889 °C, a 25 °F span; e.g. 107 °C cooking
             // gives 93.11 to 120.89 °C.
-            var minTemp = recipeSetupLayout.CookingTemp - 13.8889; // 25f
-            var maxTemp = recipeSetupLayout.CookingTemp + 13.8889; // 25f
+            var minTemp = recipeSetupLayout.CookingTemp - MelderioSensor.AirAlertWindow; // 25f
+            var maxTemp = recipeSetupLayout.CookingTemp + MelderioSensor.AirAlertWindow; // 25f
             MelderioSensor[] sensors = MelderioSensor.SensorTemplate(goalTemp, minTemp, maxTemp, cut.StallAlert);
             // Disabled right away so repeated taps cannot start several sessions.
             startButton.IsEnabled = false;
@@ -180,9 +180,9 @@ namespace Melderio
             {
                 await MelderioCloud.EditSession(Request.Session);
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                Log.WriteLine($"failed to edit session {ex2.Message}");
+                Log.WriteLine($"failed to edit session {ex.Message}");
             }
             if (Request.PickForNewSession)
             {

@@ -100,7 +100,7 @@ namespace Melderio
         /// </summary>
         void updateProgressChanged(int progress)
         {
-            updateProgress.Progress = (double)progress / 100.0;
+            updateProgress.Progress = progress / 100.0;
 
             // At 100 percent the device is expected to restart. Discovery is cleared and restarted
             // so that its reappearance raises DevicesChanged, which runs checkForUpdate to report

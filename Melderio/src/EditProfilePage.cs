@@ -54,17 +54,16 @@ namespace Melderio
                     AppResources.Cancel, null, AppResources.TakePicture, AppResources.SelectFromGallery);
                 // Cancel or dismissing the sheet yields the Cancel text or null, which matches
                 // neither option, so no file is picked.
-                var action = answer;
                 Device.BeginInvokeOnMainThread(async () =>
                 {
                     try
                     {
                         string file = null;
-                        if (action != null && action.Equals(AppResources.TakePicture))
+                        if (answer != null && answer.Equals(AppResources.TakePicture))
                         {
                             file = await ImageUtil.TakeOrPick(app.User?.UID, true);
                         }
-                        else if (action != null && action.Equals(AppResources.SelectFromGallery))
+                        else if (answer != null && answer.Equals(AppResources.SelectFromGallery))
                         {
                             file = await ImageUtil.TakeOrPick(app.User?.UID, false);
                         }
@@ -197,8 +196,7 @@ namespace Melderio
                 }
             };
 
-            var air = new ScrollView { Content = all };
-            Content =  air;
+            Content = new ScrollView { Content = all };
         }
     }
 }

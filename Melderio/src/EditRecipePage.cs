@@ -75,7 +75,7 @@ namespace Melderio
         async Task<bool> saveRecipe()
         {
             App app = (App)Application.Current;
-            MelderioRecipe _new = (recipe == null) ? (new MelderioRecipe()) : null;
+            MelderioRecipe newRecipe = (recipe == null) ? (new MelderioRecipe()) : null;
 
             if (meat == null || cut == null) //can't continue
             {
@@ -90,9 +90,9 @@ namespace Melderio
                 recipe.RecipeChanged -= recipeUpdated;
             }
 
-            if (_new != null)
+            if (newRecipe != null)
             {
-                recipe = _new;
+                recipe = newRecipe;
             }
             // An empty title field falls back to the cut name, and the result is written back so
             // the field shows what was actually saved.
@@ -114,7 +114,7 @@ namespace Melderio
 
             try
             {
-                if (_new != null)
+                if (newRecipe != null)
                 {
                     // The returned object replaces the local one, so later edits, pictures and the
                     // recipe view all use the cloud copy, and RecipeChanged is subscribed on that
@@ -133,7 +133,7 @@ namespace Melderio
                 // Any cloud failure is logged and reported as false, leaving the page open; a
                 // failed first save drops the unsaved new instance, so a retry creates it again.
                 Log.WriteLine($"new/edit recipe failed {ex.Message}");
-                if (_new != null)
+                if (newRecipe != null)
                 {
                     recipe = null;
                 }

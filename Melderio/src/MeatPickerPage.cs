@@ -32,7 +32,7 @@ namespace Melderio
 
             statusIcon = new ToolbarItem { Order = ToolbarItemOrder.Primary };
             statusIcon.Text = AppResources.Status;
-            statusIcon.Icon = (FileImageSource)"icon_check_circle_green.png";
+            statusIcon.Icon = "icon_check_circle_green.png";
 
             Padding = new Thickness(10, 10, 10, 0);
             BackgroundColor = Color.White;
@@ -62,8 +62,8 @@ namespace Melderio
             // Runs on a background task; the result is stored before the icon switches to the main
             // thread, and the toolbar command reads the same flag.
             statusOk = await MelderioDevice.ConnectionOK();
-            Device.BeginInvokeOnMainThread(() => statusIcon.Icon = (FileImageSource)(
-                statusOk ? "icon_check_circle_green.png" : "icon_error_red.png"));
+            Device.BeginInvokeOnMainThread(() => statusIcon.Icon =
+                statusOk ? "icon_check_circle_green.png" : "icon_error_red.png");
         }
 
         protected override void OnAppearing()

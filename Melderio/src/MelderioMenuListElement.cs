@@ -61,7 +61,7 @@ namespace Melderio
 			// names must match its members.
 			View = stackLayout;
 
-			(View as StackLayout).SetBinding (StackLayout.BackgroundColorProperty, "BackgroundColor");
+			View.SetBinding (StackLayout.BackgroundColorProperty, "BackgroundColor");
 			icon.SetBinding (Image.SourceProperty, "Icon");
 			label.SetBinding (Label.TextProperty, "Title");
 			// This binding drives the highlight bar through HighlightColor; setting Selected

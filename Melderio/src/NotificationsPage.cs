@@ -67,11 +67,11 @@ namespace Melderio
 					for (int i = 0; i < notifications.Length; i++)
 					{
 						var n = notifications[i];
-						var n1 = new NotificationListElement()
+						var row = new NotificationListElement()
 						{
 							Notification = n
 						};
-						n1.GestureRecognizers.Add(new TapGestureRecognizer()
+						row.GestureRecognizers.Add(new TapGestureRecognizer()
 						{
 							Command = new Command(async () =>
 							{
@@ -80,7 +80,7 @@ namespace Melderio
 								await n.Navigate(this);
 							})
 						});
-						notificationList.Children.Add(n1);
+						notificationList.Children.Add(row);
 						notificationList.Children.Add(new BoxView()
 						{
 							HeightRequest = 0.5,

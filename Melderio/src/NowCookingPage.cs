@@ -155,8 +155,8 @@ namespace Melderio
 					
 					foreach (var s in app.ActiveSessions)
 					{						
-						var layout = new NowCookingSessionLayout(this, s.Value);
-						this.layout.Children.Add(layout);
+						var sessionLayout = new NowCookingSessionLayout(this, s.Value);
+						this.layout.Children.Add(sessionLayout);
 					}
 				}
 				else

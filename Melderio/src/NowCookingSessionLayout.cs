@@ -297,7 +297,7 @@ namespace Melderio
                     });
                 })
             };
-            var all = new StackLayout
+            var buttonRow = new StackLayout
             {
                 Children = {
                      startStopButton,
@@ -391,7 +391,7 @@ namespace Melderio
                                     Padding = new Thickness (0),
                                     Spacing = 0,
                                 },
-                                all,
+                                buttonRow,
                             },
                             Orientation = StackOrientation.Horizontal,
                             Spacing = 0

@@ -136,7 +136,7 @@ namespace Melderio
 
             for (int i = 0; i < 5; i++)
             {
-                canvas.DrawLine(new SKPoint(rect.Width / 6 * (i + 1), 0), new SKPoint(rect.Width / 6 * (i + 1), (float)rect.Bottom), paint);
+                canvas.DrawLine(new SKPoint(rect.Width / 6 * (i + 1), 0), new SKPoint(rect.Width / 6 * (i + 1), rect.Bottom), paint);
             }
 
             var grey = Color.FromRgba(0.3, 0.3, 0.3, 0.7).ToSKColor();
@@ -156,7 +156,7 @@ namespace Melderio
                 double y = Graphable.LookupYMain(point.X);
 
                 r += borderWidth;
-                canvas.DrawCircle((float)point.X, (float)y, r * 2, new SKPaint()
+                canvas.DrawCircle(point.X, (float)y, r * 2, new SKPaint()
                 {
                     Color = Probe.Color.ToSKColor(),
                     Style = SKPaintStyle.Fill,
@@ -164,7 +164,7 @@ namespace Melderio
                 });
                 // r must be restored to 4 before the air marker, which adds the border again.
                 r = r - borderWidth;
-                canvas.DrawCircle((float)point.X, (float)y, r * 2, new SKPaint()
+                canvas.DrawCircle(point.X, (float)y, r * 2, new SKPaint()
                 {
                     Color = Color.White.ToSKColor(),
                     Style = SKPaintStyle.Fill,
@@ -173,14 +173,14 @@ namespace Melderio
 
                 y = Graphable.LookupYAir(point.X);
                 r += borderWidth;
-                canvas.DrawCircle((float)point.X, (float)y, r * 2, new SKPaint()
+                canvas.DrawCircle(point.X, (float)y, r * 2, new SKPaint()
                 {
                     Color = grey,
                     Style = SKPaintStyle.Fill,
                     IsAntialias = true
                 });
                 r = r - borderWidth;
-                canvas.DrawCircle((float)point.X, (float)y, r * 2, new SKPaint()
+                canvas.DrawCircle(point.X, (float)y, r * 2, new SKPaint()
                 {
                     Color = Color.White.ToSKColor(),
                     Style = SKPaintStyle.Fill,

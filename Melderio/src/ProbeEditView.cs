@@ -158,7 +158,7 @@ namespace Melderio
 			});
 
 			// Setup the desired temperature
-			goalSlider = new TemperatureSlider(MelderioValue.ToCelsius(220), MelderioValue.ToCelsius(32), this.Probe.Main.GoalC, Melderio.AppResources.DoneTemperature, true, false);
+			goalSlider = new TemperatureSlider(maxAllowedMeatTempC, MelderioValue.ToCelsius(32), this.Probe.Main.GoalC, Melderio.AppResources.DoneTemperature, true, false);
 			goalSlider.ValueChanged += async (object sender, ValueChangedEventArgs e) =>
 			{
 				await save();

@@ -172,20 +172,20 @@ namespace Melderio
             // A full coloured ring is drawn when the reading is at or above the goal, or while the
             // goal itself is shown. While Touching, the arc follows the caller's MainTemp.
             var sweepAngle = 360;
-            var test = Touching ? MainTemp : ShowMax ? Probe.MaxValue : Probe.LastValue;
+            var shownTemp = Touching ? MainTemp : ShowMax ? Probe.MaxValue : Probe.LastValue;
 
             // Example: reading 45, goal 60 gives (45/60)*360 = 270 degrees. A goal of 0 or less
             // never enters this branch, so no division by zero happens.
-            if (Probe.Goal > test && (Touching || !showGoalTemp))
+            if (Probe.Goal > shownTemp && (Touching || !showGoalTemp))
             {
                 //scaling the circle slice to current temp
-                sweepAngle = (int)(((float)(test / Probe.Goal)) * 360);
+                sweepAngle = (int)(((float)(shownTemp / Probe.Goal)) * 360);
             }
 
             //draw current temp slice
             SKPath path = new SKPath();
             // A start of -90 degrees puts the arc at twelve o'clock, growing clockwise.
-            path.AddArc(rect, -90, (float)sweepAngle);
+            path.AddArc(rect, -90, sweepAngle);
             canvas.DrawPath(path, paint);
 
             int remainingAngle = 360 - sweepAngle;
@@ -202,13 +202,13 @@ namespace Melderio
             path = new SKPath();
             // The grey arc starts where the coloured one ends, so the two always add up to 360
             // degrees.
-            path.AddArc(rect, (float)sweepAngle - 90, (float)remainingAngle);
+            path.AddArc(rect, sweepAngle - 90, remainingAngle);
             canvas.DrawPath(path, paint);
 
             //fill in circle
             rect.Inflate(-strokeWidth / 2, -strokeWidth / 2);
-            SKPoint center2 = new SKPoint(rect.MidX, rect.MidY);
-            canvas.DrawCircle(center2, rect.Width / 2, new SKPaint
+            SKPoint center = new SKPoint(rect.MidX, rect.MidY);
+            canvas.DrawCircle(center, rect.Width / 2, new SKPaint
             {
                 Color = Color.White.ToSKColor(),
                 Style = SKPaintStyle.Fill,

@@ -95,7 +95,7 @@ namespace Melderio
 
             for (int i = 0; i < 5; i++)
             {
-                canvas.DrawLine(new SKPoint(rect.Width / 6 * (i + 1), (float)rect.Top), new SKPoint(rect.Width / 6 * (i + 1), (float)rect.Bottom), paint);
+                canvas.DrawLine(new SKPoint(rect.Width / 6 * (i + 1), rect.Top), new SKPoint(rect.Width / 6 * (i + 1), rect.Bottom), paint);
             }
 
             if (probe != null)

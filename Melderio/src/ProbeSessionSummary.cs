@@ -153,11 +153,11 @@ namespace Melderio
             // The session title is the fallback heading; a non-blank sensor name replaces it.
             // Either way it is upper-cased again when the label is built, so the name is also
             // shown in capitals.
-            var sessionTitle = Session.Title.ToUpperInvariant();
+            var heading = Session.Title.ToUpperInvariant();
 
             if (!string.IsNullOrWhiteSpace(probe.Main.Name))
             {
-                sessionTitle = probe.Main.Name;
+                heading = probe.Main.Name;
             }
 
             Content = new StackLayout
@@ -191,7 +191,7 @@ namespace Melderio
                                         // off the row.
                                         HorizontalOptions = LayoutOptions.Start,
                                         VerticalOptions = LayoutOptions.Start,
-                                        Text = sessionTitle.ToUpperInvariant(),
+                                        Text = heading.ToUpperInvariant(),
                                         TextColor = Color.Black,
                                         FontSize = 12,
                                         LineBreakMode = LineBreakMode.TailTruncation,

@@ -128,8 +128,8 @@ namespace Melderio
                 // The alert band is the cooking temperature plus or minus 13.8889 degrees. In
                 // Celsius that is a 25 °F span, so a 107.2 cooking temperature gives alerts at
                 // 93.33 and 121.11.
-                var LowAlertTemp = recipeSetupLayout.CookingTemp - 13.8889;
-                var HighAlertTemp = recipeSetupLayout.CookingTemp + 13.8889;
+                var LowAlertTemp = recipeSetupLayout.CookingTemp - MelderioSensor.AirAlertWindow;
+                var HighAlertTemp = recipeSetupLayout.CookingTemp + MelderioSensor.AirAlertWindow;
                 MelderioSensor[] Sensors = MelderioSensor.SensorTemplate(GoalTemp, LowAlertTemp, HighAlertTemp, cut != null && cut.StallAlert);
                 //disable start button
                 startButton.IsEnabled = false;

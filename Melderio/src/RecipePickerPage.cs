@@ -100,9 +100,9 @@ namespace Melderio
             MessagingCenter.Subscribe<App, MelderioRecipe>(this, "RecipeDeleted", (arg1, recipe) => {
                 Device.BeginInvokeOnMainThread(()=>{
                     Log.WriteLine("removing recipe " + recipe.ID);
-                    var c = recipes.Find((RecipeListElement obj)=>{return obj.Recipe.ID.Equals(recipe.ID);});
-                    if (recipes.Remove(c))
-                        recipeList.Children.Remove(c);
+                    var element = recipes.Find((RecipeListElement obj)=>{return obj.Recipe.ID.Equals(recipe.ID);});
+                    if (recipes.Remove(element))
+                        recipeList.Children.Remove(element);
                     // The cache is cleared so the deleted recipe does not come back on the next
                     // load.
                     clearCache();
@@ -140,12 +140,12 @@ namespace Melderio
 
         private void addRecipe(MelderioRecipe r)
         {
-            var l = new RecipeListElement
+            var element = new RecipeListElement
             {
                 Recipe = r
             };
 
-            l.GestureRecognizers.Add(new TapGestureRecognizer
+            element.GestureRecognizers.Add(new TapGestureRecognizer
             {
                 Command = new Command(async () =>
                 {
@@ -156,8 +156,8 @@ namespace Melderio
                 })
             });
 
-            recipes.Add(l);
-            recipeList.Children.Add(l);
+            recipes.Add(element);
+            recipeList.Children.Add(element);
         }
 
         private void loadRecipes(Boolean refreshList)

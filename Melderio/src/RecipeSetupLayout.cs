@@ -306,8 +306,7 @@ namespace Melderio
 						{
 							// Entered text that is not a number is ignored, and the slider keeps
 							// its value.
-							var v = double.TryParse(input.Text, out double value);
-							if (v)
+							if (double.TryParse(input.Text, out double value))
 							{
 								// Entered in display units and converted back to Celsius; Slider
 								// clamps values outside 80 to 165 °F.

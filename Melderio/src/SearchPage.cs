@@ -86,24 +86,23 @@ namespace Melderio
             Task.Factory.StartNew(async () => {
                 try {
                     Device.BeginInvokeOnMainThread(() => { if (!token.IsCancellationRequested) searchResultsLayout.Children.Add(loadingIndicator); });
-                    var rets = await MelderioCloud.Search(Settings.UserID, search_str, users, recipes);
+                    var results = await MelderioCloud.Search(Settings.UserID, search_str, users, recipes);
                     var app = (App)Application.Current;
 
-                    foreach (var ret in rets) {
-                        if (ret.User != null && !string.IsNullOrWhiteSpace(ret.User.Name)) {
-                            var name = ret.User.Name;
+                    foreach (var result in results) {
+                        if (result.User != null && !string.IsNullOrWhiteSpace(result.User.Name)) {
+                            var name = result.User.Name;
 
                             if (string.IsNullOrWhiteSpace(name))
                                 continue;
 
                             // The signed-in user is left out of their own results.
-                            var test = ret.User.UID.Equals(app.User?.UID);
-                            if (test)
+                            if (result.User.UID.Equals(app.User?.UID))
                                 continue;
 
                             // Search results are fetched again as full user records before a row
                             // is built.
-                            var user = await MelderioCloud.GetUser(ret.User.UID, true);
+                            var user = await MelderioCloud.GetUser(result.User.UID, true);
 
                             Device.BeginInvokeOnMainThread(() => {
                                 if (!token.IsCancellationRequested)
@@ -111,10 +110,10 @@ namespace Melderio
                             });
                         }
 
-                        if (ret.Recipe != null && !string.IsNullOrWhiteSpace(ret.Recipe.Title)) {
+                        if (result.Recipe != null && !string.IsNullOrWhiteSpace(result.Recipe.Title)) {
                             Device.BeginInvokeOnMainThread(() => {
                                 if (!token.IsCancellationRequested)
-                                    searchResultsLayout.Children.Add(new RecipeRow(ret.Recipe));
+                                    searchResultsLayout.Children.Add(new RecipeRow(result.Recipe));
                             });
                         }
                     }

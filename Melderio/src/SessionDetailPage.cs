@@ -557,22 +557,20 @@ namespace Melderio
         {
             var action = await DisplayActionSheet(AppResources.AddPicture, AppResources.Cancel, null, AppResources.TakePicture, AppResources.SelectFromGallery);
 
-            // The camera or gallery picker runs on the main thread. The choice is captured first
-            // so the dispatched code uses the value chosen in the action sheet.
-            var selection = action;
+            // The camera or gallery picker runs on the main thread.
 
             Device.BeginInvokeOnMainThread(async () => {
                 try
                 {
                     string file = null;
 
-                    if (selection != null && selection.Equals(AppResources.TakePicture))
+                    if (action != null && action.Equals(AppResources.TakePicture))
                     {
                         // Each picture is saved under the session's next picture file name before
                         // upload.
                         file = await ImageUtil.TakeOrPick(Session.NextPictureFilename(), take: true);
                     }
-                    else if (selection != null && selection.Equals(AppResources.SelectFromGallery))
+                    else if (action != null && action.Equals(AppResources.SelectFromGallery))
                     {
                         file = await ImageUtil.TakeOrPick(Session.NextPictureFilename(), take: false);
                     }

@@ -265,8 +265,8 @@ namespace Melderio
                             // The air probe alerts sit 13.8889 °C below and above the cooking
                             // temperature, a band of 25 °F each way. For example, 120 °C gives
                             // alerts at about 106.1 °C and 133.9 °C.
-                            probe.Air.SetUnderAlert(recipeSetupLayout.CookingTemp - 13.8889);
-                            probe.Air.SetOverAlert(recipeSetupLayout.CookingTemp + 13.8889);
+                            probe.Air.SetUnderAlert(recipeSetupLayout.CookingTemp - MelderioSensor.AirAlertWindow);
+                            probe.Air.SetOverAlert(recipeSetupLayout.CookingTemp + MelderioSensor.AirAlertWindow);
                             await MelderioCloud.EditSensor(Session.SessionID, probe.Air);
                         }
                     }

@@ -10,7 +10,7 @@ namespace Melderio
     public class SettingSwitch : StackLayout
     {
         readonly Label label = new Label { TextColor = MelderioColor.CoolGrey, FontSize = MelderioFont.Small };
-        readonly Label val = new Label();
+        readonly Label stateLabel = new Label();
         /// <summary>
         /// This starting state is replaced when the constructor assigns Value.
         /// </summary>
@@ -29,7 +29,7 @@ namespace Melderio
             set
             {
                 toggle.IsToggled = value;
-                val.Text = value ? AppResources.Enabled : AppResources.Disabled;
+                stateLabel.Text = value ? AppResources.Enabled : AppResources.Disabled;
             }
         }
 
@@ -40,13 +40,13 @@ namespace Melderio
             Padding = new Thickness(30, 20);
             Orientation = StackOrientation.Horizontal;
             Spacing = 20;
-            Children.Add(new StackLayout { Children = { label, val } });
+            Children.Add(new StackLayout { Children = { label, stateLabel } });
             Children.Add(toggle);
             // The starting value is set before the handler is attached, so it never raises
             // Toggled.
             Value = initial;
             toggle.Toggled += (object sender, ToggledEventArgs e) => {
-                val.Text = e.Value ? AppResources.Enabled : AppResources.Disabled;
+                stateLabel.Text = e.Value ? AppResources.Enabled : AppResources.Disabled;
                 if (!SuppressToggled)
                 {
                     Toggled?.Invoke(this, e);

@@ -18,7 +18,7 @@ namespace Melderio
         /// <summary>
         /// A field rather than a local because OnAppearing reloads its value from app.ParkMode.
         /// </summary>
-        private SettingSwitch parkModeButton = new SettingSwitch(false)
+        private SettingSwitch parkModeToggle = new SettingSwitch(false)
         {
             Label = AppResources.ParkMode
         };
@@ -39,7 +39,7 @@ namespace Melderio
 
             Title = AppResources.Settings;
             var app = (App)Application.Current;
-            var devicesLabel = new StackLayout
+            var devicesRow = new StackLayout
             {
                 Padding = new Thickness(30, 20),
                 Orientation = StackOrientation.Horizontal,
@@ -191,7 +191,7 @@ namespace Melderio
 
             betaToggle.Toggled += onBetaToggled;
 
-            parkModeButton.Toggled += (sender, e) => { app.ParkMode = e.Value; };
+            parkModeToggle.Toggled += (sender, e) => { app.ParkMode = e.Value; };
 
             // The stored value is loaded while suppressed and before the handler is attached, so
             // showing the page never triggers a save.
@@ -291,7 +291,7 @@ namespace Melderio
                     Spacing = 0,
                     Children =
                     {
-                        devicesLabel,
+                        devicesRow,
                         new SettingDividerLarge(),
                         unitsLayout,
                         new SettingDividerSmall(),
@@ -299,7 +299,7 @@ namespace Melderio
                         new SettingDividerSmall(),
                         betaToggle,
                         new SettingDividerSmall(),
-                        parkModeButton,
+                        parkModeToggle,
                         new SettingDividerSmall(),
                         notifyIntervalSlider,
                         new SettingDividerSmall(),
@@ -321,9 +321,9 @@ namespace Melderio
             // Runs on every appearance, so the switch follows app.ParkMode even if it changed
             // while the page was hidden. The value is set while SuppressToggled is true, which is
             // reset afterwards so later user taps still reach the Toggled handler.
-            parkModeButton.SuppressToggled = true;
-            parkModeButton.Value = app.ParkMode;
-            parkModeButton.SuppressToggled = false;
+            parkModeToggle.SuppressToggled = true;
+            parkModeToggle.Value = app.ParkMode;
+            parkModeToggle.SuppressToggled = false;
         }
 
         private void OnDevices()

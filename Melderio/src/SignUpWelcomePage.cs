@@ -77,11 +77,11 @@ namespace Melderio
 
             // Registers what runs after a Facebook login succeeds. Each new welcome page replaces
             // the action set before it.
-            App.PostSuccessFacebookAction = new Action<string>(async (token) =>
+            App.PostSuccessFacebookAction = async (token) =>
             {
                 // True: this sign-up entry point signs up.
                 await FacebookAuthenticationHelper.LoginOrSignup(token, true);
-            });
+            };
 
             // Set as soon as the page is built, so the first-run state counts as done even if no
             // account is created.

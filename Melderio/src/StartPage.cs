@@ -9,9 +9,7 @@ namespace Melderio
 	{
 		public StartPage()
 		{
-			// Variable names are swapped against their labels: SignUp opens sign-in, and SignIn
-			// starts setup.
-			var SignUp = new MelderioButton
+			var signInButton = new MelderioButton
 			{
 				Text = AppResources.SignIn.ToUpper(),
 				Theme = MelderioButton.ButtonTheme.Light,
@@ -26,7 +24,7 @@ namespace Melderio
 				})
 			};
 
-			var SignIn = new MelderioButton
+			var setupButton = new MelderioButton
 			{
 				Text = AppResources.SetUpMelderio.ToUpper(),
 				Theme = MelderioButton.ButtonTheme.Dark,
@@ -67,8 +65,8 @@ namespace Melderio
 							WidthRequest = 200,
 							VerticalOptions = LayoutOptions.CenterAndExpand
 						},
-						SignUp,
-						SignIn,
+						signInButton,
+						setupButton,
 						learnMore
 					}
 				}

@@ -4,8 +4,7 @@ using Xamarin.Forms;
 namespace Melderio
 {
     /// <summary>
-    /// First step of device setup, before the power-on page, even though the file is named after
-    /// the Wi-Fi settings page.
+    /// First step of device setup, before the power-on page.
     /// </summary>
     public class WhatYouNeedPage : ContentPage
     {

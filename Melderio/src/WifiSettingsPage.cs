@@ -745,8 +745,8 @@ namespace Melderio
 						}
 						else
 						{
-							var devices = app.Ble.Devices.Select(d => d.Name);
-							var action = await this.DisplayActionSheet( "Connect to which Melderio?", AppResources.Cancel, null, devices.ToArray());
+							var deviceNames = app.Ble.Devices.Select(d => d.Name);
+							var action = await this.DisplayActionSheet( "Connect to which Melderio?", AppResources.Cancel, null, deviceNames.ToArray());
 							dev = app.Ble.Devices.FirstOrDefault( d => d.Name.Equals(action));
 						}
 				
