@@ -19,7 +19,7 @@ namespace Melderio.Droid
         /// <summary>
         /// Request code for the enable-Bluetooth prompt. Its result goes to MainActivity.
         /// </summary>
-        const int RC_ENABLE_BT = 2;
+        const int RC_ENABLE_BT = MainActivity.REQUEST_ENABLE_BT;
 
         public BluetoothPlatform()
         {
@@ -76,7 +76,7 @@ namespace Melderio.Droid
             if (!BluetoothAdapter.DefaultAdapter.IsEnabled)
             {
                 var enableIntent = new Intent(BluetoothAdapter.ActionRequestEnable);
-                ((Android.App.Activity)Droid.MainActivity.SharedInstance).StartActivityForResult(enableIntent, RC_ENABLE_BT);
+                Droid.MainActivity.SharedInstance.StartActivityForResult(enableIntent, RC_ENABLE_BT);
             }
         }
 

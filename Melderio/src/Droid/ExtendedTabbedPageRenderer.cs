@@ -27,11 +27,11 @@ namespace Melderio.Droid
 
             if (visibility == ViewStates.Visible)
             {
-                var x = changedView.FindViewById<TabLayout>(Resource.Id.sliding_tabs);
-                x.SetBackgroundColor(Color.White);
+                var tabLayout = changedView.FindViewById<TabLayout>(Resource.Id.sliding_tabs);
+                tabLayout.SetBackgroundColor(Color.White);
                 // The first colour is for unselected tab text and the second for the selected tab.
-                x.SetTabTextColors((int)Color.Gray, (int)Color.Black);
-                x.SetSelectedTabIndicatorColor((int)Color.Black);
+                tabLayout.SetTabTextColors((int)Color.Gray, (int)Color.Black);
+                tabLayout.SetSelectedTabIndicatorColor((int)Color.Black);
             }
         }
     }
@@ -49,10 +49,10 @@ namespace Melderio.Droid
             
             if (visibility == ViewStates.Visible)
             {
-                var x = changedView.FindViewById<TabLayout>(Resource.Id.sliding_tabs);
-                x.SetBackgroundColor(Color.White);
-                x.SetTabTextColors((int)Color.Gray, (int)Color.Black);
-                x.SetSelectedTabIndicatorColor((int)Color.Black);
+                var tabLayout = changedView.FindViewById<TabLayout>(Resource.Id.sliding_tabs);
+                tabLayout.SetBackgroundColor(Color.White);
+                tabLayout.SetTabTextColors((int)Color.Gray, (int)Color.Black);
+                tabLayout.SetSelectedTabIndicatorColor((int)Color.Black);
 			}
 		}
 

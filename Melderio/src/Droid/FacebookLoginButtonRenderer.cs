@@ -30,24 +30,19 @@ namespace Melderio.Droid
 
         public void OnCancel()
         {
-            // Copying to a local means a delegate replaced on another thread cannot become null
-            // between the check and the call.
-            var c = HandleCancel;
-            c?.Invoke();
+            HandleCancel?.Invoke();
         }
 
         public void OnError(Xamarin.Facebook.FacebookException error)
         {
-            var c = HandleError;
-            c?.Invoke(error);
+            HandleError?.Invoke(error);
         }
 
         public void OnSuccess(Java.Lang.Object result)
         {
-            var c = HandleSuccess;
             // The SDK result comes as a Java object; JavaCast makes a typed wrapper, and a result
             // of another type throws.
-            c?.Invoke(result.JavaCast<TResult>());
+            HandleSuccess?.Invoke(result.JavaCast<TResult>());
         }
     }
 
@@ -83,19 +78,19 @@ namespace Melderio.Droid
 
             var loginCallback = new FacebookCallback<Xamarin.Facebook.Login.LoginResult>
             {
-                HandleSuccess = shareResult =>
+                HandleSuccess = loginResult =>
                 {
                     // Only the access token string goes on to the shared code; nothing happens if
                     // no handler is set.
-                    App.PostSuccessFacebookAction?.Invoke(shareResult.AccessToken.Token);
+                    App.PostSuccessFacebookAction?.Invoke(loginResult.AccessToken.Token);
                 },
                 HandleCancel = () =>
                 {
                     System.Console.WriteLine("HelloFacebook: Canceled");
                 },
-                HandleError = (Xamarin.Facebook.FacebookException shareError) =>
+                HandleError = (Xamarin.Facebook.FacebookException loginError) =>
                 {
-                    System.Console.WriteLine("HelloFacebook: Error: {0}", shareError);
+                    System.Console.WriteLine("HelloFacebook: Error: {0}", loginError);
                 }
             };
 
