@@ -14,7 +14,7 @@ using PhoneHost = Melderio.Phone.Phone;
 namespace Melderio.Tests
 {
     /// <summary>
-    /// The app's own jobs on the phone: first run, email sign-in, settings, help and diagnostics,
+    /// The app itself on the phone: first run, email sign-in, settings, help and diagnostics,
     /// home and menu, the start, the background watch and push registration.
     /// </summary>
     public class AppTests : PhoneFixture

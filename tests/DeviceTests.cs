@@ -10,7 +10,7 @@ using PhoneHost = Melderio.Phone.Phone;
 namespace Melderio.Tests
 {
     /// <summary>
-    /// The thermometer jobs on the phone against thermometer stand-ins: set-up through the device's
+    /// The thermometer on the phone against thermometer stand-ins: set-up through the device's
     /// access point and over Bluetooth, naming, discovery and linking, device settings and firmware,
     /// park mode and the fan slider.
     /// </summary>

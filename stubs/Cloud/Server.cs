@@ -46,7 +46,7 @@ namespace Cloud
 		readonly string[] fw;
 		readonly Dictionary<string, JObject> users = new Dictionary<string, JObject>(), devices = new Dictionary<string, JObject>(),
 			sessions = new Dictionary<string, JObject>(), recipes = new Dictionary<string, JObject>();
-		readonly Dictionary<string, JArray> notes = new Dictionary<string, JArray>();
+		readonly Dictionary<string, JArray> notifications = new Dictionary<string, JArray>();
 		readonly Dictionary<string, (JObject item, string field)> uploads = new Dictionary<string, (JObject, string)>();
 		readonly Dictionary<string, byte[]> pictures = new Dictionary<string, byte[]>();
 		readonly List<JObject> reports = new List<JObject>();
@@ -238,21 +238,21 @@ namespace Cloud
 					return true;
 				case "getNotifications":
 					User(uid);
-					return new JArray(Notes(uid).Reverse().Select(n => n.DeepClone()));
+					return new JArray(Notifications(uid).Reverse().Select(n => n.DeepClone()));
 				case "markNotificationsRead":
 					User(uid);
-					foreach (var n in Notes(uid))
+					foreach (var n in Notifications(uid))
 						n["read"] = true;
-					return new JArray(Notes(uid).Reverse().Select(n => n.DeepClone()));
+					return new JArray(Notifications(uid).Reverse().Select(n => n.DeepClone()));
 				case "search":
 				{
 					var q = (string)p["search"] ?? "";
 					var res = new JArray();
-					if (B(p["users"]))
+					if (IsTrue(p["users"]))
 						foreach (var u in users.Values.Where(u => Matches(u["name"], q)))
 							res.Add(new JObject { ["user"] = UserOut(u, false) });
-					if (B(p["recipes"]))
-						foreach (var r in recipes.Values.Where(r => (B(r["public"]) || (string)r["uid"] == uid) && Matches(r["title"], q)))
+					if (IsTrue(p["recipes"]))
+						foreach (var r in recipes.Values.Where(r => (IsTrue(r["public"]) || (string)r["uid"] == uid) && Matches(r["title"], q)))
 							res.Add(new JObject { ["recipe"] = Out(r) });
 					return res;
 				}
@@ -341,14 +341,14 @@ namespace Cloud
 					return true;
 				case "getSessions":
 				{
-					var popular = B(p["popular"]);
-					var follow = B(p["includeFollowing"]) ? User(uid)["following"].Select(t => (string)t).ToList() : new List<string>();
-					var list = sessions.Values.Where(s => popular ? B(s["public"])
-						: Has(s["users"], uid) || (B(s["public"]) && follow.Any(f => Has(s["users"], f))));
-					if (B(p["activeOnly"]))
-						list = list.Where(s => B(s["_active"]));
-					if (B(p["public"]))
-						list = list.Where(s => B(s["public"]));
+					var popular = IsTrue(p["popular"]);
+					var follow = IsTrue(p["includeFollowing"]) ? User(uid)["following"].Select(t => (string)t).ToList() : new List<string>();
+					var list = sessions.Values.Where(s => popular ? IsTrue(s["public"])
+						: Has(s["users"], uid) || (IsTrue(s["public"]) && follow.Any(f => Has(s["users"], f))));
+					if (IsTrue(p["activeOnly"]))
+						list = list.Where(s => IsTrue(s["_active"]));
+					if (IsTrue(p["public"]))
+						list = list.Where(s => IsTrue(s["public"]));
 					return new JArray(Page(list, p, popular).Select(SessionOut));
 				}
 				case "getSession":
@@ -410,10 +410,10 @@ namespace Cloud
 					return Out(Recipe(p));
 				case "getRecipes":
 				{
-					var popular = B(p["popular"]);
-					var follow = B(p["includeFollowing"]) ? User(uid)["following"].Select(t => (string)t).ToList() : new List<string>();
-					var list = Recipes(p).Where(r => popular ? B(r["public"])
-						: (string)r["uid"] == uid || (B(r["public"]) && follow.Contains((string)r["uid"])));
+					var popular = IsTrue(p["popular"]);
+					var follow = IsTrue(p["includeFollowing"]) ? User(uid)["following"].Select(t => (string)t).ToList() : new List<string>();
+					var list = Recipes(p).Where(r => popular ? IsTrue(r["public"])
+						: (string)r["uid"] == uid || (IsTrue(r["public"]) && follow.Contains((string)r["uid"])));
 					return new JArray(Page(list, p, popular).Select(Out));
 				}
 				case "getRecipeCount":
@@ -496,15 +496,15 @@ namespace Cloud
 			return (string)users[uid]["name"] ?? "Someone";
 		}
 
-		JArray Notes(string uid)
+		JArray Notifications(string uid)
 		{
-			return notes.TryGetValue(uid, out var n) ? n : notes[uid] = new JArray();
+			return notifications.TryGetValue(uid, out var n) ? n : notifications[uid] = new JArray();
 		}
 
 		void Notify(string to, string from, string type, string typeId, string title, string body)
 		{
 			if (to != null && to != from && users.ContainsKey(to))
-				Notes(to).Add(new JObject { ["title"] = title, ["body"] = body, ["sent"] = false, ["read"] = false, ["ts"] = Now, ["type"] = type, ["type_id"] = typeId });
+				Notifications(to).Add(new JObject { ["title"] = title, ["body"] = body, ["sent"] = false, ["read"] = false, ["ts"] = Now, ["type"] = type, ["type_id"] = typeId });
 		}
 
 		// Devices and sessions
@@ -745,7 +745,7 @@ namespace Cloud
 				t.Remove();
 		}
 
-		static bool B(JToken t)
+		static bool IsTrue(JToken t)
 		{
 			return t?.Type == JTokenType.Boolean && (bool)t;
 		}
