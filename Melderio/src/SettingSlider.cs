@@ -44,7 +44,7 @@ namespace Melderio
             }
         }
 
-        public double Minimuum
+        public double Minimum
         {
             set
             {
@@ -63,7 +63,7 @@ namespace Melderio
             }
         }
 
-        public double Maximuum
+        public double Maximum
         {
             set
             {

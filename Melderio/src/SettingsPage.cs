@@ -196,8 +196,8 @@ namespace Melderio
             // The stored value is loaded while suppressed and before the handler is attached, so
             // showing the page never triggers a save.
             notifyIntervalSlider.SuppressChanged = true;
-            notifyIntervalSlider.Minimuum = 1;
-            notifyIntervalSlider.Maximuum = 60;
+            notifyIntervalSlider.Minimum = 1;
+            notifyIntervalSlider.Maximum = 60;
             if (app.User != null)
             {
                 // Stored in milliseconds and shown in minutes: 300000 / 60 / 1000 = 5. The double
@@ -225,8 +225,8 @@ namespace Melderio
 
             notifyWaitTimeSlider.SuppressChanged = true;
             // The wait time can be zero minutes, while the interval starts at one.
-            notifyWaitTimeSlider.Minimuum = 0;
-            notifyWaitTimeSlider.Maximuum = 30;
+            notifyWaitTimeSlider.Minimum = 0;
+            notifyWaitTimeSlider.Maximum = 30;
             if (app.User != null)
             {
                 // Same milliseconds-to-minutes conversion as the interval, without the double
