@@ -558,7 +558,6 @@ namespace Melderio
             var action = await DisplayActionSheet(AppResources.AddPicture, AppResources.Cancel, null, AppResources.TakePicture, AppResources.SelectFromGallery);
 
             // The camera or gallery picker runs on the main thread.
-
             Device.BeginInvokeOnMainThread(async () => {
                 try
                 {
